@@ -216,4 +216,154 @@ public static class NexiXPayDefaults
     /// Default language code for NexiXPay checkout.
     /// </summary>
     public static string DefaultLanguage => "ITA"; //https://developer.nexi.it/en/api/xpay-hosted
+
+    /// <summary>
+    /// Path of the XPay REST API under the base URL
+    /// </summary>
+    public static string ApiPrefix => "/api/phoenix-0.0/psp/api/v1";
+
+    /// <summary>
+    /// Creates an order for the hosted payment page (POST)
+    /// </summary>
+    public static string OrderHppPath => "/orders/hpp";
+
+    /// <summary>
+    /// Order status (GET, followed by /{orderId})
+    /// </summary>
+    public static string OrderStatusPath => "/orders";
+
+    /// <summary>
+    /// Operation details (GET, followed by /{operationId})
+    /// </summary>
+    public static string OperationInfoPath => "/operations";
+
+    /// <summary>
+    /// Operations on which captures, refunds and cancels are posted (followed by /{operationId})
+    /// </summary>
+    public static string OperationPath => "/operations";
+
+    /// <summary>
+    /// Capture of an operation
+    /// </summary>
+    public static string CapturePath => "/captures";
+
+    /// <summary>
+    /// Refund of an operation
+    /// </summary>
+    public static string RefundPath => "/refunds";
+
+    /// <summary>
+    /// Cancel of an operation
+    /// </summary>
+    public static string CancelPath => "/cancels";
+
+    /// <summary>
+    /// Payment methods enabled for the API key (GET)
+    /// </summary>
+    public static string PaymentMethodsPath => "/payment_methods";
+
+    /// <summary>
+    /// Header carrying the API key
+    /// </summary>
+    public static string ApiKeyHeader => "X-Api-Key";
+
+    /// <summary>
+    /// Header carrying the request id (a new UUID per request)
+    /// </summary>
+    public static string RequestIdHeader => "Correlation-Id";
+
+    /// <summary>
+    /// Header carrying the idempotency key of captures, refunds and cancels
+    /// </summary>
+    public static string IdempotencyKeyHeader => "Idempotency-Key";
+
+    /// <summary>
+    /// Header carrying the plugin name and version (<see cref="UserAgent"/>)
+    /// </summary>
+    public static string ApiVersionHeader => "User-Agent";
+
+    /// <summary>
+    /// Checkout payment method page route name
+    /// </summary>
+    public static string PaymentPageMethodRoute => "CheckoutPaymentMethod";
+
+    /// <summary>
+    /// One page checkout route name
+    /// </summary>
+    public static string CheckoutPageMethodRoute => "CheckoutOnePage";
+
+    /// <summary>
+    /// Checkout completed route name
+    /// </summary>
+    public static string CheckoutCompletedRoute => "CheckoutCompleted";
+
+    /// <summary>
+    /// Re-order route name (takes orderId)
+    /// </summary>
+    public static string RepeatOrderRoute => "ReOrder";
+
+    /// <summary>
+    /// Separator between the parts of the XPay orderId
+    /// </summary>
+    public static string OrderIdSeparator => "-";
+
+    /// <summary>
+    /// Separator between the stored payment attempts
+    /// </summary>
+    public static string PaymentAttemptsSeparator => ";";
+
+    /// <summary>
+    /// Separator between the XPay orderId and the security token of a stored payment attempt
+    /// </summary>
+    public static string PaymentAttemptsItemSeparator => "|";
+
+    /// <summary>
+    /// Separator between the payment circuit and the instrument in the order payment details
+    /// </summary>
+    public static string PaymentDetailFieldSeparator => " ";
+
+    /// <summary>
+    /// Resource key of the name of the order custom value holding the payment details
+    /// </summary>
+    public static string PaymentDetailsCustomResource => "MelveVo.NexiXPayPayment.PaymentDetails";
+
+    /// <summary>
+    /// Name of the order custom value holding the payment details, when the resource is missing
+    /// </summary>
+    public static string PaymentDetailFieldName => "Payment details";
+
+    /// <summary>
+    /// States (and notes) of a pending payment attempt
+    /// </summary>
+    public static class AttemptStates
+    {
+        public const string Pending = "Pending";
+        public const string Failed = "Failed";
+        public const string Cancelled = "Cancelled";
+        public const string Completed = "Completed";
+        public const string NoAction = "NoAction";
+
+        /// <summary>Note of an attempt whose payment is authorized</summary>
+        public const string AuthorizedNote = "Authorized";
+
+        /// <summary>Start of the note of an attempt made in another store</summary>
+        public const string StoreMismatchMarker = "StoreMismatch";
+    }
+
+    /// <summary>
+    /// XPay payment service codes (paymentService)
+    /// </summary>
+    public static class Services
+    {
+        public const string CreditCard = "CARDS";
+        public const string CreditSepa = "CREDITSEPA";
+        public const string Paypal = "PAYPAL";
+        public const string Scalapay = "SCALAPAY";
+        public const string Satispay = "SATISPAY";
+        public const string GooglePay = "GOOGLEPAY";
+        public const string ApplePay = "APPLEPAY";
+        public const string Kenta = "KENTA";
+        public const string Yandex = "YANDEX";
+        public const string BancaSellaPosteItaliane = "BANCASELLAPOSTEITALIANE";
+    }
 }

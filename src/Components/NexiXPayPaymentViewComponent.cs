@@ -39,7 +39,7 @@ public class NexiXPayPaymentViewComponent : NopViewComponent
     private readonly OrderSettings _orderSettings;
     private readonly TestDataPlugin _licenseService;
     private readonly bool _showDebugInfo;
-    private readonly FNSLogger _fnsLogger;
+    private readonly ZENDATRALogger _fnsLogger;
 
     public NexiXPayPaymentViewComponent(
         INexiXPayPaymentManager nexiXPayPaymentManager,
@@ -55,7 +55,7 @@ public class NexiXPayPaymentViewComponent : NopViewComponent
         OrderSettings orderSettings,
         NexiXPayPaymentSettings nexiXPayPaymentSettings,
         TestDataPlugin vsn,
-        FNSLogger fnsLogger)
+        ZENDATRALogger fnsLogger)
     {
         _paymentManager = nexiXPayPaymentManager;
         _customerService = customerService;

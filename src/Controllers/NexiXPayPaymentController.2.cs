@@ -20,12 +20,12 @@ public partial class NexiXPayPaymentController : BasePaymentController
 {
     public async Task<IActionResult> StartPayment()
     {
-        if (!await IsPaymentMethodActiveAsync())
+        if (!await IsPluginActiveAsync())
             throw new NopException("Module is not active");
 
         var customer = await _workContext.GetCurrentCustomerAsync();
         var store = await _storeContext.GetCurrentStoreAsync();
-        var settings = await _manager.LoadSettingsAsync(store.Id);
+        var settings = await _nexiXPayPaymentManager.LoadSettingsAsync(store.Id);
 
         if (settings.CreateOrderMode != CreateOrderMode.AfterPayment)
             return RedirectToRoute("ShoppingCart");
@@ -39,12 +39,12 @@ public partial class NexiXPayPaymentController : BasePaymentController
         if (!cart.Any())
             return RedirectToRoute("ShoppingCart");
 
-        var warnings = await _manager.GetCartWarningsAsync(cart, customer, store);
+        var warnings = await _nexiXPayPaymentManager.GetCartWarningsAsync(cart, customer, store);
         if (warnings.Any())
         {
-            if (_verboseLogging)
-                await LogDebugAsync($"NexiXPay: customer {customer.Id} blocked, cart is not about to convert to order — {string.Join("; ", warnings)}");
-            return await ViewErrorAsync(
+            if (_showDebugInfo)
+                await LogAsync($"NexiXPay: customer {customer.Id} blocked, cart is not about to convert to order — {string.Join("; ", warnings)}");
+            return await RenderFallbackAsync(
                 warnings,
                 ShoppingCartUrl(),
                 await GetBackToCartTextAsync());
@@ -52,15 +52,15 @@ public partial class NexiXPayPaymentController : BasePaymentController
 
         try
         {
-            var quote = await _manager.BuildCartQuoteAsync(cart, customer, store, settings);
+            var quote = await _nexiXPayPaymentManager.BuildCartQuoteAsync(cart, customer, store, settings);
 
-            var (response, pending) = await _manager.CreateHostedPaymentFromCartAsync(
+            var (response, pending) = await _nexiXPayPaymentManager.CreateHostedPaymentFromCartAsync(
                 quote, cart, customer, store,
-                GetReturnUrl(customer.CustomerGuid, quote.OrderGuid),
-                GetCancelUrl(customer.CustomerGuid, quote.OrderGuid));
+                GetReturnHandlerUrl(customer.CustomerGuid, quote.OrderGuid),
+                GetCancelHandlerUrl(customer.CustomerGuid, quote.OrderGuid));
 
-            if (_verboseLogging)
-                await LogDebugAsync(
+            if (_showDebugInfo)
+                await LogAsync(
                     $"NexiXPay: customer {customer.Id}, cart GUID {quote.OrderGuid}, reused {quote.OrderGuidReused}" +
                     $", XPay orderId {pending.XPayOrderId}, amount {NexiXPayAmount.Format(pending.AmountMinor, pending.Currency)}, redirecting to {response.HostedPage}");
 
@@ -71,8 +71,8 @@ public partial class NexiXPayPaymentController : BasePaymentController
             await _logger.ErrorAsync($"Could not initiate payment for customer {customer.Id}: {exc.Message}", exc);
             var errorMessage = string.Format(
                 await _localizationService.GetResourceAsync("MelveVo.NexiXPayPayment.Error.InitiationFailed"),
-                EncodeMessage(exc.Message));
-            return await ViewErrorAsync(errorMessage,
+                HtmlEncode(exc.Message));
+            return await RenderFallbackAsync(errorMessage,
                 ShoppingCartUrl(),
                 await GetBackToCartTextAsync());
         }
@@ -81,8 +81,8 @@ public partial class NexiXPayPaymentController : BasePaymentController
             await _logger.ErrorAsync($"Could not initiate payment for customer {customer.Id}: {exc.Message}", exc);
             var errorMessage = string.Format(
                 await _localizationService.GetResourceAsync("MelveVo.NexiXPayPayment.Error.Unexpected"),
-                EncodeMessage(exc.Message));
-            return await ViewErrorAsync(errorMessage,
+                HtmlEncode(exc.Message));
+            return await RenderFallbackAsync(errorMessage,
                 ShoppingCartUrl(),
                 await GetBackToCartTextAsync());
         }
@@ -90,32 +90,33 @@ public partial class NexiXPayPaymentController : BasePaymentController
 
     public async Task<IActionResult> ReturnHandler(Guid customerGuid, Guid orderGuid)
     {
-        if (!await IsPaymentMethodAvailableAsync())
+        if (!await IsPluginActiveAsync())
             throw new NopException("Module is not active");
 
-        var (customer, differentCustomer) = await ResolveReturnCustomerAsync(customerGuid);
+        var (customer, isCurrentCustomer) = await GetCustomerInfoAsync(customerGuid);
+        var differentCustomer = !isCurrentCustomer;
         if (customer is null)
         {
-            return await ViewErrorAsync(
+            return await RenderFallbackAsync(
                 string.Format(
                     await _localizationService.GetResourceAsync("MelveVo.NexiXPayPayment.Error.CustomerNotFound"),
                     customerGuid),
                 null, null);
         }
 
-        if (_verboseLogging)
-            await LogDebugAsync($"NexiXPay: return — customer guid {customerGuid}, order guid {orderGuid}, different customer {differentCustomer}");
+        if (_showDebugInfo)
+            await LogAsync($"NexiXPay: return — customer guid {customerGuid}, order guid {orderGuid}, different customer {differentCustomer}");
 
         var order = await _orderService.GetOrderByGuidAsync(orderGuid);
         if (order is null)
-            return await UnknownOrderAsync(customer, differentCustomer, orderGuid);
+            return await ProcessReturnAsync(customer, orderGuid, differentCustomer);
 
         if (order.Deleted)
         {
             var errorMessage = string.Format(
                 await _localizationService.GetResourceAsync("MelveVo.NexiXPayPayment.Error.OrderDeleted"),
                 orderGuid);
-            return await ViewErrorAsync(errorMessage,
+            return await RenderFallbackAsync(errorMessage,
                 Url.RouteUrl("HomePage"),
                 await _localizationService.GetResourceAsync("MelveVo.NexiXPayPayment.BackHome"));
         }
@@ -123,11 +124,11 @@ public partial class NexiXPayPaymentController : BasePaymentController
         if (order.CustomerId != customer.Id)
             return Challenge();
 
-        var xpayOrderId = await _manager.GetXPayOrderIdAsync(order);
+        var xpayOrderId = await _nexiXPayPaymentManager.GetXPayOrderIdAsync(order);
         if (string.IsNullOrWhiteSpace(xpayOrderId))
         {
             var errorMessage = await _localizationService.GetResourceAsync("MelveVo.NexiXPayPayment.Error.OrderMismatch");
-            return await ViewErrorAsync(errorMessage,
+            return await RenderFallbackAsync(errorMessage,
                 differentCustomer ? null : OrderDetailsUrl(order.Id),
                 await GetBackToOrdersTextAsync());
         }
@@ -142,19 +143,19 @@ public partial class NexiXPayPaymentController : BasePaymentController
                 if (attempt > 0)
                     await Task.Delay(NexiXPayDefaults.ReturnStatusDelayMs);
 
-                status = await _manager.GetOrderStatusAsync(xpayOrderId, order.StoreId);
-                state = _manager.ResolveState(status, out authorization);
+                status = await _nexiXPayPaymentManager.GetOrderStatusAsync(xpayOrderId, order.StoreId);
+                state = _nexiXPayPaymentManager.ResolveState(status, out authorization);
                 if (authorization != null)
                     break;
             }
 
             if (state == NexiXPayPaymentState.NotStarted)
             {
-                var previous = await _manager.FindActivePreviousAttemptAsync(order);
+                var previous = await _nexiXPayPaymentManager.FindActivePreviousAttemptAsync(order);
                 if (previous != null)
                 {
                     status = previous;
-                    state = _manager.ResolveState(status, out authorization);
+                    state = _nexiXPayPaymentManager.ResolveState(status, out authorization);
                 }
             }
         }
@@ -163,38 +164,38 @@ public partial class NexiXPayPaymentController : BasePaymentController
             await _logger.ErrorAsync($"NexiXPay: status check failed for order {xpayOrderId}: {exc.Message}", exc);
             var errorMessage = string.Format(
                 await _localizationService.GetResourceAsync("MelveVo.NexiXPayPayment.Error.StatusCheckFailed"),
-                EncodeMessage(exc.Message));
-            return await ViewErrorAsync(errorMessage,
+                HtmlEncode(exc.Message));
+            return await RenderFallbackAsync(errorMessage,
                 differentCustomer ? null : OrderDetailsUrl(order.Id),
                 await GetBackToOrdersTextAsync());
         }
 
-        if (_verboseLogging)
-            await LogDebugAsync($"NexiXPay: status for order {order.Id}:{xpayOrderId}: {state}, authorization {authorization?.OperationId}, result {authorization?.OperationResult}");
+        if (_showDebugInfo)
+            await LogAsync($"NexiXPay: status for order {order.Id}:{xpayOrderId}: {state}, authorization {authorization?.OperationId}, result {authorization?.OperationResult}");
 
         try
         {
-            await _manager.CheckOrderAsync(order, status);
+            await _nexiXPayPaymentManager.CheckOrderAsync(order, status);
         }
         catch (Exception exc)
         {
             await _logger.ErrorAsync($"NexiXPay: could not check order {xpayOrderId} for order {order.Id}: {exc.Message}", exc);
             var errorMessage = string.Format(
                 await _localizationService.GetResourceAsync("MelveVo.NexiXPayPayment.Error.CheckOrderFailed"),
-                EncodeMessage(exc.Message));
-            return await ViewErrorAsync(errorMessage,
+                HtmlEncode(exc.Message));
+            return await RenderFallbackAsync(errorMessage,
                 differentCustomer ? null : OrderDetailsUrl(order.Id),
                 await GetBackToOrdersTextAsync());
         }
 
-        if (IsFinalState(state))
+        if (CanRestoreOrder(state))
         {
             if (differentCustomer)
             {
                 var outcomeMessage = state == NexiXPayPaymentState.Pending
                     ? await _localizationService.GetResourceAsync("MelveVo.NexiXPayPayment.OutcomeMessage.Pending")
                     : string.Format(await _localizationService.GetResourceAsync("MelveVo.NexiXPayPayment.OutcomeMessage.Confirmed"), order.CustomOrderNumber);
-                return await ViewErrorAsync(outcomeMessage, null, null);
+                return await RenderFallbackAsync(outcomeMessage, null, null);
             }
 
             return RedirectToRoute("OrderDetails", new { orderId = order.Id });
@@ -202,10 +203,10 @@ public partial class NexiXPayPaymentController : BasePaymentController
 
         order = await _orderService.GetOrderByIdAsync(order.Id);
         var canRetry    = order.PaymentStatus == PaymentStatus.Pending;
-        var message     = await BuildOutcomeMessageAsync(state, authorization);
+        var message     = await GetNexiXOperationMessageAsync(state, authorization);
         var detailsUrl  = canRetry && !differentCustomer ? OrderDetailsUrl(order.Id) : null;
         var detailsText = await GetBackToOrdersTextAsync();
 
-        return await ViewErrorAsync(message, detailsUrl, detailsText);
+        return await RenderFallbackAsync(message, detailsUrl, detailsText);
     }
 }

@@ -22,61 +22,62 @@ public partial class NexiXPayPaymentController : BasePaymentController
 {
     public async Task<IActionResult> CancelHandler(Guid customerGuid, Guid orderGuid)
     {
-        if (!await IsAuthenticatedAsync())
+        if (!await IsPluginActiveAsync())
             throw new NopException("Unauthorized request");
 
-        var (customer, differentCustomer) = await GetCustomerAsync(customerGuid);
+        var (customer, isCurrentCustomer) = await GetCustomerInfoAsync(customerGuid);
+        var differentCustomer = !isCurrentCustomer;
         if (customer is null)
             return RedirectToRoute("Homepage");
 
-        var order = await awk.GetOrderByGuidAsync(orderGuid);
+        var order = await _orderService.GetOrderByGuidAsync(orderGuid);
         if (order is null)
         {
-            var pendingAttempts = await awh.GetPendingAttemptsAsync(customer, orderGuid);
+            var pendingAttempts = await _nexiXPayPaymentManager.GetPendingAttemptsAsync(customer, orderGuid);
             if (pendingAttempts.Any())
                 return await HandlePendingAttemptCancelAsync(customer, customerGuid, orderGuid, pendingAttempts.First());
         }
 
         if (order is null || order.Deleted)
         {
-            var message = await awm.GetResourceAsync("Plugins.MelveVo.NexiXPay.Checkout.OrderNotFoundForCancel");
+            var message = await _localizationService.GetResourceAsync("Plugins.MelveVo.NexiXPay.Checkout.OrderNotFoundForCancel");
             var retryUrlForMissingOrder = Url.RouteUrl("Homepage");
-            var continueShoppingForMissingOrder = await awm.GetResourceAsync("Plugins.MelveVo.NexiXPay.Checkout.ContinueShopping");
-            return await CancelResultAsync(string.Format(message, orderGuid), retryUrlForMissingOrder, continueShoppingForMissingOrder);
+            var continueShoppingForMissingOrder = await _localizationService.GetResourceAsync("Plugins.MelveVo.NexiXPay.Checkout.ContinueShopping");
+            return await RenderFallbackAsync(string.Format(message, orderGuid), retryUrlForMissingOrder, continueShoppingForMissingOrder);
         }
 
         if (order.CustomerId != customer.Id)
             return Challenge();
 
-        var xpayOrderId = await awh.GetXPayOrderIdAsync(order);
-        if (awv)
-            await LogDebugAsync($"Cancel/back received for customerGuid={customerGuid}, orderGuid={orderGuid}, orderId={order.Id}, xpayOrderId={xpayOrderId}");
+        var xpayOrderId = await _nexiXPayPaymentManager.GetXPayOrderIdAsync(order);
+        if (_showDebugInfo)
+            await LogAsync($"Cancel/back received for customerGuid={customerGuid}, orderGuid={orderGuid}, orderId={order.Id}, xpayOrderId={xpayOrderId}");
 
         var state = NexiXPayPaymentState.NotStarted;
         if (!string.IsNullOrWhiteSpace(xpayOrderId))
         {
             try
             {
-                var status = await awh.GetOrderStatusAsync(xpayOrderId, order.StoreId);
-                await awh.CheckOrderAsync(order, status);
-                state = awh.ResolveState(status, out _);
+                var status = await _nexiXPayPaymentManager.GetOrderStatusAsync(xpayOrderId, order.StoreId);
+                await _nexiXPayPaymentManager.CheckOrderAsync(order, status);
+                state = _nexiXPayPaymentManager.ResolveState(status, out _);
             }
             catch (Exception exception)
             {
-                await awr.WarningAsync("NexiXPay could not resolve the XPay OrderStatus after checkout cancellation for xpayOrderId=" + xpayOrderId + ". " + exception.Message, exception);
+                await _logger.WarningAsync("NexiXPay could not resolve the XPay OrderStatus after checkout cancellation for xpayOrderId=" + xpayOrderId + ". " + exception.Message, exception);
             }
         }
 
-        if (IsSuccessfulState(state))
+        if (CanRestoreOrder(state))
             return RedirectToRoute(NexiXPayDefaults.ReturnHandlerRoute, new { customerGuid, orderGuid });
 
-        await awh.SaveOrderNoteAsync(order, "NexiXPay checkout was cancelled and XPayOrderId " + xpayOrderId + " does not confirm a payment.", downloadable: false, showToCustomer: false);
-        order = await awk.GetOrderByIdAsync(order.Id);
+        await _nexiXPayPaymentManager.SaveOrderNoteAsync(order, "NexiXPay checkout was cancelled and XPayOrderId " + xpayOrderId + " does not confirm a payment.", error: false, displayToCustomer: false);
+        order = await _orderService.GetOrderByIdAsync(order.Id);
         var canRetry = order.PaymentStatus == Nop.Core.Domain.Payments.PaymentStatus.Pending;
-        var retryUrl = canRetry && !differentCustomer ? GetRetryUrl(order.Id) : null;
-        var message2 = await awm.GetResourceAsync("Plugins.MelveVo.NexiXPay.Checkout.CancelMessage");
+        var retryUrl = canRetry && !differentCustomer ? GetRepeatOrderUrl(order.Id) : null;
+        var message2 = await _localizationService.GetResourceAsync("Plugins.MelveVo.NexiXPay.Checkout.CancelMessage");
         var continueShopping = await GetContinueShoppingUrlAsync();
-        return await CancelResultAsync(message2, retryUrl, continueShopping);
+        return await RenderFallbackAsync(message2, retryUrl, continueShopping);
     }
 
     private async Task<IActionResult> HandlePendingAttemptCancelAsync(Nop.Core.Domain.Customers.Customer customer, Guid customerGuid, Guid orderGuid, NexiXPayPendingAttempt attempt)
@@ -85,24 +86,24 @@ public partial class NexiXPayPaymentController : BasePaymentController
         var state = NexiXPayPaymentState.NotStarted;
         try
         {
-            var status = await awh.GetOrderStatusAsync(attempt.XPayOrderId, attempt.StoreId);
-            state = awh.ResolveState(status, out _);
+            var status = await _nexiXPayPaymentManager.GetOrderStatusAsync(attempt.XPayOrderId, attempt.StoreId);
+            state = _nexiXPayPaymentManager.ResolveState(status, out _);
 
-            if (IsSuccessfulState(state))
+            if (CanRestoreOrder(state))
                 return RedirectToRoute(NexiXPayDefaults.ReturnHandlerRoute, new { customerGuid, orderGuid });
 
             if (attempt.State == "Pending")
-                await awh.MarkPendingAttemptAsync(customer, attempt.XPayOrderId, "Cancelled", $"Checkout cancelled, XPay status {state}", 0);
+                await _nexiXPayPaymentManager.MarkPendingAttemptAsync(customer, attempt.XPayOrderId, "Cancelled", $"Checkout cancelled, XPay status {state}", 0);
         }
         catch (Exception exception)
         {
-            await awr.WarningAsync("NexiXPay could not resolve the XPay OrderStatus while cancelling pending attempt for xpayOrderId=" + attempt.XPayOrderId + ". " + exception.Message, exception);
+            await _logger.WarningAsync("NexiXPay could not resolve the XPay OrderStatus while cancelling pending attempt for xpayOrderId=" + attempt.XPayOrderId + ". " + exception.Message, exception);
         }
 
-        if (awv)
-            await LogDebugAsync($"Pending attempt cancelled before NOP order creation. customerGuid={customerGuid}, orderGuid={orderGuid}, xpayOrderId={attempt.XPayOrderId}, state={state}");
+        if (_showDebugInfo)
+            await LogAsync($"Pending attempt cancelled before NOP order creation. customerGuid={customerGuid}, orderGuid={orderGuid}, xpayOrderId={attempt.XPayOrderId}, state={state}");
 
-        _notificationService.WarningNotification(await awm.GetResourceAsync("Plugins.MelveVo.NexiXPay.Checkout.Cancelled"), true, 0);
+        _notificationService.WarningNotification(await _localizationService.GetResourceAsync("Plugins.MelveVo.NexiXPay.Checkout.Cancelled"), true, 0);
         return RedirectToRoute("ShoppingCart");
     }
 }

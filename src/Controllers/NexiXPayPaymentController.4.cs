@@ -18,28 +18,28 @@ public partial class NexiXPayPaymentController : BasePaymentController
     /// <summary>Processes the customer returning from the payment page for the pending attempts of an order.</summary>
     private async Task<IActionResult> ProcessReturnAsync(Customer customer, Guid orderGuid, bool differentCustomer)
     {
-        var pending = await _paymentService.GetPendingAttemptsAsync(customer, orderGuid);
+        var pending = await _nexiXPayPaymentManager.GetPendingAttemptsAsync(customer, orderGuid);
 
         if (!pending.Any())
         {
-            if (_debugLogging)
-                await LogDebugAsync($"Return: attempt for OrderGuid {orderGuid} not found (customer {customer.Id}), ignored.");
+            if (_showDebugInfo)
+                await LogAsync($"Return: attempt for OrderGuid {orderGuid} not found (customer {customer.Id}), ignored.");
 
             var store = await _storeContext.GetCurrentStoreAsync();
-            var settings = await _paymentService.LoadSettingsAsync(store.Id);
+            var settings = await _nexiXPayPaymentManager.LoadSettingsAsync(store.Id);
 
             if (settings.CreateOrderMode == CreateOrderMode.AfterPayment)
             {
                 var differentNote = await _localizationService.GetResourceAsync("Melvevo.Plugin.Payments.NexiXPay.Return.DifferentCustomer");
-                return await RenderReturnPageAsync(differentNote, GetCartUrl(), await GetHomeUrlAsync());
+                return await RenderFallbackAsync(differentNote, ShoppingCartUrl(), await GetHomeUrlAsync());
             }
 
             var placeOrderNote = await _localizationService.GetResourceAsync("Melvevo.Plugin.Payments.NexiXPay.PlaceOrder.DifferentCustomer");
-            return await RenderReturnPageAsync(string.Format(placeOrderNote, orderGuid), GetCartUrl(), await GetHomeUrlAsync());
+            return await RenderFallbackAsync(string.Format(placeOrderNote, orderGuid), ShoppingCartUrl(), await GetHomeUrlAsync());
         }
 
-        var retryUrl = differentCustomer ? null : GetCheckoutRetryUrl();
-        var backUrl = await GetBackUrlAsync();
+        var retryUrl = differentCustomer ? null : await GetErrorUrlAsync();
+        var backUrl = await GetReturnMaxWaitErrorUrlAsync();
 
         var pendingAttempt = pending.First();
         NexiXPayOrderStatusResponse status = null;
@@ -53,8 +53,8 @@ public partial class NexiXPayPaymentController : BasePaymentController
                 if (i > 0)
                     await Task.Delay(NexiXPayDefaults.ReturnStatusDelayMs);
 
-                status = await _paymentService.GetOrderStatusAsync(pendingAttempt.XPayOrderId, pendingAttempt.StoreId);
-                state = _paymentService.ResolveState(status, out operation);
+                status = await _nexiXPayPaymentManager.GetOrderStatusAsync(pendingAttempt.XPayOrderId, pendingAttempt.StoreId);
+                state = _nexiXPayPaymentManager.ResolveState(status, out operation);
                 if (operation != null)
                     break;
             }
@@ -64,8 +64,8 @@ public partial class NexiXPayPaymentController : BasePaymentController
             {
                 foreach (var attempt in pending.Skip(1))
                 {
-                    var otherStatus = await _paymentService.GetOrderStatusAsync(attempt.XPayOrderId, attempt.StoreId);
-                    var otherState = _paymentService.ResolveState(otherStatus, out var otherOperation);
+                    var otherStatus = await _nexiXPayPaymentManager.GetOrderStatusAsync(attempt.XPayOrderId, attempt.StoreId);
+                    var otherState = _nexiXPayPaymentManager.ResolveState(otherStatus, out var otherOperation);
                     if (IsPaidState(otherState))
                     {
                         pendingAttempt = attempt;
@@ -82,29 +82,29 @@ public partial class NexiXPayPaymentController : BasePaymentController
             await _logger.ErrorAsync("NexiXPay return: status check failed for attempt " + pendingAttempt.XPayOrderId + ", error " + ne.Message, ne);
 
             var errorMessage = await _localizationService.GetResourceAsync("Melvevo.Plugin.Payments.NexiXPay.Return.StatusError");
-            return await RenderReturnPageAsync(string.Format(errorMessage, SanitizeErrorMessage(ne.Message)), retryUrl, backUrl);
+            return await RenderFallbackAsync(string.Format(errorMessage, HtmlEncode(ne.Message)), retryUrl, backUrl);
         }
 
-        if (_debugLogging)
-            await LogDebugAsync($"Return (deferred): OrderGuid {orderGuid}, selected attempt {pendingAttempt.XPayOrderId}, attempts {pending.Count}, state {state}, operationId {operation?.OperationId}, operationResult {operation?.OperationResult}");
+        if (_showDebugInfo)
+            await LogAsync($"Return (deferred): OrderGuid {orderGuid}, selected attempt {pendingAttempt.XPayOrderId}, attempts {pending.Count}, state {state}, operationId {operation?.OperationId}, operationResult {operation?.OperationResult}");
 
         switch (state)
         {
             case NexiXPayPaymentState.Pending:
                 var pendingMessage = await _localizationService.GetResourceAsync("Melvevo.Plugin.Payments.NexiXPay.Return.Pending");
-                return await RenderReturnPageAsync(pendingMessage, differentCustomer ? null : GetCartUrl(), await GetHomeUrlAsync());
+                return await RenderFallbackAsync(pendingMessage, differentCustomer ? null : ShoppingCartUrl(), await GetHomeUrlAsync());
 
             //create order here if we got info from Nexi that customer payed
             case NexiXPayPaymentState.Authorized:
-            case NexiXPayPaymentState.Captured:
+            case NexiXPayPaymentState.Paid:
 
-                var (orderCreated, warnings) = await _paymentService.CreateOrderFromPendingAttemptAsync(customer, pendingAttempt, status);
+                var (orderCreated, warnings) = await _nexiXPayPaymentManager.CreateOrderFromPendingAttemptAsync(customer, pendingAttempt, status);
                 if (orderCreated == null)
-                    return await RenderReturnPageAsync(warnings, retryUrl, backUrl);
+                    return await RenderFallbackAsync(warnings, retryUrl, backUrl);
 
                 try
                 {
-                    await CompleteOrderAsync(orderCreated, pendingAttempt.XPayOrderId, status);
+                    await _nexiXPayPaymentManager.CheckOrderAsync(orderCreated, status);
                 }
                 catch (Exception ex)
                 {
@@ -114,15 +114,15 @@ public partial class NexiXPayPaymentController : BasePaymentController
                 if (differentCustomer)
                 {
                     var diffOrder = await _localizationService.GetResourceAsync("Melvevo.Plugin.Payments.NexiXPay.Order.Return.MessagePaid");
-                    return await RenderReturnPageAsync(string.Format(diffOrder, orderCreated.CustomOrderNumber), null, null);
+                    return await RenderFallbackAsync(string.Format(diffOrder, orderCreated.CustomOrderNumber), null, null);
                 }
 
                 return RedirectToRoute("CheckoutCompleted", new { orderId = orderCreated.Id });
 
             //cancelled/expired/failed => failure page
             default:
-                var message = await GetFailureMessageAsync(state, operation);
-                return await RenderReturnPageAsync(message, retryUrl, backUrl);
+                var message = await GetNexiXOperationMessageAsync(state, operation);
+                return await RenderFallbackAsync(message, retryUrl, backUrl);
         }
     }
 

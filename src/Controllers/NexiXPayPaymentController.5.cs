@@ -24,8 +24,8 @@ public partial class NexiXPayPaymentController : BasePaymentController
     /// <returns><see langword="true"/> if the plugin is active; otherwise, <see langword="false"/>.</returns>
     private async Task<bool> IsPluginActiveAsync()
     {
-        var method = await _pluginManager.LoadPluginBySystemNameAsync(PluginLog.SystemName);
-        return method is NexiXPayPaymentProcessor processor && _pluginManager.IsPluginActive(processor);
+        var method = await _paymentPluginManager.LoadPluginBySystemNameAsync(PluginLog.SystemName);
+        return method is NexiXPayPaymentProcessor processor && _paymentPluginManager.IsPluginActive(processor);
     }
 
     /// <summary>
@@ -34,19 +34,8 @@ public partial class NexiXPayPaymentController : BasePaymentController
     /// <returns><see langword="true"/> if the processor is a <see cref="NexiXPayPaymentProcessor"/>; otherwise, <see langword="false"/>.</returns>
     private async Task<bool> HasProcessorAsync()
     {
-        var method = await _pluginManager.LoadPluginBySystemNameAsync(PluginLog.SystemName);
+        var method = await _paymentPluginManager.LoadPluginBySystemNameAsync(PluginLog.SystemName);
         return method is NexiXPayPaymentProcessor;
-    }
-
-    /// <summary>
-    /// Logs a diagnostic message for the NexiXPay plugin through the nopCommerce logging service.
-    /// </summary>
-    /// <param name="message">The message to be logged.</param>
-    /// <returns>A <see cref="Task"/> representing the asynchronous logging operation.</returns>
-    private async Task LogAsync(string message)
-    {
-        if (_isDebugLoggingEnabled && _logger != null)
-            await _logger.LogMessageAsync(message);
     }
 
     /// <summary>
@@ -62,11 +51,11 @@ public partial class NexiXPayPaymentController : BasePaymentController
             case NexiXPayPaymentState.Failed:
                 var operationResult = authorization?.OperationResult ?? string.Empty;
 
-                if (NexiXPayOperationResult.Is(operationResult, NexiXPayOperationResult.Expired) ||
-                    NexiXPayOperationResult.Is(operationResult, NexiXPayOperationResult.NotAuthenticated))
+                if (NexiXPayOperationResult.Is(operationResult, NexiXPayOperationResult.Canceled) ||
+                    NexiXPayOperationResult.Is(operationResult, NexiXPayOperationResult.ThreeDsFailed))
                     return await _localizationService.GetResourceAsync(NexiXPayPaymentLog.NotAuthenticatedOrExpired);
 
-                return string.Format(await _localizationService.GetResourceAsync(NexiXPayPaymentLog.FailedCardAuthorization), SanitizeForRazor(operationResult));
+                return string.Format(await _localizationService.GetResourceAsync(NexiXPayPaymentLog.FailedCardAuthorization), HtmlEncode(operationResult));
 
             case NexiXPayPaymentState.Canceled:
                 return await _localizationService.GetResourceAsync(NexiXPayPaymentLog.OperationCanceledForUnknownReason);
@@ -114,7 +103,7 @@ public partial class NexiXPayPaymentController : BasePaymentController
         };
 
         foreach (var warning in warnings ?? new List<string>())
-            model.Warnings.Add(SanitizeForRazor(warning));
+            model.Warnings.Add(HtmlEncode(warning));
 
         var viewPath = await ResolveViewPathHelper.GetViewPathAsync(PluginPaths.ErrorView);
         return View(viewPath, model);

@@ -67,7 +67,7 @@ public partial class NexiXPayPaymentController : BasePaymentController
             }
         }
 
-        if (_logEnabled)
+        if (_showDebugInfo)
         {
             string maskedBody = string.IsNullOrEmpty(callback)
                 ? rawBody
@@ -88,14 +88,14 @@ OperationId: {notification?.Operation?.OperationId}{Environment.NewLine}{maskedB
         }
 
         if (NexiXPayOrderIdHelper.TryGetCustomerId(orderId, out int refId))
-            return await ProcessPaymentGenericAsync(orderId, refId, callback);
+            return await Success(refId, orderId, callback);
 
         try
         {
-            if (!await IsPaymentMethodActiveAsync())
+            if (!await IsPluginActiveAsync())
                 return Ok();
 
-            var nopOrder = await _nexiXPayPaymentServices.GetNopOrderByXPayOrderIdAsync(orderId);
+            var nopOrder = await _nexiXPayPaymentManager.GetNopOrderByXPayOrderIdAsync(orderId);
 
             if (nopOrder == null)
             {
@@ -104,7 +104,7 @@ OperationId: {notification?.Operation?.OperationId}{Environment.NewLine}{maskedB
                     await MarkOrderThatWasPossiblyPaidAsync(orderId,
                         " Is necessary to manually identify the order, because the NOP Order was not found, but according to an NexiXPAY notification, is possible that order has been paid.");
                 }
-                else if (_logEnabled)
+                else if (_showDebugInfo)
                 {
                     await LogAsync(
                         $"Order <<{orderId}>> was marked as already confirmed, Was impossible to identify the NOP order.");
@@ -113,21 +113,21 @@ OperationId: {notification?.Operation?.OperationId}{Environment.NewLine}{maskedB
                 return Ok();
             }
 
-            if (CompareSecurityTokens(await _nexiXPayPaymentServices.GetSecurityTokenAsync(nopOrder, orderId),
+            if (IsSameSecretToken(await _nexiXPayPaymentManager.GetSecurityTokenAsync(nopOrder, orderId),
                     callback))
             {
-                var orderStatus = await _nexiXPayPaymentServices.GetOrderStatusAsync(orderId, nopOrder.StoreId);
+                var orderStatus = await _nexiXPayPaymentManager.GetOrderStatusAsync(orderId, nopOrder.StoreId);
 
                 if (orderStatus == null)
                 {
-                    if (_logEnabled)
+                    if (_showDebugInfo)
                         await LogAsync(
                             $"Order <<{orderId}>> was marked as already confirmed, but unable to retrieve payment status from NexiXPAY.");
 
                     return Ok();
                 }
 
-                await SetOrderPaymentStatusAsync(nopOrder, orderId, orderStatus);
+                await _nexiXPayPaymentManager.CheckOrderAsync(nopOrder, orderStatus);
                 return Ok();
             }
 

@@ -23,7 +23,7 @@ public partial class NexiXPayPaymentController : BasePaymentController
     /// <param name="token">Security token returned in the successful authorization eventData</param>
     /// <returns>A task that represents the asynchronous operation</returns>
     [HttpPost]
-    [AuthorizeAdmin(false)]
+    [AuthorizeAdmin(true)]
     [Area(AreaNames.ADMIN)]
     [IgnoreAntiforgeryToken]
     [AllowAnonymous]
@@ -31,12 +31,12 @@ public partial class NexiXPayPaymentController : BasePaymentController
     {
         try
         {
-            if (!await IsPaymentMethodActiveAsync())
+            if (!await IsPluginActiveAsync())
                 return Ok();
 
             var customer = await _customerService.GetCustomerByIdAsync(customerId);
             var pending = customer is not null
-                ? await _paymentManager.FindPendingAttemptAsync(customer, xpayOrderId)
+                ? await _nexiXPayPaymentManager.FindPendingAttemptAsync(customer, xpayOrderId)
                 : null;
             if (pending is null)
             {
@@ -47,7 +47,7 @@ public partial class NexiXPayPaymentController : BasePaymentController
                 return Ok();
             }
 
-            if (!TokenEquals(pending.SecurityToken, token))
+            if (!IsSameSecretToken(pending.SecurityToken, token))
             {
                 await _logger.WarningAsync(
                     $"Unexpected success action (invalid security token) received from 'NequiPay' (xpayOrderId='{xpayOrderId}', customer='{customer.Id}', ip='{_webHelper.GetCurrentIpAddress()}')");
@@ -55,11 +55,11 @@ public partial class NexiXPayPaymentController : BasePaymentController
             }
 
             //pull the authoritative order status from Nexi (we can't trust the browser callback data alone)
-            var orderStatus = await _paymentManager.GetOrderStatusAsync(xpayOrderId, pending.StoreId);
+            var orderStatus = await _nexiXPayPaymentManager.GetOrderStatusAsync(xpayOrderId, pending.StoreId);
             if (orderStatus is null)
             {
-                if (_enableFullLogging)
-                    await WriteLogAsync($"Nexi order '{xpayOrderId}' status is not available yet during the customer success callback, the pending attempt will be processed by the webhook");
+                if (_showDebugInfo)
+                    await LogAsync($"Nexi order '{xpayOrderId}' status is not available yet during the customer success callback, the pending attempt will be processed by the webhook");
 
                 return Ok();
             }
@@ -72,56 +72,56 @@ public partial class NexiXPayPaymentController : BasePaymentController
                 //original order intact
                 if (order.Deleted || order.CustomerId != customer.Id)
                 {
-                    if (_enableFullLogging)
-                        await WriteLogAsync($"Nop order #{order.Id} has been removed or does not belong to the customer while processing the Nexi order '{xpayOrderId}'");
+                    if (_showDebugInfo)
+                        await LogAsync($"Nop order #{order.Id} has been removed or does not belong to the customer while processing the Nexi order '{xpayOrderId}'");
                     return Ok();
                 }
 
-                await _paymentManager.EnsureAttemptOnOrderAsync(order, pending);
-                await AddNoteAndCashRegisterAsync(order, xpayOrderId, orderStatus);
+                await _nexiXPayPaymentManager.EnsureAttemptOnOrderAsync(order, pending);
+                await _nexiXPayPaymentManager.CheckOrderAsync(order, orderStatus);
                 return Ok();
             }
 
             //create the actual Nop order from the successful Nexi payment
-            var state = _paymentManager.ResolveState(orderStatus, out _);
+            var state = _nexiXPayPaymentManager.ResolveState(orderStatus, out _);
             if (state is not NexiXPayPaymentState.Paid and not NexiXPayPaymentState.Authorized)
             {
                 //in case of a failed or canceled payment we only mark the pending attempt when
                 //a previous webhook notification already reported it as failed, any other state
                 //is kept for the webhook to resolve
                 if (state is NexiXPayPaymentState.Failed or NexiXPayPaymentState.Canceled
-                    && pending.State == NexiXPayDefaults.PendingAttempt.States.Failed)
+                    && pending.State == NexiXPayDefaults.AttemptStates.Failed)
                 {
-                    await _paymentManager.MarkPendingAttemptAsync(customer, xpayOrderId,
-                        NexiXPayDefaults.CustomerActionStatuses.NoAction, $"State {state}", 0);
+                    await _nexiXPayPaymentManager.MarkPendingAttemptAsync(customer, xpayOrderId,
+                        NexiXPayDefaults.AttemptStates.NoAction, $"State {state}", 0);
                 }
 
-                if (_enableFullLogging)
-                    await WriteLogAsync($"Nexi order '{xpayOrderId}' for the Nop order with GUID {pending.OrderGuid} is in a non conclusive state ({state}) during the customer success callback, the final state will be resolved by the webhook");
+                if (_showDebugInfo)
+                    await LogAsync($"Nexi order '{xpayOrderId}' for the Nop order with GUID {pending.OrderGuid} is in a non conclusive state ({state}) during the customer success callback, the final state will be resolved by the webhook");
                 return Ok();
             }
 
-            var (createdOrder, warnings) = await _paymentManager.CreateOrderFromPendingAttemptAsync(customer, pending, orderStatus);
+            var (createdOrder, warnings) = await _nexiXPayPaymentManager.CreateOrderFromPendingAttemptAsync(customer, pending, orderStatus);
             if (createdOrder is null)
             {
-                if (_enableFullLogging)
-                    await WriteLogAsync($"Nop order could not be created from the Nexi order '{xpayOrderId}': {string.Join(" ", warnings)}");
+                if (_showDebugInfo)
+                    await LogAsync($"Nop order could not be created from the Nexi order '{xpayOrderId}': {string.Join(" ", warnings)}");
                 return Ok();
             }
 
-            await AddNoteAndCashRegisterAsync(createdOrder, xpayOrderId, orderStatus);
+            await _nexiXPayPaymentManager.CheckOrderAsync(createdOrder, orderStatus);
 
             return Ok();
         }
         catch (NoFoundOrderException exception)
         {
-            await WriteLogAsync($"Order not found: {exception.Message}");
+            await LogAsync($"Order not found: {exception.Message}");
             return Ok();
         }
         catch (Exception exception)
         {
             await _logger.ErrorAsync($"Error processing the success action for the Nexi order '{xpayOrderId}': {exception.Message}", exception);
-            await WriteLogAsync($"Error processing the success action: {exception.Message}");
+            await LogAsync($"Error processing the success action: {exception.Message}");
             return StatusCode(StatusCodes.Status500InternalServerError);
         }
     }

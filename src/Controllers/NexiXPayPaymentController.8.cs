@@ -7,17 +7,17 @@ public partial class NexiXPayPaymentController : BasePaymentController
 {
     private async Task<(Customer Customer, bool CameFromCheckout)> ResolveCheckoutCustomerAsync(Guid customerGuid)
     {
-        var customer = await workContext.GetCurrentCustomerAsync();
+        var customer = await _workContext.GetCurrentCustomerAsync();
         if (customer != null && customer.CustomerGuid == customerGuid)
             return (customer, false);
 
-        var guidCustomer = await customerService.GetCustomerByGuidAsync(customerGuid);
+        var guidCustomer = await _customerService.GetCustomerByGuidAsync(customerGuid);
         if (guidCustomer == null)
             return (customer, false);
 
-        if (ShouldCheckoutGuidMatch)
+        if (_showDebugInfo)
         {
-            await LogWarningAsync($"NexiXPay: Checkout.CompleteRedirectionPayment — using customer guid fallback after auth failure. CurrentAuthCustId={customer?.Id}, GuidAuthCustId={guidCustomer.Id}");
+            await LogAsync($"NexiXPay: Checkout.CompleteRedirectionPayment — using customer guid fallback after auth failure. CurrentAuthCustId={customer?.Id}, GuidAuthCustId={guidCustomer.Id}");
         }
 
         return (guidCustomer, true);

@@ -222,7 +222,7 @@ public partial class NexiXPayPaymentController : BasePaymentController
     {
         var technicalMessage = state == NexiXPayPaymentState.Refunded
             ? "The payment was refunded by the gateway."
-            : state == NexiXPayPaymentState.Cancelled
+            : state == NexiXPayPaymentState.Canceled
                 ? "The payment was cancelled by the gateway."
                 : state switch
                 {
@@ -277,7 +277,7 @@ public partial class NexiXPayPaymentController : BasePaymentController
     /// <param name="orderId">Order to pay.</param>
     public async Task<IActionResult> RedirectHandler(int orderId)
     {
-        if (!await HasValidCcAsync())
+        if (!await IsPluginActiveAsync())
         {
             throw new NopException("Nexi X-Pay plugin is not configured.");
         }

@@ -92,7 +92,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Controllers
         private string GetApp(string file)
         {
             return PluginLog.Folder + "/" +
-                file + ".txt";
+                file + ".cshtml";
         }
 
         private async Task WarningIfInactiveAsync()
@@ -381,7 +381,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Controllers
 
             await _testDataPlugin.RefreshRegisterAsync();
             
-            if (nexiXPayPaymentSettings.TransactMode == TransactMode.Deferred)
+            if (nexiXPayPaymentSettings.TransactMode == TransactMode.Authorize)
             {
                 var message = await _localizationService.GetResourceAsync("Admin.Plugins.NexiXPayPayment.Fields.TransactMode.Warning");
                 WarningNotification(message);
@@ -404,7 +404,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Controllers
         {
             _logger2.ClearLogFile();
 
-            return RedirectToAction("List", "Logging", new { area = "clear" });
+            return RedirectToAction("Configure");
         }
 
         [CheckPermission(StandardPermission.Configuration.MANAGE_PAYMENT_METHODS)]
@@ -412,10 +412,10 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Controllers
         {
             var fileData = await _logger2.ReadAllBytesAsync();
             if (fileData is null)
-                return RedirectToAction("List", "NexiXPayPaymentSettings", new { area = "not found" });
+                return RedirectToAction("Configure");
 
             var fullName = Path.GetFileName(_logger2.GetLogFilePath());
-            return File(fileData, "txt", fullName);
+            return File(fileData, "text/plain", fullName);
         }
 
 
@@ -441,7 +441,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Controllers
                 SuccessNotification("License updated successfully", true);
             }
 
-            return RedirectToAction("List", "Payment", new { area = "extendtrial" });
+            return RedirectToAction("Configure");
 
         }
         #endregion

@@ -14,6 +14,10 @@ public class NexiXPayException : Exception
 		RawBody = rawBody;
 	}
 
+	public NexiXPayException(string message) : this(message, null)
+	{
+	}
+
 	public NexiXPayException(string message, Exception inner) : base(message, inner)
 	{
 		Status = 0;
@@ -37,16 +41,19 @@ public class NexiXPayException : Exception
 
 	/// <summary>True quando la risorsa richiesta non esiste (HTTP 404 o codice di risorsa non trovata).</summary>
 	public bool IsNotFound => Status == 404
-		|| HasCode(NexiXPayErrorCode.NotFound)
-		|| HasCode(NexiXPayErrorCode.ResourceUnavailable);
+		|| HasCode(NexiXPayErrorCode.OrderNotFound)
+		|| HasCode(NexiXPayErrorCode.TransactionNotFound);
+
+	/// <summary>True quando l'orderId è già stato usato per un altro ordine.</summary>
+	public bool IsOrderIdAlreadyUsed => HasCode(NexiXPayErrorCode.OrderAlreadyExists);
 
 	/// <summary>True quando la risposta è HTTP 400.</summary>
 	public bool IsBadRequest => Status == 400;
 
 	/// <summary>True quando l'operazione richiesta non è prevista o permessa.</summary>
 	public bool IsNotAllowed =>
-		HasCode(NexiXPayErrorCode.OperationNotAvailable) ||
-		HasCode(NexiXPayErrorCode.NotAllowed) ||
+		HasCode(NexiXPayErrorCode.NotAllowedInCurrentState) ||
+		HasCode(NexiXPayErrorCode.SameOperationExists) ||
 		HasCode(NexiXPayErrorCode.OperationNotAllowed);
 
 	private bool HasCode(string value) =>

@@ -12,7 +12,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
 {
 	public partial class NexiXPayPaymentManager
 	{
-		public async Task UpdateOrderFromStatusAsync(NexiXPayOrderStatusResponse status, Order order)
+		public async Task CheckOrderAsync(Order order, NexiXPayOrderStatusResponse status)
 		{
 			if (status == null || order == null)
 				return;
@@ -60,7 +60,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
 			// Chiave di dedup: tipo + esito dell'ultima operazione
 			// Copre i retry del pollOrderStatus (stesso operationId, stesso esito)
 			// ma registra come nuove le diverse transazioni dello stesso ordine
-			var lastOperation = FindLastOperation(operations, o => true);
+			var lastOperation = GetLatestOperation(operations, o => true);
 			var continuationKey = lastOperation == null ? "" : $"{lastOperation.OperationType}:{lastOperation.OperationResult}";
 
 			var alreadyRecorded = string.Equals(order.AuthorizationTransactionResult ?? "", continuationKey, StringComparison.OrdinalIgnoreCase);
@@ -69,9 +69,9 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
 				&& (!alreadyRecorded
 					|| (latest != null && !string.Equals(order.AuthorizationTransactionId ?? "", latest.OperationId ?? "", StringComparison.Ordinal)));
 
-			if (_debugSaveExceptionLog)
+			if (_showDebugInfo)
 			{
-				await WriteDebugLogAsync($"NexiXPay: ordine {order.Id} ({order.PaymentStatus}), stato NexiXPay {nexiOrderId} = {state}, " +
+				await LogDebugAsync($"NexiXPay: ordine {order.Id} ({order.PaymentStatus}), stato NexiXPay {nexiOrderId} = {state}, " +
 					$"ultima operazione corrente: {continuationKey}, registrata: {order.AuthorizationTransactionResult}, " +
 					$"operazione: Id {latest?.OperationId}, notificato {continuationChanged}");
 			}
@@ -116,8 +116,8 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
 				}
 
 				await SaveOrderNoteAsync(order, builder.ToString());
-				await PersistOperationsJsonPerOrderAsync(status, latest ?? lastOperation, order, state);
-				await CheckAmountMatchAsync(latest, order);
+				await AddPaymentStatusNoteAsync(order, status, state, latest ?? lastOperation);
+				await LogNonEuroMultiCurrencyCorrelationIfNeeded(latest, order, await LoadSettingsAsync(order.StoreId));
 			}
 
 			var settings = await LoadSettingsAsync(order.StoreId);
@@ -125,10 +125,10 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
 			switch (state)
 			{
 				case NexiXPayPaymentState.Paid:
-					await MarkPaidAsync(status, latest, order, settings);
+					await ApplyOrderAuthorizationStatusAsync(status, latest, order, settings);
 					break;
 				case NexiXPayPaymentState.Authorized:
-					await MarkAuthorizedAsync(latest, order, settings);
+					await ReconcileAuthorizedOrderAsync(order, latest, settings);
 					break;
 				case NexiXPayPaymentState.Failed:
 					if (continuationChanged) await SaveOrderNoteAsync(order, $"La transazione NexiXPay {nexiOrderId} non e' andata a buon fine: {latest?.OperationResult}.");
@@ -136,9 +136,9 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
 				case NexiXPayPaymentState.Canceled:
 				case NexiXPayPaymentState.Voided:
 					order = await _orderService.GetOrderByIdAsync(order.Id);
-					if (order!.PaymentStatus == PaymentStatus.Authorized && _paymentService.CanVoidOffline(order))
+					if (order!.PaymentStatus == PaymentStatus.Authorized && _orderProcessingService.CanVoidOffline(order))
 					{
-						await _paymentService.VoidOfflineAsync(order);
+						await _orderProcessingService.VoidOfflineAsync(order);
 						await SaveOrderNoteAsync(order, $"Transazione NexiXPay {nexiOrderId} {state.ToString().ToLowerInvariant()} (storno).");
 					}
 					break;

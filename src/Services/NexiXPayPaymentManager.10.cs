@@ -1,6 +1,4 @@
 using MelveVo.Plugin.Payments.NexiXPayPayment.Domain;
-using MelveVo.Plugin.Payments.NexiXPayPayment.Contracts;
-using MelveVo.Plugin.Payments.NexiXPayPayment.Contracts.Responses;
 using MelveVo.Plugin.Payments.NexiXPayPayment.Helpers;
 using Nop.Core;
 using Nop.Core.Domain.Common;
@@ -44,14 +42,14 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
 
             foreach (var attributeItem in pendingAttributes)
             {
-                var payment = await DeserializePendingPaymentAsync(attributeItem.Value, customer.Id, attributeItem.StoreId);
+                var payment = await LoadPendingPaymentAsync(attributeItem.Value, customer.Id, attributeItem.StoreId);
                 results.Add((attributeItem.StoreId, payment));
             }
 
             return results;
         }
 
-        private async Task<(decimal amount, Currency paymentCurrency)> PrepareOrderPaymentAmount(decimal amount, Order order, bool supportMultiCurrency)
+        public virtual async Task<(decimal convertedAmount, Currency? currency)> GetCurrencyAmountFromOrderAsync(decimal amount, Order order, bool supportMultiCurrency)
         {
             //log
             var debugLog = new StringBuilder();
@@ -83,7 +81,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
                 debugLog.AppendLine($"Amount after rounding: {amount}");//round
             }
 
-            if (_isDebugLogEnabled)
+            if (_showDebugInfo)
             {
                 await LogDebugAsync(debugLog.ToString());
             }
@@ -103,7 +101,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
                 var parts = item.Split('|');
                 if (parts.Length == 2 && !string.IsNullOrWhiteSpace(parts[0]))
                 {
-                    result.Add((parts[0].Trim(), NormalizeDebugValue(parts[1]?.Trim())));
+                    result.Add((parts[0].Trim(), NullIfEmpty(parts[1]?.Trim())));
                 }
             }
 

@@ -63,7 +63,7 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
 
         try
         {
-            await UpdatePendingAttemptAsync(customer,
+            await GetPendingPaymentsAndLockAsync(customer,
                 pendingAttempt => pendingAttempt.OrderGuid == attempt.OrderGuid,
                 pendingAttempt => pendingAttempt.LastError = note);
         }
@@ -81,9 +81,9 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
 
     private async Task LogDebugAsync(string message)
     {
-        if (!_isDebugMode || _debugLogger == null)
+        if (!_showDebugInfo || _zendatraLogger == null)
             return;
 
-        await _debugLogger.LogMessageAsync(message);
+        await _zendatraLogger.LogMessageAsync(message);
     }
 }

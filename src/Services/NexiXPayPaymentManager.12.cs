@@ -59,11 +59,11 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
 
         return new NexiXPayAddress
         {
-            Name = Limit(value: Limit(value: $"{address.FirstName}{" "}{address.LastName}".Trim(), maxLength: 50)),
-            Street = Limit(value: address.Address1, maxLength: 50)!,
-            AdditionalInfo = Limit(Limit(address.Address2, 50)),
-            City = Limit(value: address.City, maxLength: 40)!,
-            PostCode = Limit(value: Limit(value: address.ZipPostalCode, maxLength: 16)),
+            Name = NullIfEmpty(value: Truncate(value: $"{address.FirstName}{" "}{address.LastName}".Trim(), maxLength: 50)),
+            Street = Truncate(value: address.Address1, maxLength: 50)!,
+            AdditionalInfo = NullIfEmpty(Truncate(address.Address2, 50)),
+            City = Truncate(value: address.City, maxLength: 40)!,
+            PostCode = NullIfEmpty(value: Truncate(value: address.ZipPostalCode, maxLength: 16)),
             Province = provinceCode,
             Country = country.ThreeLetterIsoCode.Trim().ToUpperInvariant()
         };
@@ -87,7 +87,7 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
         }
         catch (Exception ex)
         {
-            await _logger.WarningAsync(message: $"{NexiXPayPaymentDefaults.ProviderSystemName}: stato pendente non valido per cliente {customerId}, store {storeId}: {ex.Message}");
+            await _logger.WarningAsync(message: $"{PluginLog.SystemName}: stato pendente non valido per cliente {customerId}, store {storeId}: {ex.Message}");
             return new NexiXPayPendingPayment();
         }
         #pragma warning restore format
@@ -100,10 +100,10 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
         order = await _orderService.GetOrderByIdAsync(orderId: order.Id);
         if (!_orderProcessingService.CanMarkOrderAsAuthorized(order: order)) return;
 
-        await ApplyAuthorizationFieldsAsync(authorization, order, settings);
+        await AddPaymentDetailsToOrderAsync(order, authorization);
         await _orderProcessingService.MarkAsAuthorizedAsync(order: order);
 
-        if (settings.TransactMode == TransactMode.Pending)
+        if (settings.TransactMode == TransactMode.Authorize)
         {
             await SaveOrderNoteAsync(order: order, note: $"NexiXPay HPP order {authorization?.OrderId} autorizzato, operazione {authorization?.OperationId} in stato pending");
         }
@@ -122,11 +122,11 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
                     await _storeContext.GetCurrentStoreAsync();
 
         var settings = await LoadSettingsAsync(storeId: store.Id);
-        return await WithOrderTaggingAsync(customer: customer, attempt: attempt, action: action);
+        return await ActAsCustomerAsync(customer: customer, attempt: attempt, action: action);
     }
 
-    private async Task<(NexiXPayHppResponse Response, string OrderId)> CreateHppAtomicAsync(NexiXPayPaymentSettings settings,
-        NexiXPayCreateHppRequest request, Func<string> newOrderId, string logContext)
+    private async Task<(NexiXPayHppResponse Response, string OrderId)> CreateHppAtomicAsync(NexiXPayCreateHppRequest request,
+        Func<string> newOrderId, NexiXPayPaymentSettings settings, string logContext)
     {
         string orderId = null!;
         NexiXPayHppResponse response = null!;
@@ -135,11 +135,11 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
         for (int attempt = 1; attempt <= 3; attempt++)
         {
             orderId = newOrderId();
-            request.OrderId = orderId;
+            request.Order.OrderId = orderId;
 
             try
             {
-                response = await CreateHppAsync(settings: settings, request: request);
+                response = await _apiClient.CreateHostedPaymentAsync(request, GetApiKey(settings), GetBaseUrl(settings));
                 return (response, orderId);
             }
             catch (NexiXPayException ex) when (ex.IsOrderIdAlreadyUsed && attempt < 3)
@@ -147,12 +147,12 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
                 lastAlreadyUsed = ex;
 
                 await _logger.WarningAsync(message:
-                    $"{NexiXPayPaymentDefaults.ProviderSystemName}: orderId {orderId} già usato, nuovo tentativo {attempt + 1}/3 per {logContext}.");
+                    $"{PluginLog.SystemName}: orderId {orderId} già usato, nuovo tentativo {attempt + 1}/3 per {logContext}.");
             }
         }
 
         throw lastAlreadyUsed
               ?? new NexiXPayException(
-                  message: $"{NexiXPayPaymentDefaults.ProviderSystemName}: impossibile assegnare un orderId univoco a {logContext}.");
+                  message: $"{PluginLog.SystemName}: impossibile assegnare un orderId univoco a {logContext}.");
     }
 }

@@ -39,21 +39,21 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
             order = await _orderService.GetOrderByIdAsync(order.Id);
             if (_orderProcessingService.CanMarkOrderAsPaid(order))
             {
-                await SetBillingShippingFromOrderAsync(authorization, order, settings);
+                await AddPaymentDetailsToOrderAsync(order, authorization);
                 var effectiveAuthorization = operations.FirstOrDefault(o =>
-                    NexiXPayOperationResult.Is(o.OperationType, NexiXPayOperationResult.Types.Authorization) &&
-                    NexiXPayOperationResult.Is(o.OperationResult, NexiXPayOperationResult.Results.Approved)) ?? authorization;
+                    NexiXPayOperationResult.Is(o.OperationType, NexiXPayOperationType.Authorization) &&
+                    NexiXPayOperationResult.IsSuccess(o.OperationResult)) ?? authorization;
 
                 if (effectiveAuthorization is not null && string.IsNullOrWhiteSpace(order.CaptureTransactionId))
                 {
                     order.CaptureTransactionId = effectiveAuthorization.OperationId;
-                    order.CaptureTransactionResult = AttributeDescription(string.Concat(effectiveAuthorization.OperationType, " / ", effectiveAuthorization.OperationResult), 400);
+                    order.CaptureTransactionResult = Truncate(string.Concat(effectiveAuthorization.OperationType, " / ", effectiveAuthorization.OperationResult), 400);
                     await _orderService.UpdateOrderAsync(order);
                 }
                 await _orderProcessingService.MarkOrderAsPaidAsync(order);
             }
 
-            await InsertHistoryTransactionAsync(status, authorization, order, settings);
+            await SyncRefundFromNexiAsync(order, status, authorization);
         }
         private async Task SavePendingZeroDailyAttemptAsync(NexiXPayPendingAttempt attempt, Order order, Customer customer)
         {
@@ -71,14 +71,14 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
                 .ToList();
             if (history.Any())
             {
-                var current = (await GetNexiAttemptHistoryAsync(order)).ToList();
+                var current = (await GetPaymentAttemptsAsync(order)).ToList();
                 foreach (var entry in history)
                     if (!current.Any(p => string.Equals(p.Item1, entry.Item1, StringComparison.Ordinal)))
                         current.Add(entry);
-                await SetNexiAttemptHistoryAsync(order, current);
+                await SavePaymentAttemptsAsync(order, current);
             }
 
-            await RemovePendingAttemptsAsync(customer, a => string.Equals(a.OrderGuid, attempt.OrderGuid, StringComparison.OrdinalIgnoreCase));
+            await RemovePendingAttemptsAsync(customer, a => a.OrderGuid == attempt.OrderGuid);
         }
 
         public async Task<decimal> GetAmountAsync(decimal amount, string currencyCode, bool roundAsCharged, Currency currency = null)

@@ -19,42 +19,6 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services;
 /// </summary>
 public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
 {
-    private readonly IWorkContext _workContext;
-    private readonly ILanguageService _languageService;
-    private readonly ICurrencyService _currencyService;
-    private readonly ILocalizationService _localizationService;
-    private readonly IGenericAttributeService _genericAttributeService;
-    private readonly IOrderService _orderService;
-
-    #region Ctor
-
-    /// <summary>
-    /// Initializes a new instance of the <see cref="NexiXPayPaymentManager"/> class.
-    /// </summary>
-    /// <param name="workContext">Work context.</param>
-    /// <param name="languageService">Language service.</param>
-    /// <param name="currencyService">Currency service.</param>
-    /// <param name="localizationService">Localization service.</param>
-    /// <param name="genericAttributeService">Generic attribute service.</param>
-    /// <param name="orderService">Order service.</param>
-    public NexiXPayPaymentManager(
-        IWorkContext workContext,
-        ILanguageService languageService,
-        ICurrencyService currencyService,
-        ILocalizationService localizationService,
-        IGenericAttributeService genericAttributeService,
-        IOrderService orderService)
-    {
-        _workContext = workContext;
-        _languageService = languageService;
-        _currencyService = currencyService;
-        _localizationService = localizationService;
-        _genericAttributeService = genericAttributeService;
-        _orderService = orderService;
-    }
-
-    #endregion
-
     #region Order customer handling
 
     /// <summary>
@@ -126,15 +90,18 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
     /// <param name="securityToken">Security token returned from the hosted page.</param>
     public async Task SaveXPayOrderIdAsync(Order order, string xpayOrderId, string securityToken)
     {
+        if (order == null)
+            return;
+
         // previous attempts
         var currentId = await GetXPayOrderIdAsync(order);
 
         if (!string.IsNullOrWhiteSpace(currentId) && !string.Equals(currentId, xpayOrderId, StringComparison.Ordinal))
         {
-            var existingAttempts = (await PreviousAttemptsAsync(order)).Where(a => !string.IsNullOrWhiteSpace(a.OrderId)).ToList();
+            var existingAttempts = (await GetPaymentAttemptsAsync(order)).Where(a => !string.IsNullOrWhiteSpace(a.XPayOrderId)).ToList();
             var attempts = existingAttempts;
             attempts.Insert(0, (currentId, await GetSecurityTokenAsync(order)));
-            await SavePreviousAttemptsAsync(order, attempts);
+            await SavePaymentAttemptsAsync(order, attempts);
         }
 
         await _genericAttributeService.SaveAttributeAsync(order, NexiXPayDefaults.XPayOrderIdAttribute, xpayOrderId);

@@ -62,7 +62,7 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
     private async Task SyncRefundFromNexiAsync(Order order, NexiXPayOrderStatusResponse status, NexiXPayOperation authorization)
     {
         var operations = status.GetOperations();
-        var refundedMinorUnits = GetRefundedMinorUnits(operations);
+        var refundedMinorUnits = GetRefundedAmount(operations);
         if (refundedMinorUnits <= 0 || await _staticCacheManager.GetAsync(
                 new CacheKey(string.Format(NexiXPayDefaults.RefundInProgressCacheKey, order.Id)),
                 () => false))

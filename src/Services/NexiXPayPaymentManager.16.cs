@@ -23,7 +23,7 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
             var normalizedPaymentCurrencyCode = paymentCurrencyCode.Trim().ToUpperInvariant();
             if (string.Equals(normalizedPaymentCurrencyCode, primaryCurrency?.CurrencyCode, StringComparison.OrdinalIgnoreCase))
             {
-                var primaryAmountInPaymentCurrency = await ConvertAmountAsync(amount, primaryCurrency, normalizedPaymentCurrencyCode, roundAsCharged);
+                var primaryAmountInPaymentCurrency = await GetAmountAsync(amount, normalizedPaymentCurrencyCode, roundAsCharged, primaryCurrency);
                 return (primaryAmountInPaymentCurrency, normalizedPaymentCurrencyCode);
             }
 
@@ -32,7 +32,7 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
             {
                 var customerAmount = amount * order.CurrencyRate;
                 var customerCurrency = await _currencyService.GetCurrencyByCodeAsync(normalizedPaymentCurrencyCode);
-                var amountInCustomerCurrency = await ConvertAmountAsync(customerAmount, customerCurrency, normalizedPaymentCurrencyCode, roundAsCharged);
+                var amountInCustomerCurrency = await GetAmountAsync(customerAmount, normalizedPaymentCurrencyCode, roundAsCharged, customerCurrency);
                 return (amountInCustomerCurrency, normalizedPaymentCurrencyCode);
             }
         }
@@ -67,8 +67,8 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
         var difference = Math.Abs(authorizedAmount - calculatedAmount);
         if (sameCurrency && difference < 0.005m)
         {
-            if (_diagnosticLoggingHasOptIn)
-                await LogInformationAsync(builder.ToString());
+            if (_showDebugInfo)
+                await LogDebugAsync(builder.ToString());
             return;
         }
 
@@ -79,8 +79,8 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
             return;
         }
 
-        if (_diagnosticLoggingHasOptIn)
-            await LogInformationAsync(builder.ToString());
+        if (_showDebugInfo)
+            await LogDebugAsync(builder.ToString());
 
         var noteBuilder = new StringBuilder();
         noteBuilder.AppendLine($"Difference between authorized payment-currency amount and calculated amount is {authorizedOperationAmount} found instead of expected {FormatAmount(calculatedAmount)} {calculatedCurrencyCode}. New price conversion for order {order.Id} is required.");
@@ -92,14 +92,14 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
     }
 
     public async Task GetPendingPaymentsAndLockAsync(
+        Customer customer,
         Func<NexiXPayPendingAttempt, bool> predicate,
-        Action<NexiXPayPendingAttempt> update,
-        Customer customer)
+        Action<NexiXPayPendingAttempt> update)
     {
         using (await NexiXPayOrderLock.LockAsync(customer.CustomerGuid, 30000))
         {
-            EnsureCustomerAddressesLoadedForNexiScope(customer);
-            var payments = await GetPendingPaymentsAsync(customer);
+            ClearGenericAttributeCache(customer);
+            var payments = await GetPendingPaymentsForCustomerAsync(customer);
             foreach (var (paymentMethodId, payment) in payments)
             {
                 var matched = payment.Attempts.Where(predicate).ToList();
@@ -110,6 +110,20 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
                     update(attempt);
 
                 await SavePendingPaymentAsync(customer, paymentMethodId, payment);
+            }
+        }
+    }
+
+    /// <summary>Removes the customer's pending attempts that match the predicate, in every store.</summary>
+    private async Task RemovePendingAttemptsAsync(Customer customer, Func<NexiXPayPendingAttempt, bool> predicate)
+    {
+        using (await NexiXPayOrderLock.LockAsync(customer.CustomerGuid, 30000))
+        {
+            ClearGenericAttributeCache(customer);
+            foreach (var (storeId, payment) in await GetPendingPaymentsForCustomerAsync(customer))
+            {
+                if (payment.Attempts.RemoveAll(a => predicate(a)) > 0)
+                    await SavePendingPaymentAsync(customer, storeId, payment);
             }
         }
     }

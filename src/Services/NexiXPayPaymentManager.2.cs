@@ -33,7 +33,7 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
             return true;
         }
 
-        if ((await GetAttemptsAsync(order)).Any(a => string.Equals(a.OrderId, xpayOrderId, StringComparison.Ordinal)))
+        if ((await GetPaymentAttemptsAsync(order)).Any(a => string.Equals(a.XPayOrderId, xpayOrderId, StringComparison.Ordinal)))
         {
             return true;
         }
@@ -57,15 +57,15 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
         var currentId = await GetXPayOrderIdAsync(order);
         if (string.IsNullOrWhiteSpace(currentId))
         {
-            await CreatePaidOrderFromPendingPaymentAsync(order);
+            await SetOrderCreatedAfterPaymentIfNeededAsync(order);
             await _genericAttributeService.SaveAttributeAsync(order, NexiXPayDefaults.XPayOrderIdAttribute, attempt.XPayOrderId);
             await _genericAttributeService.SaveAttributeAsync(order, NexiXPayDefaults.SecurityTokenAttribute, attempt.SecurityToken ?? string.Empty);
             return;
         }
 
-        var attempts = (await GetAttemptsAsync(order)).ToList();
+        var attempts = (await GetPaymentAttemptsAsync(order)).ToList();
         attempts.Insert(0, (attempt.XPayOrderId, attempt.SecurityToken));
-        await SaveAttemptsAsync(order, attempts);
+        await SavePaymentAttemptsAsync(order, attempts);
 
         await SaveOrderNoteAsync(order, $"XPay order id updated from '{attempt.XPayOrderId}' to '{currentId}' after hosted-payment recovery.", false, false);
     }
@@ -84,7 +84,7 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
         if (NexiXPayOrderIdHelper.IsAfterPayment(await GetXPayOrderIdAsync(order)))
             return true;
 
-        if ((await GetAttemptsAsync(order)).Any(a => NexiXPayOrderIdHelper.IsAfterPayment(a.OrderId)))
+        if ((await GetPaymentAttemptsAsync(order)).Any(a => NexiXPayOrderIdHelper.IsAfterPayment(a.XPayOrderId)))
             return true;
 
         var pendingCustomer = await _customerService.GetCustomerByIdAsync(order.CustomerId);
@@ -106,16 +106,16 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
             return null;
         }
 
-        foreach (var attempt in await GetAttemptsAsync(order))
+        foreach (var attempt in await GetPaymentAttemptsAsync(order))
         {
             NexiXPayOrderStatusResponse status;
             try
             {
-                status = await GetOrderStatusAsync(attempt.OrderId, order.StoreId);
+                status = await GetOrderStatusAsync(attempt.XPayOrderId, order.StoreId);
             }
             catch (Exception ex)
             {
-                await _logger.WarningAsync($"Nexi XPay could not verify order '{attempt.OrderId}' for Nop order {order.Id}: {ex.Message}", ex);
+                await _logger.WarningAsync($"Nexi XPay could not verify order '{attempt.XPayOrderId}' for Nop order {order.Id}: {ex.Message}", ex);
                 continue;
             }
 
@@ -135,7 +135,7 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
                 continue;
             }
 
-            await RestorePaymentAttemptAsync(order, attempt.OrderId);
+            await RestorePaymentAttemptAsync(order, attempt.XPayOrderId);
             return status;
         }
 
@@ -161,9 +161,9 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
         }
         catch (NexiXPayException ex) when (ex.IsNotFound)
         {
-            if (_isTestEnvironment)
+            if (_showDebugInfo)
             {
-                await NarmTracing(
+                await LogDebugAsync(
                     $"Nexi XPay order '{xpayOrderId}' does not exist, returned by /ecomm/api/check/order/status: {ex.Message}");
             }
 
@@ -191,7 +191,7 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
             return NexiXPayPaymentState.NotStarted;
 
         var operations = status.GetOperations();
-        authorization = FindLastOperation(operations, o => NexiXPayOperationResult.Is(o.OperationType, NexiXPayOperationType.Authorization));
+        authorization = GetLatestOperation(operations, o => NexiXPayOperationResult.Is(o.OperationType, NexiXPayOperationType.Authorization) || NexiXPayOperationResult.Is(o.OperationType, NexiXPayOperationType.CardVerification));
 
         if (authorization == null)
             return NexiXPayPaymentState.NotStarted;
@@ -207,22 +207,22 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
         if (NexiXPayOperationResult.IsFinalFailure(authorizationResult))
             return NexiXPayPaymentState.Failed;
 
-        var netAmount = GetNetAmount(status, operations);
+        var netAmount = GetCapturedAmount(status, operations);
         if (netAmount <= 0)
         {
             var cancelledOperations = GetCancelledOperationIds(operations);
-            var authorizationVoided = NexiXPayOperationResult.Is(authorizationResult, NexiXPayOperationResult.Void) ||
+            var authorizationVoided = NexiXPayOperationResult.Is(authorizationResult, NexiXPayOperationResult.Canceled) ||
                 operations.Any(o => o is not null &&
                     NexiXPayOperationResult.Is(o.OperationType, NexiXPayOperationType.Void) &&
-                    (NexiXPayOperationResult.Is(o.OperationResult, NexiXPayOperationResult.Captured) ||
+                    (NexiXPayOperationResult.Is(o.OperationResult, NexiXPayOperationResult.Executed) ||
                      NexiXPayOperationResult.Is(o.OperationResult, NexiXPayOperationResult.Authorized)) &&
                     !cancelledOperations.Contains(o.OperationId ?? string.Empty));
 
             // A VOID covering the whole authorization amount is a full cancellation.
             if (!authorizationVoided &&
-                NexiXPayOperationResult.Is(authorizationResult, NexiXPayOperationResult.Authorization))
+                NexiXPayOperationResult.Is(authorizationResult, NexiXPayOperationResult.Authorized))
             {
-                var authorizationAmount = GetAmount(authorization.OperationAmount);
+                var authorizationAmount = ParseAmount(authorization.OperationAmount);
                 var voidedAmount = GetVoidedAmount(operations);
                 authorizationVoided = authorizationAmount > 0 && voidedAmount >= authorizationAmount;
             }
@@ -232,11 +232,10 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
         }
 
         if (netAmount > 0 ||
-            NexiXPayOperationResult.Is(authorizationResult, NexiXPayOperationResult.Captured) ||
-            NexiXPayOperationResult.Is(authorizationResult, NexiXPayOperationResult.Authorized))
+            NexiXPayOperationResult.Is(authorizationResult, NexiXPayOperationResult.Executed))
             return NexiXPayPaymentState.Paid;
 
-        if (NexiXPayOperationResult.Is(authorizationResult, NexiXPayOperationResult.Authorization))
+        if (NexiXPayOperationResult.Is(authorizationResult, NexiXPayOperationResult.Authorized))
             return NexiXPayPaymentState.Authorized;
 
         return NexiXPayPaymentState.Pending;
@@ -308,7 +307,7 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
             return order;
         }
 
-        return (await GetAttemptsAsync(order)).Any(a => string.Equals(a.OrderId, xpayOrderId, StringComparison.Ordinal))
+        return (await GetPaymentAttemptsAsync(order)).Any(a => string.Equals(a.XPayOrderId, xpayOrderId, StringComparison.Ordinal))
             ? order
             : null;
     }

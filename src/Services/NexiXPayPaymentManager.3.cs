@@ -48,26 +48,26 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
 
         if (cart == null || !cart.Any())
         {
-            warnings.Add(await tm.GetResourceAsync(NexiXPayDefaults.Resources.ErrorCartEmpty));
+            warnings.Add(await _localizationService.GetResourceAsync(PluginLocalization.CartEmpty));
             return warnings;
         }
 
-        var totalResult = await tt.GetShoppingCartTotalAsync(cart, usePaymentMethodAdditionalFee: true);
+        var totalResult = await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart, usePaymentMethodAdditionalFee: true);
         var orderTotal = totalResult.Item1;
         if (!orderTotal.HasValue || orderTotal.Value <= decimal.Zero)
         {
-            warnings.Add(await tm.GetResourceAsync(NexiXPayDefaults.Resources.ErrorOrderTotalZero));
+            warnings.Add(await _localizationService.GetResourceAsync(PluginLocalization.ErrorOrderTotalZero));
             return warnings;
         }
 
-        var checkoutAttributes = await te.GetAttributeAsync<string>(
+        var checkoutAttributes = await _genericAttributeService.GetAttributeAsync<string>(
             customer, NopCustomerDefaults.CheckoutAttributes, store.Id);
-        warnings.AddRange(await ts.GetShoppingCartWarningsAsync(cart, checkoutAttributes, true));
+        warnings.AddRange(await _shoppingCartService.GetShoppingCartWarningsAsync(cart, checkoutAttributes, true));
 
         foreach (var shoppingCartItem in cart)
         {
-            var product = await tu.GetProductByIdAsync(shoppingCartItem.ProductId);
-            warnings.AddRange(await ts.GetShoppingCartItemWarningsAsync(customer,
+            var product = await _productService.GetProductByIdAsync(shoppingCartItem.ProductId);
+            warnings.AddRange(await _shoppingCartService.GetShoppingCartItemWarningsAsync(customer,
                 shoppingCartItem.ShoppingCartType, product, store.Id, shoppingCartItem.AttributesXml,
                 shoppingCartItem.CustomerEnteredPrice, shoppingCartItem.RentalStartDateUtc,
                 shoppingCartItem.RentalEndDateUtc, shoppingCartItem.Quantity, false, shoppingCartItem.Id,
@@ -78,44 +78,44 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
                 true));
         }
 
-        var workingCurrency = await tp.GetWorkingCurrencyAsync();
+        var workingCurrency = await _workContext.GetWorkingCurrencyAsync();
 
-        if (!await tk.ValidateMinOrderSubtotalAmountAsync(cart))
+        if (!await _orderProcessingService.ValidateMinOrderSubtotalAmountAsync(cart))
         {
-            var minOrderSubtotalAmount = await ti.ConvertFromPrimaryStoreCurrencyAsync(
-                uc.MinOrderSubtotalAmount, workingCurrency);
+            var minOrderSubtotalAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(
+                _orderSettings.MinOrderSubtotalAmount, workingCurrency);
             warnings.Add(string.Format(
-                await tm.GetResourceAsync(NexiXPayDefaults.Resources.ErrorMinSubtotal),
-                await tv.FormatPriceAsync(minOrderSubtotalAmount, true, false)));
+                await _localizationService.GetResourceAsync(PluginLocalization.ErrorMinSubtotal),
+                await _priceFormatter.FormatPriceAsync(minOrderSubtotalAmount, true, false)));
         }
 
-        if (!await tk.ValidateMinOrderTotalAmountAsync(cart))
+        if (!await _orderProcessingService.ValidateMinOrderTotalAmountAsync(cart))
         {
-            var minOrderSubtotalAmount = await ti.ConvertFromPrimaryStoreCurrencyAsync(
-                uc.MinOrderTotalAmount, workingCurrency);
+            var minOrderSubtotalAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(
+                _orderSettings.MinOrderTotalAmount, workingCurrency);
             warnings.Add(string.Format(
-                await tm.GetResourceAsync(NexiXPayDefaults.Resources.ErrorMinTotal),
-                await tv.FormatPriceAsync(minOrderSubtotalAmount, true, false)));
+                await _localizationService.GetResourceAsync(PluginLocalization.ErrorMinTotal),
+                await _priceFormatter.FormatPriceAsync(minOrderSubtotalAmount, true, false)));
         }
 
-        var billingAddress = await td.GetCustomerBillingAddressAsync(customer);
+        var billingAddress = await _customerService.GetCustomerBillingAddressAsync(customer);
         if (billingAddress == null || !CommonHelper.IsValidEmail(billingAddress.Email))
         {
-            warnings.Add(await tm.GetResourceAsync(NexiXPayDefaults.Resources.ErrorBillingEmailRequired));
+            warnings.Add(await _localizationService.GetResourceAsync(PluginLocalization.ErrorBillingEmailRequired));
         }
 
-        if (await ts.ShoppingCartRequiresShippingAsync(cart))
+        if (await _shoppingCartService.ShoppingCartRequiresShippingAsync(cart))
         {
-            var selectedPickupPoint = await te.GetAttributeAsync<PickupPoint>(
+            var selectedPickupPoint = await _genericAttributeService.GetAttributeAsync<PickupPoint>(
                 customer, NopCustomerDefaults.SelectedPickupPointAttribute, store.Id);
-            if (!ud.AllowPickupInStore || selectedPickupPoint == null)
+            if (!_shippingSettings.AllowPickupInStore || selectedPickupPoint == null)
             {
-                var shippingAddress = await td.GetCustomerShippingAddressAsync(customer);
-                var shippingOption = await te.GetAttributeAsync<ShippingOption>(
+                var shippingAddress = await _customerService.GetCustomerShippingAddressAsync(customer);
+                var shippingOption = await _genericAttributeService.GetAttributeAsync<ShippingOption>(
                     customer, NopCustomerDefaults.SelectedShippingOptionAttribute, store.Id);
                 if (shippingAddress == null || !CommonHelper.IsValidEmail(shippingAddress.Email) || shippingOption == null)
                 {
-                    warnings.Add(await tm.GetResourceAsync(NexiXPayDefaults.Resources.ErrorShippingMethodRequired));
+                    warnings.Add(await _localizationService.GetResourceAsync(PluginLocalization.ErrorShippingMethodRequired));
                 }
             }
         }
@@ -129,44 +129,44 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
         settings ??= await LoadSettingsAsync(store.Id);
 
         // Mark this checkout as going through NexiXPay as early as possible.
-        await te.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
+        await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
 
         // --- Who pays, in which currency ------------------------------------
-        var orderTotal = (await tt.GetShoppingCartTotalAsync(cart,
+        var orderTotal = (await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart,
             usePaymentMethodAdditionalFee: true)).Item1;
         if (!orderTotal.HasValue || orderTotal.Value <= decimal.Zero)
         {
-            throw new NopException(await tm.GetResourceAsync(NexiXPayDefaults.Resources.ErrorUnableCount));
+            throw new NopException(await _localizationService.GetResourceAsync(PluginLocalization.ErrorUnableCount));
         }
 
-        var language = await tp.GetWorkingLanguageAsync();
-        var workingCurrency = await tp.GetWorkingCurrencyAsync();
-        var workContextCustomer = await tp.GetCurrentCustomerAsync();
+        var language = await _workContext.GetWorkingLanguageAsync();
+        var workingCurrency = await _workContext.GetWorkingCurrencyAsync();
+        var workContextCustomer = await _workContext.GetCurrentCustomerAsync();
         if (workContextCustomer != null && workContextCustomer.Id == customer.Id)
         {
             if (language != null && workContextCustomer.LanguageId != language.Id)
             {
-                await tp.SetWorkingLanguageAsync(language);
+                await _workContext.SetWorkingLanguageAsync(language);
             }
             if (workingCurrency != null && workContextCustomer.CurrencyId != workingCurrency.Id)
             {
-                await tp.SetWorkingCurrencyAsync(workingCurrency);
+                await _workContext.SetWorkingCurrencyAsync(workingCurrency);
             }
         }
 
-        var primaryCurrency = await ti.GetCurrencyByIdAsync(ua.PrimaryStoreCurrencyId);
+        var primaryCurrency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
         var currency = settings.SupportMultiCurrency && workingCurrency != null ? workingCurrency : primaryCurrency;
 
         var total = currency.Id == primaryCurrency.Id
             ? orderTotal.Value
-            : await ti.ConvertFromPrimaryStoreCurrencyAsync(orderTotal.Value, currency);
+            : await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(orderTotal.Value, currency);
         var rate = currency.Id == primaryCurrency.Id || primaryCurrency.Rate <= decimal.Zero
             ? decimal.One
             : currency.Rate / primaryCurrency.Rate;
 
-        if (ub.RoundPricesDuringCalculation)
+        if (_shoppingCartSettings.RoundPricesDuringCalculation)
         {
-            total = await tj.RoundPriceAsync(total, currency);
+            total = await _priceCalculationService.RoundPriceAsync(total, currency);
         }
 
         var currencyCode = currency.CurrencyCode.Trim().ToUpperInvariant();
@@ -180,14 +180,14 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
             CurrencyCode = currencyCode,
             AmountMinor = NexiXPayAmount.ToMinorUnits(total, currencyCode),
             Rate = rate,
-            Fingerprint = await BuildCartFingerprintAsync(cart, customer, store.Id, orderTotal.Value, currencyCode),
+            Fingerprint = await GetCheckoutFingerprintAsync(cart, customer, store.Id, orderTotal.Value, currencyCode),
             LanguageId = language?.Id ?? 0,
             CurrencyId = workingCurrency?.Id ?? 0,
             Language = NexiXPayLanguageHelper.Map(language?.LanguageCulture)
         };
 
         // --- Merchant order id: reuse a recent pending attempt for this exact cart + customer + store ---
-        LoadAttempts(customer);
+        ClearGenericAttributeCache(customer);
         var pending = await GetPendingPaymentAsync(customer, store.Id);
 
         var reuse = pending.Attempts.FirstOrDefault(attempt =>
@@ -198,7 +198,7 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
             (DateTime.UtcNow - attempt.CreatedOnUtc).TotalMinutes < NexiXPayDefaults.PendingAttemptReuseMinutes);
 
         // An attempt whose guid already belongs to an order is not reused; a fresh attempt is started instead.
-        if (reuse != null && await th.GetOrderByGuidAsync(reuse.OrderGuid) != null)
+        if (reuse != null && await _orderService.GetOrderByGuidAsync(reuse.OrderGuid) != null)
         {
             reuse = null;
         }
@@ -206,9 +206,9 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
         quote.OrderGuid = reuse?.OrderGuid ?? Guid.NewGuid();
         quote.OrderGuidReused = reuse != null;
 
-        if (uf)
+        if (_showDebugInfo)
         {
-            await LogInformationAsync(
+            await LogDebugAsync(
                 $"Cart quote prepared: customer {customer.Id}, store {store.Id}, cart {orderTotal.Value} {primaryCurrency.CurrencyCode}, " +
                 $"charged {NexiXPayAmount.Format(quote.AmountMinor, currencyCode)} (rate {rate}, multi-currency: {settings.SupportMultiCurrency}), " +
                 $"language {quote.Language}, fingerprint {quote.Fingerprint}, orderGuid {quote.OrderGuid} (reused: {quote.OrderGuidReused})");

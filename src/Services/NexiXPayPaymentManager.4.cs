@@ -20,7 +20,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
     {
         #region Methods
 
-        public virtual async Task<(NexiXPayHppResponse Response, NexiXPayPendingAttempt Attempt)> CreateHostedPaymentFromCartAsync(
+        public virtual async Task<(NexiXPayHppResponse hpp, NexiXPayPendingAttempt pending)> CreateHostedPaymentFromCartAsync(
             NexiXPayCartQuote quote,
             IList<ShoppingCartItem> cart,
             Customer customer,
@@ -45,7 +45,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
                 var shippingAddress = await _shoppingCartService.ShoppingCartRequiresShippingAsync(cart)
                     ? await _customerService.GetCustomerShippingAddressAsync(customer)
                     : null;
-                customerInfo = await BuildCustomerInfoAsync(billingAddress, shippingAddress, customer);
+                customerInfo = await GetCustomerInfoAsync(billingAddress, shippingAddress, customer);
             }
 
             var orderCorrelation = quote.OrderGuid.ToString("N")[..8].ToUpperInvariant();
@@ -54,7 +54,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
             {
                 Order = new NexiXPayOrder
                 {
-                    OrderId = BuildNexiAttemptOrderId(customer),
+                    OrderId = BuildXPayOrderIdAfterPayment(customer),
                     Amount = quote.AmountMinor,
                     Currency = quote.CurrencyCode,
                     CustomerId = Truncate(customer.Id.ToString(System.Globalization.CultureInfo.InvariantCulture), NexiXPayDefaults.CustomerIdMaxLength),
@@ -64,11 +64,11 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
                 },
                 PaymentSession = new NexiXPayPaymentSession
                 {
-                    ActionType = NexiXPayDefaults.ActionTypeVerify,
+                    ActionType = NexiXPayActionType.Pay,
                     Amount = quote.AmountMinor,
                     Language = quote.Language,
                     CaptureType = GetCaptureType(settings),
-                    Exemptions = settings.RequestChallenge ? NexiXPayDefaults.ExemptionsNoExemptions : NexiXPayDefaults.ExemptionsNoPreference,
+                    Exemptions = settings.RequestChallenge ? NexiXPayExemptions.ChallengeRequested : NexiXPayExemptions.NoPreference,
                     PaymentService = string.IsNullOrWhiteSpace(settings.PaymentService) ? null : settings.PaymentService.Trim().ToUpperInvariant(),
                     ResultUrl = resultUrl,
                     CancelUrl = cancelUrl,
@@ -76,7 +76,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
                 }
             };
 
-            if (_verboseLogging)
+            if (_showDebugInfo)
             {
                 await LogDebugAsync(
                     $"Creating XPay hosted payment. Customer.Id={customer.Id}, OrderGuid={quote.OrderGuid}, " +
@@ -85,9 +85,9 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
                     $"customerInfo={(request.Order.CustomerInfo != null ? "yes" : "no")}");
             }
 
-            var (response, xpayOrderId) = await CreateHostedPaymentAsync(
+            var (response, xpayOrderId) = await CreateHppAtomicAsync(
                 request,
-                () => BuildNexiAttemptOrderId(customer),
+                () => BuildXPayOrderIdAfterPayment(customer),
                 settings,
                 $"Customer.Id={customer.Id}, OrderGuid={quote.OrderGuid}");
 
@@ -107,10 +107,10 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
                 LanguageId = quote.LanguageId,
                 CurrencyId = quote.CurrencyId,
                 CustomerIp = _webHelper.GetCurrentIpAddress(),
-                State = NexiXPayDefaults.PendingAttemptStatePending
+                State = NexiXPayDefaults.AttemptStates.Pending
             };
 
-            await AddPendingAttemptAsync(customer, store.Id, attempt);
+            await StorePendingAttemptAsync(customer, store.Id, attempt);
 
             return (response, attempt);
         }
@@ -124,7 +124,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
                 customer,
                 NexiXPayDefaults.PendingPaymentAttribute,
                 storeId);
-            return await LoadPendingPaymentRecordAsync(json, customer.Id, storeId);
+            return await LoadPendingPaymentAsync(json, customer.Id, storeId);
         }
 
         public virtual async Task SavePendingPaymentAsync(Customer customer, int storeId, NexiXPayPendingPayment? record)
@@ -146,7 +146,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
 
             xpayOrderId = xpayOrderId.Trim();
 
-            foreach (var (_, record) in await GetAllPendingPaymentsAsync(customer))
+            foreach (var (_, record) in await GetPendingPaymentsForCustomerAsync(customer))
             {
                 var attempt = record.Attempts.FirstOrDefault(a => string.Equals(a.XPayOrderId, xpayOrderId, StringComparison.Ordinal));
                 if (attempt != null)
@@ -161,8 +161,8 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
             if (customer is null || orderGuid == Guid.Empty)
                 return new List<NexiXPayPendingAttempt>();
 
-            return (await GetAllPendingPaymentsAsync(customer))
-                .SelectMany(r => r.Record.Attempts)
+            return (await GetPendingPaymentsForCustomerAsync(customer))
+                .SelectMany(r => r.payment.Attempts)
                 .Where(a => a.OrderGuid == orderGuid)
                 .OrderByDescending(a => a.CreatedOnUtc)
                 .ToList();
@@ -175,7 +175,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
 
             xpayOrderId = xpayOrderId.Trim();
 
-            await UpdatePendingAttemptAsync(customer, a => string.Equals(a.XPayOrderId, xpayOrderId, StringComparison.Ordinal), a =>
+            await GetPendingPaymentsAndLockAsync(customer, a => string.Equals(a.XPayOrderId, xpayOrderId, StringComparison.Ordinal), a =>
             {
                 a.State = state;
                 if (note != null)
@@ -185,7 +185,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
             });
         }
 
-        public virtual async Task<(Nop.Core.Domain.Orders.Order? Order, IList<string> Warnings)> CreateOrderFromPendingAttemptAsync(
+        public virtual async Task<(Nop.Core.Domain.Orders.Order? order, IList<string> warnings)> CreateOrderFromPendingAttemptAsync(
             Customer customer,
             NexiXPayPendingAttempt attempt,
             NexiXPayOrderStatusResponse status)
@@ -258,6 +258,25 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
             await _logger.WarningAsync(
                 $"XPay: Could not acquire order-creation lock for attempt {attempt.XPayOrderId}, Guid={attempt.OrderGuid}, and no order appeared within {NexiXPayDefaults.CreateOrderWaitRetries * NexiXPayDefaults.CreateOrderWaitDelayMs / 1000}s.");
             return (null, warnings);
+        }
+
+        /// <summary>
+        /// Places the order of a settled pending attempt as its customer, in the attempt's store;
+        /// when no order is placed, the attempt goes through the placement-failure handling.
+        /// </summary>
+        private async Task<Nop.Core.Domain.Orders.Order?> CreateOrderWorkerAsync(Customer customer, NexiXPayPendingAttempt attempt,
+            NexiXPayOrderStatusResponse status, IList<string> warnings)
+        {
+            var store = await _storeService.GetStoreByIdAsync(attempt.StoreId) ?? await _storeContext.GetCurrentStoreAsync();
+            var settings = await LoadSettingsAsync(store.Id);
+
+            var order = await PlaceOrderAsync(customer, attempt,
+                () => PlaceOrderWithNexiXPayAsync(customer, store, attempt, status, settings, warnings));
+
+            if (order == null)
+                await HandleOrderPlacementFailureAsync(attempt, status, customer, warnings);
+
+            return order;
         }
 
         #endregion

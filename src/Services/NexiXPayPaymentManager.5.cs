@@ -73,12 +73,12 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
                 return result;
             }
 
-            var (totalAmount, currencyCode) = await ResolveAmountAndCurrencyAsync(order.OrderTotal, order, settings,
+            var (totalAmount, currencyCode) = await GetCurrencyAmountFromOrderAsync(order.OrderTotal, order, settings,
                 authorization?.OperationCurrency, true);
             var amountMinor = NexiXPayAmount.ToMinorUnits(totalAmount, currencyCode);
 
             if (authorization != null && !string.IsNullOrWhiteSpace(authorization.OperationAmount) &&
-                ParseMinorAmount(amountMinor) > ParseMinorAmount(authorization.OperationAmount))
+                ParseAmount(amountMinor) > ParseAmount(authorization.OperationAmount))
             {
                 amountMinor = authorization.OperationAmount.Trim();
             }
@@ -86,10 +86,10 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
             try
             {
                 var captureResponse = await _apiClient.CaptureAsync(authorizationId, amountMinor, currencyCode,
-                    GetCustomerEmail(settings, order.CustomOrderNumber), apiKey, baseUrl);
+                    GetOrderDescription(settings, order.CustomOrderNumber), apiKey, baseUrl);
 
-                if (_whetherEnabledLogging)
-                    await LogAsync($"NexiXPay - Captured order #{order.Id} on authorization {authorizationId}, amount {NexiXPayAmount.Format(amountMinor, currencyCode)}, capture operation {captureResponse?.OperationId}");
+                if (_showDebugInfo)
+                    await LogDebugAsync($"NexiXPay - Captured order #{order.Id} on authorization {authorizationId}, amount {NexiXPayAmount.Format(amountMinor, currencyCode)}, capture operation {captureResponse?.OperationId}");
 
                 result.CaptureTransactionId = captureResponse?.OperationId;
                 result.CaptureTransactionResult = "Captured";
@@ -110,15 +110,15 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
         }
         catch (NexiXPayException ex)
         {
-            if (_whetherEnabledLogging)
-                await LogAsync($"NexiXPay - Capture of order #{order.Id} failed: {ex.Message}");
+            if (_showDebugInfo)
+                await LogDebugAsync($"NexiXPay - Capture of order #{order.Id} failed: {ex.Message}");
 
             result.AddError(ex.Message);
         }
         catch (Exception ex)
         {
-            if (_whetherEnabledLogging)
-                await LogAsync($"NexiXPay - Capture of order #{order.Id} failed: {ex.Message}");
+            if (_showDebugInfo)
+                await LogDebugAsync($"NexiXPay - Capture of order #{order.Id} failed: {ex.Message}");
 
             result.AddError(ex.InnerException?.Message ?? ex.Message);
         }
@@ -192,11 +192,11 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
             }
             catch (Exception statusEx)
             {
-                if (_whetherEnabledLogging)
-                    await LogAsync($"NexiXPay - Refund for order #{order.Id} could not resolve the payment currency: {statusEx.Message}");
+                if (_showDebugInfo)
+                    await LogDebugAsync($"NexiXPay - Refund for order #{order.Id} could not resolve the payment currency: {statusEx.Message}");
             }
 
-            var (totalAmount, currencyCode) = await ResolveAmountAndCurrencyAsync(
+            var (totalAmount, currencyCode) = await GetCurrencyAmountFromOrderAsync(
                 refundPaymentRequest.AmountToRefund, order, settings, paymentCurrencyCode,
                 !refundPaymentRequest.IsPartialRefund);
 
@@ -212,16 +212,16 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
             catch (NexiXPayException ex) when (alternativeOperationId != null &&
                                                (ex.IsNotAllowed || ex.IsNotFound))
             {
-                if (_whetherEnabledLogging)
-                    await LogAsync($"NexiXPay - Refund for order #{order.Id} on operation {targetOperationId} was refused ({ex.Message}); retrying with authorization {alternativeOperationId}.");
+                if (_showDebugInfo)
+                    await LogDebugAsync($"NexiXPay - Refund for order #{order.Id} on operation {targetOperationId} was refused ({ex.Message}); retrying with authorization {alternativeOperationId}.");
 
                 targetOperationId = alternativeOperationId;
                 refundResponse = await _apiClient.RefundAsync(targetOperationId, amountMinor, currencyCode,
                     description, apiKey, baseUrl);
             }
 
-            if (_whetherEnabledLogging)
-                await LogAsync($"NexiXPay - Refund for order #{order.Id} on operation {targetOperationId}, amount {NexiXPayAmount.Format(amountMinor, currencyCode)}, refund operation {refundResponse?.OperationId}");
+            if (_showDebugInfo)
+                await LogDebugAsync($"NexiXPay - Refund for order #{order.Id} on operation {targetOperationId}, amount {NexiXPayAmount.Format(amountMinor, currencyCode)}, refund operation {refundResponse?.OperationId}");
 
             result.NewPaymentStatus = refundPaymentRequest.IsPartialRefund
                 ? PaymentStatus.PartiallyRefunded
@@ -236,15 +236,15 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
         }
         catch (NexiXPayException ex)
         {
-            if (_whetherEnabledLogging)
-                await LogAsync($"NexiXPay - Refund of order #{order.Id} failed: {ex.Message}");
+            if (_showDebugInfo)
+                await LogDebugAsync($"NexiXPay - Refund of order #{order.Id} failed: {ex.Message}");
 
             result.AddError(ex.Message);
         }
         catch (Exception ex)
         {
-            if (_whetherEnabledLogging)
-                await LogAsync($"NexiXPay - Refund of order #{order.Id} failed: {ex.Message}");
+            if (_showDebugInfo)
+                await LogDebugAsync($"NexiXPay - Refund of order #{order.Id} failed: {ex.Message}");
 
             result.AddError(ex.InnerException?.Message ?? ex.Message);
         }

@@ -1,8 +1,6 @@
 using MelveVo.Plugin.Payments.NexiXPayPayment.Domain;
 using MelveVo.Plugin.Payments.NexiXPayPayment.Domain.Api;
 using MelveVo.Plugin.Payments.NexiXPayPayment.Helpers;
-using MelveVo.Plugin.Payments.NexiXPayPayment.Services.Hosted;
-using MelveVo.Plugin.Payments.NexiXPayPayment.Services.Payments;
 using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Localization;
@@ -50,9 +48,9 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
                     }
 
                     amountMinor = amountMinor.Trim();
-                    await _cache.SetAsync(new CacheKey(
+                    await _staticCacheManager.SetAsync(new CacheKey(
                         string.Format(NexiXPayDefaults.RefundInProgressCacheKey, order.Id)) { CacheTime = 5 }, true);
-                    var refund = await _api.RefundAsync(authorizationId!, amountMinor!, currencyCode!,
+                    var refund = await _apiClient.RefundAsync(authorizationId!, amountMinor!, currencyCode!,
                         $"nopCommerce refund for order {order.CustomOrderNumber}",
                         GetApiKey(settings), GetBaseUrl(settings));
                     await SaveOrderNoteAsync(order,
@@ -82,19 +80,19 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
         }
         catch (NexiXPayException exception)
         {
-            if (_debugLogging)
+            if (_showDebugInfo)
                 await LogDebugAsync($"Refund of the order {order.Id} was not possible: {exception.Message}");
             result.AddError(exception.Message);
         }
         catch (Exception exception)
         {
-            if (_debugLogging)
+            if (_showDebugInfo)
                 await LogDebugAsync($"Refund of the order {order.Id} was not possible: {exception.Message}");
             result.AddError(exception.InnerException != null ? exception.InnerException.Message : exception.Message);
         }
 
         if (!result.Success)
-            await _cache.RemoveAsync(new CacheKey(
+            await _staticCacheManager.RemoveAsync(new CacheKey(
                 string.Format(NexiXPayDefaults.RefundInProgressCacheKey, order.Id)));
 
         return result;
@@ -103,12 +101,12 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
     /// <summary>Retrieves the callable payment methods for the configured merchant alias.</summary>
     public virtual async Task<IList<NexiXPayPaymentMethod>> GetPaymentMethodsAsync(NexiXPayPaymentSettings settings)
     {
-        settings ??= _defaultSettings;
+        settings ??= _nexiXPayPaymentSettings;
         var apiKey = GetApiKey(settings);
         if (string.IsNullOrWhiteSpace(apiKey))
             return new List<NexiXPayPaymentMethod>();
 
-        var methods = await _api.GetPaymentMethodsAsync(apiKey, GetBaseUrl(settings));
+        var methods = await _apiClient.GetPaymentMethodsAsync(apiKey, GetBaseUrl(settings));
         return methods ?? new List<NexiXPayPaymentMethod>();
     }
 

@@ -23,7 +23,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
         {
             using var _ = await NexiXPayOrderLock.LockAsync(customer.CustomerGuid);
 
-            ThrowIfCurrentStoreDoesntMatch(customer);
+            ClearGenericAttributeCache(customer);
 
             var pendingPayment = await GetPendingPaymentAsync(customer, storeId);
             pendingPayment.Attempts.RemoveAll(a => string.Equals(a.XPayOrderId, attempt.XPayOrderId, StringComparison.Ordinal));
@@ -31,7 +31,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
 
             var retention = DateTime.UtcNow.AddDays(-NexiXPayDefaults.PendingAttemptRetentionDays);
             pendingPayment.Attempts = pendingPayment.Attempts
-                .Where(a => a.CreatedDate > retention)
+                .Where(a => a.CreatedOnUtc > retention)
                 .Take(NexiXPayDefaults.PendingAttemptsMax)
                 .ToList();
 
@@ -66,10 +66,10 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
 
             var customerInfo = new NexiXPayCustomerInfo
             {
-                CardHolderName = billingAddress == null ? null : EncodeAlphaNumericUnicode(EnsureMaximumLength((billingAddress.FirstName + " " + billingAddress.LastName).Trim(), 255)),
-                CardHolderEmail = email == null ? null : EnsureMaximumLength(email, 255),
-                BillingAddress = await GetAddressInfoAsync(billingAddress),
-                ShippingAddress = await GetAddressInfoAsync(shippingAddress)
+                CardHolderName = billingAddress == null ? null : EncodeAlphaNumericUnicode(Truncate((billingAddress.FirstName + " " + billingAddress.LastName).Trim(), 255)),
+                CardHolderEmail = email == null ? null : Truncate(email, 255),
+                BillingAddress = await CreateAddressAsync(billingAddress),
+                ShippingAddress = await CreateAddressAsync(shippingAddress)
             };
 
             return customerInfo.CardHolderName == null
@@ -78,6 +78,17 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
                 && customerInfo.ShippingAddress == null
                 ? null
                 : customerInfo;
+        }
+
+        /// <summary>Keeps the letters, digits, spaces and name punctuation of a value; null when nothing is left.</summary>
+        private static string EncodeAlphaNumericUnicode(string value)
+        {
+            if (string.IsNullOrWhiteSpace(value))
+                return null;
+
+            var kept = new string(value.Where(c => char.IsLetterOrDigit(c) || char.IsWhiteSpace(c) || c == '\'' || c == '-' || c == '.').ToArray());
+            kept = string.Join(" ", kept.Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
+            return kept.Length == 0 ? null : kept;
         }
 
         #endregion

@@ -26,8 +26,8 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
 {
     public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
     {
-        public async Task<(NexiXPayHppResponse Response, string XPayOrderId)> InitializeHppPaymentAsync(
-            Order order, Customer customer, string resultUrl, string cancelUrl)
+        public async Task<(NexiXPayHppResponse hpp, string xpayOrderId)> CreateHostedPaymentAsync(
+            Order order, Customer customer, Nop.Core.Domain.Stores.Store store, string resultUrl, string cancelUrl)
         {
             if (order == null) throw new ArgumentNullException(nameof(order));
 
@@ -37,7 +37,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
                 order.OrderTotal, order, settings.SupportMultiCurrency);
             var currencyCode = currency.CurrencyCode.ToUpperInvariant();
             var amountMinor = NexiXPayAmount.ToMinorUnits(amountMajor, currencyCode);
-            var xpayLanguage = await MapLanguageCodeAsync(order.CustomerLanguageId);
+            var xpayLanguage = await ResolvePaymentLanguageAsync(order.CustomerLanguageId);
 
             var request = new NexiXPayCreateHppRequest
             {
@@ -46,22 +46,22 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
                     OrderId = BuildXPayOrderId(order),
                     Amount = amountMinor,
                     Currency = currencyCode,
-                    CustomerId = Limit(order.CustomerId.ToString(CultureInfo.InvariantCulture), NexiXPayDefaults.CustomerIdMaxLength),
-                    Description = BuildOrderDescription(settings, order.CustomOrderNumber),
+                    CustomerId = Truncate(order.CustomerId.ToString(CultureInfo.InvariantCulture), NexiXPayDefaults.CustomerIdMaxLength),
+                    Description = GetOrderDescription(settings, order.CustomOrderNumber),
                     CustomField = order.OrderGuid.ToString(),
                     CustomerInfo = settings.SendCustomerInfo
-                        ? await BuildCustomerInfoAsync(order, customer)
+                        ? await PrepareCustomerInfoAsync(order, customer)
                         : null
                 },
                 PaymentSession = new NexiXPayPaymentSession
                 {
-                    ActionType = NexiXPayDefaults.ActionTypePay,
+                    ActionType = NexiXPayActionType.Pay,
                     Amount = amountMinor,
                     Language = xpayLanguage,
-                    CaptureType = GetCaptureTypeCode(settings),
+                    CaptureType = GetCaptureType(settings),
                     Exemptions = settings.RequestChallenge
-                        ? NexiXPayDefaults.ExemptionCardHolderPresent
-                        : NexiXPayDefaults.ExemptionNoChallengeRequested,
+                        ? NexiXPayExemptions.ChallengeRequested
+                        : NexiXPayExemptions.NoPreference,
                     PaymentService = string.IsNullOrWhiteSpace(settings.PaymentService)
                         ? null
                         : settings.PaymentService.Trim().ToUpperInvariant(),
@@ -71,17 +71,17 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
                 }
             };
 
-            if (DebugLogging)
-                await LogInfoAsync($"[NexiXPay] PayByLink create: nopOrderId={order.Id}, xpayOrderId={request.Order.OrderId}, " +
+            if (_showDebugInfo)
+                await LogDebugAsync($"[NexiXPay] PayByLink create: nopOrderId={order.Id}, xpayOrderId={request.Order.OrderId}, " +
                     $"{NexiXPayAmount.Format(amountMinor, currencyCode)}, capture={request.PaymentSession.CaptureType}, " +
                     $"language={xpayLanguage}, paymentService={request.PaymentSession.PaymentService ?? "(API key default)"}, customerInfo={(request.Order.CustomerInfo != null ? "sent" : "omitted")}");
 
-            var (hppResponse, xpayOrderId) = await PostAndLogAsync(request,
-                () => BuildPayByLinkTryAgainHtml(request, resultUrl), settings, $"order {order.Id}");
+            var (hppResponse, xpayOrderId) = await CreateHppAtomicAsync(request,
+                () => BuildXPayOrderId(order), settings, $"order {order.Id}");
 
             var xpayOrderIdFromApi = await GetXPayOrderIdAsync(order);
 
-            await InsertPendingPaymentAsync(order, xpayOrderId, hppResponse.SecurityToken);
+            await SaveXPayOrderIdAsync(order, xpayOrderId, hppResponse.SecurityToken);
 
             var note = new StringBuilder();
             note.Append($"Nexi Pay by Link (PayByLink) initialized. xpayOrderId={xpayOrderId}, amount={NexiXPayAmount.Format(amountMinor, currencyCode)}, capture={request.PaymentSession.CaptureType}, language={xpayLanguage}");
@@ -96,8 +96,8 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
             return (hppResponse, xpayOrderId);
         }
 
-        public async Task<string> GetCheckoutFingerprintAsync(Customer customer, int storeId,
-            IList<ShoppingCartItem> cart, decimal orderTotal, string currencyCode)
+        public async Task<string> GetCheckoutFingerprintAsync(IList<ShoppingCartItem> cart, Customer customer, int storeId,
+            decimal orderTotal, string currencyCode)
         {
             var attrCheckout = await _genericAttributeService.GetAttributeAsync<string>(
                 customer, NopCustomerDefaults.CheckoutAttributes, storeId);
@@ -116,9 +116,9 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
 
             return NexiXPayCartFingerprint.Compute(
                 cart.Select(sci => new NexiXPayCartFingerprint.Item(sci.ProductId, sci.AttributesXml, sci.Quantity, sci.CustomerEnteredPrice, sci.RentalStartDateUtc, sci.RentalEndDateUtc)),
-                checkoutAttrsXml: attrCheckout,
-                shippingSummary: shipping == null ? "" : shipping.Name + ";" + shipping.ShippingRateComputationMethodSystemName,
-                pickupSummary: pickup == null ? "" : pickup.Id + ";" + pickup.ProviderSystemName,
+                checkoutAttributesXml: attrCheckout,
+                shippingKey: shipping == null ? "" : shipping.Name + ";" + shipping.ShippingRateComputationMethodSystemName,
+                pickupKey: pickup == null ? "" : pickup.Id + ";" + pickup.ProviderSystemName,
                 billingAddressId: customer.BillingAddressId,
                 shippingAddressId: customer.ShippingAddressId,
                 coupons,

@@ -12,7 +12,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
             IList<string> warnings,
             NexiXPayOrderStatusResponse status)
         {
-            var order = await orderService.GetOrderByGuidAsync(attempt.OrderGuid);
+            var order = await _orderService.GetOrderByGuidAsync(attempt.OrderGuid);
 
             if (order is not null)
             {
@@ -20,27 +20,27 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
                 return order;
             }
 
-            CheckPermission(customer);
+            ClearGenericAttributeCache(customer);
 
             var attempts = await GetPendingAttemptsAsync(customer, attempt.OrderGuid);
-            var auth = attempts.FirstOrDefault(a => a.Note == NexiXPayConstants.AuthorizedNote && a.State != NexiXPayConstants.CompletedState)
+            var auth = attempts.FirstOrDefault(a => a.Note == NexiXPayDefaults.AttemptStates.AuthorizedNote && a.State != NexiXPayDefaults.AttemptStates.Completed)
                 ?? attempt;
 
-            if (auth.State == NexiXPayConstants.CompletedState)
+            if (auth.State == NexiXPayDefaults.AttemptStates.Completed)
             {
-                warnings.Add(await localizationService.GetResourceAsync(auth.Note?.StartsWith(NexiXPayConstants.StoreMismatchMarker, StringComparison.Ordinal) ?? false
-                    ? Localization.StoreMismatch
-                    : Localization.AttemptExpired));
+                warnings.Add(await _localizationService.GetResourceAsync(auth.Note?.StartsWith(NexiXPayDefaults.AttemptStates.StoreMismatchMarker, StringComparison.Ordinal) ?? false
+                    ? PluginLocalization.StoreMismatch
+                    : PluginLocalization.AttemptExpired));
 
                 return null;
             }
 
-            var capturedTotal = GetPositiveAmount(status.GetOperations());
+            var capturedTotal = GetCapturedAmount(status, status.GetOperations());
 
             if (capturedTotal > 0)
             {
-                await logger.WarningAsync($"NexiXPay: reconciliation found positive operations amount for {auth.XPayOrderId} in OrderGuid {auth.OrderGuid} with Customer {customer.Id} but local order creation stayed incomplete");
-                warnings.Add(await localizationService.GetResourceAsync(Localization.AttemptExpired));
+                await _logger.WarningAsync($"NexiXPay: reconciliation found positive operations amount for {auth.XPayOrderId} in OrderGuid {auth.OrderGuid} with Customer {customer.Id} but local order creation stayed incomplete");
+                warnings.Add(await _localizationService.GetResourceAsync(PluginLocalization.AttemptExpired));
 
                 return null;
             }
@@ -49,38 +49,38 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
 
             try
             {
-                createdOrder = await ConfirmGeneratedOnlyAttemptAsync(customer, auth, status, warnings);
+                createdOrder = await CreateOrderWorkerAsync(customer, auth, status, warnings);
             }
             catch (Exception ex)
             {
-                await logger.ErrorAsync($"NexiXPay: confirming expired GENERATED-only attempt {auth.XPayOrderId} failed with Message {ex.Message}", ex);
-                warnings.Add(string.Format(await localizationService.GetResourceAsync(Localization.AttemptConfirmationFailed), ex.InnerException?.Message ?? ex.Message));
+                await _logger.ErrorAsync($"NexiXPay: confirming expired GENERATED-only attempt {auth.XPayOrderId} failed with Message {ex.Message}", ex);
+                warnings.Add(string.Format(await _localizationService.GetResourceAsync(PluginLocalization.AttemptConfirmationFailed), ex.InnerException?.Message ?? ex.Message));
             }
 
             if (createdOrder is not null)
                 return createdOrder;
 
-            order = await orderService.GetOrderByGuidAsync(attempt.OrderGuid);
+            order = await _orderService.GetOrderByGuidAsync(attempt.OrderGuid);
 
             if (order is not null)
             {
-                await logger.ErrorAsync($"NexiXPay: order {order.Id} was found during reconciliation, but the customer attempt is not linked and will be expired without further gateway writes - XPayOrderId {auth.XPayOrderId} with Warnings {string.Join("; ", warnings)}");
+                await _logger.ErrorAsync($"NexiXPay: order {order.Id} was found during reconciliation, but the customer attempt is not linked and will be expired without further gateway writes - XPayOrderId {auth.XPayOrderId} with Warnings {string.Join("; ", warnings)}");
                 warnings.Clear();
 
                 try
                 {
-                    await ReconcileOrderAsync(order);
-                    await LinkAttemptToOrderAsync(order, customer, auth);
+                    await SetOrderCreatedAfterPaymentIfNeededAsync(order);
+                    await SavePendingZeroDailyAttemptAsync(auth, order, customer);
                 }
                 catch (Exception ex)
                 {
-                    await logger.ErrorAsync($"NexiXPay: reconciling order {order.Id} after linked-order lookup failed with Message {ex.Message}", ex);
+                    await _logger.ErrorAsync($"NexiXPay: reconciling order {order.Id} after linked-order lookup failed with Message {ex.Message}", ex);
                 }
 
                 return order;
             }
 
-            await AttemptExpiredAsync(customer, auth, status, warnings);
+            await HandleOrderPlacementFailureAsync(auth, status, customer, warnings);
             return null;
         }
     }

@@ -23,7 +23,7 @@ public partial class NexiXPayPaymentManager
     /// <param name="settings">Plugin settings.</param>
     /// <param name="warnings">Receives the warnings raised while placing the order.</param>
     /// <returns>Placed Order, or null when the order could not be placed.</returns>
-    private async Task<Order> PlaceOrderWithNexiXPayAsync(Customer customer, Store store, NexiXPayPaymentAttempt attempt, NexiXPayApiStatus status, NexiXPayPaymentSettings settings, IList<string> warnings)
+    private async Task<Order> PlaceOrderWithNexiXPayAsync(Customer customer, Store store, NexiXPayPendingAttempt attempt, NexiXPayOrderStatusResponse status, NexiXPayPaymentSettings settings, IList<string> warnings)
     {
         var shoppingCart = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
         if (!shoppingCart.Any())
@@ -41,7 +41,7 @@ public partial class NexiXPayPaymentManager
             return null;
         }
 
-        var fingerprint = await ComputeCartFingerprintAsync(shoppingCart, customer, store.Id, orderTotal, attempt.Currency);
+        var fingerprint = await GetCheckoutFingerprintAsync(shoppingCart, customer, store.Id, orderTotal, attempt.Currency);
         var totalMatches = string.Equals(fingerprint, attempt.Fingerprint, StringComparison.Ordinal);
 
         var request = new ProcessPaymentRequest
@@ -84,7 +84,7 @@ public partial class NexiXPayPaymentManager
 
         try
         {
-            await SaveOrderPaymentAttributesAsync(order);
+            await SetOrderCreatedAfterPaymentIfNeededAsync(order);
         }
         catch (Exception exception)
         {
@@ -103,7 +103,7 @@ public partial class NexiXPayPaymentManager
                 await _orderService.UpdateOrderAsync(order);
             }
 
-            await SaveAttemptDetailsAsync(order, customer, attempt);
+            await SavePendingZeroDailyAttemptAsync(attempt, order, customer);
 
             var resolvedState = ResolveState(status, out var statusOperation);
             var gatewayAmount = statusOperation is not null && !string.IsNullOrWhiteSpace(statusOperation.OperationAmount)
@@ -120,12 +120,12 @@ public partial class NexiXPayPaymentManager
             {
                 await SaveOrderNoteAsync(
                     order,
-                    $"NexiXPay {attempt.XPayOrderId} gateway={NexiXPayAmount.Format(attempt.AmountMinor, attempt.Currency)} reference={NexiXPayPaymentManager.FormatDecimal(attempt.OrderTotal)} placed={NexiXPayPaymentManager.FormatDecimal(order.OrderTotal)}",
+                    $"NexiXPay {attempt.XPayOrderId} gateway={NexiXPayAmount.Format(attempt.AmountMinor, attempt.Currency)} reference={NexiXPayPaymentManager.FormatAmount(attempt.OrderTotal)} placed={NexiXPayPaymentManager.FormatAmount(order.OrderTotal)}",
                     true,
                     false);
             }
 
-            if (_debugMode)
+            if (_showDebugInfo)
                 await LogDebugAsync($"{PluginLog.Prefix} PlaceOrder complete: order {order.Id} ({order.CustomOrderNumber}) guid {attempt.OrderGuid} xpay {attempt.XPayOrderId} total {order.OrderTotal} reference {attempt.OrderTotal} divergent {!totalMatches} customer {customer.Id} store {store.Id}");
         }
         catch (Exception exception)

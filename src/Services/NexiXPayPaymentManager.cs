@@ -171,6 +171,12 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
             : (description + "" + orderNumber).Trim(), NexiXPayDefaults.DescriptionMaxLength);
     }
 
+    /// <summary>Builds the payment description from the configured description and the order number.</summary>
+    private static string GetOrderDescription(NexiXPayPaymentSettings settings, string orderNumber)
+    {
+        return Truncate($"{settings?.Description} {orderNumber}".Trim(), NexiXPayDefaults.DescriptionMaxLength);
+    }
+
     /// <summary>Resolves the capture type for the configured transaction mode.</summary>
     private string GetCaptureType(NexiXPayPaymentSettings settings)
     {
@@ -248,6 +254,18 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
             .Sum(o => ParseAmount(o.OperationAmount));
     }
 
+    /// <summary>Returns the amount voided by successful VOID operations.</summary>
+    private static decimal GetVoidedAmount(IList<NexiXPayOperation> operations)
+    {
+        var cancelled = GetCancelledOperationIds(operations);
+        return operations
+            .Where(o => o != null
+                && NexiXPayOperationResult.Is(o.OperationType, NexiXPayOperationType.Void)
+                && (NexiXPayOperationResult.IsSuccess(o.OperationResult) || NexiXPayOperationResult.Is(o.OperationResult, NexiXPayOperationResult.Voided))
+                && !cancelled.Contains(o.OperationId ?? ""))
+            .Sum(o => ParseAmount(o.OperationAmount));
+    }
+
     /// <summary>Builds the NexiXPay <c>OrderId</c> for a payment made for a customer.</summary>
     private static string BuildXPayOrderIdAfterPayment(Customer customer)
     {
@@ -288,6 +306,15 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
         return settings.Platform == NexiXPayPlatform.Global
             ? NexiXPayDefaults.GlobalSandboxApiBaseUrl
             : NexiXPayDefaults.SandboxApiBaseUrl;
+    }
+
+    /// <summary>Names the gateway environment the settings point at, as GetBaseUrl resolves it.</summary>
+    private static string GetEnvironmentName(NexiXPayPaymentSettings settings)
+    {
+        if (!settings.UseSandbox)
+            return "production";
+
+        return settings.Platform == NexiXPayPlatform.Global ? "global sandbox" : "sandbox";
     }
 
     /// <summary>Builds the store notification URL.</summary>
@@ -362,7 +389,7 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
     private async Task<IList<(string XPayOrderId, string SecurityToken)>> GetPaymentAttemptsAsync(Order order)
     {
         var result = new List<(string XPayOrderId, string SecurityToken)>();
-        var raw = await _genericAttributeService.GetAttributeAsync<string>(order, NexiXPayDefaults.PaymentAttemptsAttribute) ?? "";
+        var raw = await _genericAttributeService.GetAttributeAsync<string>(order, NexiXPayDefaults.PreviousAttemptsAttribute) ?? "";
 
         foreach (var entry in raw.Split(NexiXPayDefaults.PaymentAttemptsSeparator, StringSplitOptions.RemoveEmptyEntries))
         {
@@ -386,17 +413,7 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
             .Select(id => id + NexiXPayDefaults.PaymentAttemptsItemSeparator
                 + (attempts.FirstOrDefault(a => string.Equals(a.XPayOrderId, id, StringComparison.Ordinal)).SecurityToken?.Trim() ?? "")));
 
-        await _genericAttributeService.SaveAttributeAsync(order, NexiXPayDefaults.PaymentAttemptsAttribute, value);
-    }
-
-    /// <summary>Persists the current NexiXPay <c>OrderId</c> and <c>securitytoken</c> on the nop order.</summary>
-    private async Task SaveXPayOrderIdAsync(Order order, string xpayOrderId, string securityToken)
-    {
-        if (order == null)
-            return;
-
-        await _genericAttributeService.SaveAttributeAsync(order, NexiXPayDefaults.XPayOrderIdAttribute, xpayOrderId);
-        await _genericAttributeService.SaveAttributeAsync(order, NexiXPayDefaults.SecurityTokenAttribute, securityToken ?? "");
+        await _genericAttributeService.SaveAttributeAsync(order, NexiXPayDefaults.PreviousAttemptsAttribute, value);
     }
 
     /// <summary>

@@ -1,0 +1,15 @@
+using Newtonsoft.Json;
+
+namespace MelveVo.Plugin.Payments.NexiXPayPayment.Domain.Api;
+
+/// <summary>
+/// Response of a capture, refund or cancel: the new operation.
+/// </summary>
+public class NexiXPayPostOperationResponse
+{
+    [JsonProperty("operationId")]
+    public string OperationId { get; set; }
+
+    [JsonProperty("operationTime")]
+    public DateTime? OperationTime { get; set; }
+}

@@ -1,0 +1,40 @@
+using MelveVo.Plugin.Payments.NexiXPayPayment.Services;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Infrastructure;
+
+namespace MelveVo.Plugin.Payments.NexiXPayPayment.Infrastructure;
+
+/// <summary>
+/// Represents object for the configuring services on application startup
+/// </summary>
+public class NopStartup : INopStartup
+{
+    /// <summary>
+    /// Add and configure any of the middleware
+    /// </summary>
+    /// <param name="services">Collection of service descriptors</param>
+    /// <param name="configuration">Configuration of the application</param>
+    public void ConfigureServices(IServiceCollection services, IConfiguration configuration)
+    {
+        services.AddSingleton<ZENDATRALogger>();
+        services.AddScoped<NexiXPayApiClient>();
+        services.AddScoped<INexiXPayApiClient>(serviceProvider => serviceProvider.GetRequiredService<NexiXPayApiClient>());
+        services.AddScoped<INexiXPayPaymentManager, NexiXPayPaymentManager>();
+        services.AddScoped<TestDataPlugin>();
+    }
+
+    /// <summary>
+    /// Configure the using of added middleware
+    /// </summary>
+    /// <param name="application">Builder for configuring an application's request pipeline</param>
+    public void Configure(IApplicationBuilder application)
+    {
+    }
+
+    /// <summary>
+    /// Gets order of this startup configuration implementation
+    /// </summary>
+    public int Order => 3000;
+}
