@@ -63,17 +63,14 @@ public class NexiXPayPaymentProcessor : BasePlugin, IPaymentMethod
     /// pending and PostProcessPaymentAsync sends the customer there. While an order ticket is issued the
     /// order is being placed from a payment already made (payment-first mode), so there is nothing to do.
     /// </summary>
-    public async Task<ProcessPaymentResult> ProcessPaymentAsync(ProcessPaymentRequest processPaymentRequest)
+    public Task<ProcessPaymentResult> ProcessPaymentAsync(ProcessPaymentRequest processPaymentRequest)
     {
         var result = new ProcessPaymentResult();
         if (NexiXPayOrderTicket.IsIssued(processPaymentRequest.OrderGuid))
-            return result;
+            return Task.FromResult(result);
 
-        //in payment-first mode the order is placed only from a payment made at the gateway
-        if (_nexiXPayPaymentSettings.CreateOrderMode == CreateOrderMode.AfterPayment)
-            result.AddError(await _localizationService.GetResourceAsync("Plugins.MelveVo.NexiXPayPayment.StartPaymentRequired"));
-
-        return result;
+        result.NewPaymentStatus = PaymentStatus.Pending;
+        return Task.FromResult(result);
     }
 
     /// <summary>
@@ -88,8 +85,6 @@ public class NexiXPayPaymentProcessor : BasePlugin, IPaymentMethod
 
         return Task.CompletedTask;
     }
-
-    public Task<bool> HidePaymentMethodAsync(IList<ShoppingCartItem> cart) => Task.FromResult(false);
 
     /// <summary>
     /// Gets the additional handling fee (fixed or percentage of the cart total, from the settings)
@@ -107,36 +102,7 @@ public class NexiXPayPaymentProcessor : BasePlugin, IPaymentMethod
     public Task<VoidPaymentResult> VoidAsync(VoidPaymentRequest voidPaymentRequest) =>
         _nexiXPayPaymentManager.VoidAsync(voidPaymentRequest);
 
-    public Task<ProcessPaymentResult> ProcessRecurringPaymentAsync(ProcessPaymentRequest processPaymentRequest)
-    {
-        var result = new ProcessPaymentResult();
-        result.AddError("Recurring payment not supported");
-        return Task.FromResult(result);
-    }
-
-    public Task<CancelRecurringPaymentResult> CancelRecurringPaymentAsync(CancelRecurringPaymentRequest cancelPaymentRequest)
-    {
-        var result = new CancelRecurringPaymentResult();
-        result.AddError("Recurring payment not supported");
-        return Task.FromResult(result);
-    }
-
-    /// <summary>
-    /// A pending order can be paid again through the redirect handler
-    /// </summary>
-    public Task<bool> CanRePostProcessPaymentAsync(Order order) =>
-        Task.FromResult(order.PaymentStatus == PaymentStatus.Pending);
-
-    public Task<IList<string>> ValidatePaymentFormAsync(IFormCollection form) =>
-        Task.FromResult<IList<string>>(new List<string>());
-
-    public Task<ProcessPaymentRequest> GetPaymentInfoAsync(IFormCollection form) =>
-        Task.FromResult(new ProcessPaymentRequest());
-
     public Type GetPublicViewComponent() => typeof(NexiXPayPaymentViewComponent);
-
-    public Task<string> GetPaymentMethodDescriptionAsync() =>
-        _localizationService.GetResourceAsync("Plugins.MelveVo.NexiXPay.PaymentMethodDescription");
 
     public override string GetConfigurationPageUrl() =>
         $"{_webHelper.GetStoreLocation()}Admin/NexiXPayPaymentSettings/Configure";
@@ -185,12 +151,6 @@ public class NexiXPayPaymentProcessor : BasePlugin, IPaymentMethod
     public bool SupportRefund => true;
 
     public bool SupportVoid => true;
-
-    public RecurringPaymentType RecurringPaymentType => RecurringPaymentType.NotSupported;
-
-    public PaymentMethodType PaymentMethodType => PaymentMethodType.Redirection;
-
-    public bool SkipPaymentInfo => _nexiXPayPaymentSettings.SkipPaymentInfo;
 
     #endregion
 }

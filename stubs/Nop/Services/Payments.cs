@@ -108,26 +108,6 @@ namespace Nop.Services.Payments
     {
     }
 
-    public class CancelRecurringPaymentRequest
-    {
-    }
-
-    public class CancelRecurringPaymentResult : PaymentResult
-    {
-    }
-
-    public enum RecurringPaymentType
-    {
-        NotSupported
-    }
-
-    /// <summary>How a payment method takes the payment; a redirection method sends the customer elsewhere
-    /// once the order is placed.</summary>
-    public enum PaymentMethodType
-    {
-        Redirection
-    }
-
     /// <summary>What the host calls on a payment method.</summary>
     public interface IPaymentMethod : IPlugin
     {
