@@ -22,7 +22,8 @@ namespace Nop.Core.Domain.Catalog
 {
     public class Product : Nop.Core.BaseEntity
     {
-        // stand-in's own: cart totals and the shipping check need them
+        // stand-in's own: cart totals, the shipping check and the host pages need them
+        public string Name { get; set; }
         public decimal Price { get; set; }
         public bool IsShipEnabled { get; set; }
     }
@@ -147,6 +148,15 @@ namespace Nop.Core.Domain.Orders
         public string CustomValuesXml { get; set; }
         public bool Deleted { get; set; }
         public DateTime CreatedOnUtc { get; set; }
+    }
+
+    /// <summary>Stand-in's own: what the order holds, for the host pages and reordering.</summary>
+    public class OrderItem : Nop.Core.BaseEntity
+    {
+        public int OrderId { get; set; }
+        public int ProductId { get; set; }
+        public int Quantity { get; set; }
+        public decimal UnitPrice { get; set; }
     }
 
     public class OrderNote : Nop.Core.BaseEntity

@@ -282,7 +282,11 @@ namespace Nop.Services.Orders
             AddNote(order, "Order placed");
 
             foreach (var item in cart)
+            {
+                _data.Insert(new OrderItem { OrderId = order.Id, ProductId = item.ProductId, Quantity = item.Quantity,
+                    UnitPrice = _data.GetById<Product>(item.ProductId)?.Price ?? decimal.Zero });
                 _data.Delete(item);
+            }
 
             result.PlacedOrder = order;
             return result;

@@ -44,7 +44,15 @@ namespace Nop.StandIn
         {
             services.AddHttpContextAccessor();
             services.AddMemoryCache();
-            services.AddControllersWithViews();
+            // the host's models take empty strings: no implicit [Required] for the plug-in's non-nullable strings
+            services.AddControllersWithViews(options => options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true)
+                .ConfigureApplicationPartManager(manager =>
+                {
+                    // the host pages (Web/HostPagesController.cs)
+                    var assembly = typeof(ServiceCollectionExtensions).Assembly;
+                    if (!manager.ApplicationParts.OfType<AssemblyPart>().Any(part => part.Assembly == assembly))
+                        manager.ApplicationParts.Add(new AssemblyPart(assembly));
+                });
             services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie(options => options.LoginPath = "/login");
             services.AddSingleton<NopStandInData>();
             services.AddTransient<IStartupFilter, EngineStartupFilter>();
