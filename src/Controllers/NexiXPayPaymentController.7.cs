@@ -23,7 +23,7 @@ public partial class NexiXPayPaymentController : BasePaymentController
     /// <param name="token">Security token returned in the successful authorization eventData</param>
     /// <returns>A task that represents the asynchronous operation</returns>
     [HttpPost]
-    [AuthorizeAdmin(false)]
+    [AuthorizeAdmin(true)]
     [Area(AreaNames.ADMIN)]
     [IgnoreAntiforgeryToken]
     [AllowAnonymous]
