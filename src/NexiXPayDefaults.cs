@@ -339,7 +339,6 @@ public static class NexiXPayDefaults
     {
         public const string Pending = "Pending";
         public const string Failed = "Failed";
-        public const string Cancelled = "Cancelled";
         public const string Completed = "Completed";
         public const string NoAction = "NoAction";
 

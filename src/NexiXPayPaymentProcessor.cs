@@ -8,7 +8,6 @@ using Nop.Core;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Services.Configuration;
-using Nop.Services.Localization;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
 using Nop.Services.Plugins;
@@ -25,7 +24,6 @@ public class NexiXPayPaymentProcessor : BasePlugin, IPaymentMethod
     private readonly INexiXPayPaymentManager _nexiXPayPaymentManager;
     private readonly IHttpContextAccessor _httpContextAccessor;
     private readonly LinkGenerator _linkGenerator;
-    private readonly ILocalizationService _localizationService;
     private readonly IOrderTotalCalculationService _orderTotalCalculationService;
     private readonly ISettingService _settingService;
     private readonly IWebHelper _webHelper;
@@ -38,7 +36,6 @@ public class NexiXPayPaymentProcessor : BasePlugin, IPaymentMethod
     public NexiXPayPaymentProcessor(INexiXPayPaymentManager nexiXPayPaymentManager,
         IHttpContextAccessor httpContextAccessor,
         LinkGenerator linkGenerator,
-        ILocalizationService localizationService,
         IOrderTotalCalculationService orderTotalCalculationService,
         ISettingService settingService,
         IWebHelper webHelper,
@@ -47,7 +44,6 @@ public class NexiXPayPaymentProcessor : BasePlugin, IPaymentMethod
         _nexiXPayPaymentManager = nexiXPayPaymentManager;
         _httpContextAccessor = httpContextAccessor;
         _linkGenerator = linkGenerator;
-        _localizationService = localizationService;
         _orderTotalCalculationService = orderTotalCalculationService;
         _settingService = settingService;
         _webHelper = webHelper;

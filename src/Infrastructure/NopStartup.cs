@@ -1,5 +1,4 @@
 using MelveVo.Plugin.Payments.NexiXPayPayment.Services;
-using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Infrastructure;
@@ -24,17 +23,4 @@ public class NopStartup : INopStartup
         services.AddScoped<INexiXPayPaymentManager, NexiXPayPaymentManager>();
         services.AddScoped<TestDataPlugin>();
     }
-
-    /// <summary>
-    /// Configure the using of added middleware
-    /// </summary>
-    /// <param name="application">Builder for configuring an application's request pipeline</param>
-    public void Configure(IApplicationBuilder application)
-    {
-    }
-
-    /// <summary>
-    /// Gets order of this startup configuration implementation
-    /// </summary>
-    public int Order => 3000;
 }

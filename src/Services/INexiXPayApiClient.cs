@@ -13,9 +13,6 @@ public interface INexiXPayApiClient
     /// <summary>Gets the order status with its operations (GET /orders/{orderId}).</summary>
     Task<NexiXPayOrderStatusResponse> GetOrderAsync(string xpayOrderId, string apiKey, string baseUrl);
 
-    /// <summary>Gets an operation (GET /operations/{operationId}).</summary>
-    Task<NexiXPayOperation> GetOperationAsync(string operationId, string apiKey, string baseUrl);
-
     /// <summary>Captures an authorized operation.</summary>
     Task<NexiXPayPostOperationResponse> CaptureAsync(string operationId, string amountMinor, string currency,
         string description, string apiKey, string baseUrl);
@@ -23,10 +20,6 @@ public interface INexiXPayApiClient
     /// <summary>Refunds a captured operation.</summary>
     Task<NexiXPayPostOperationResponse> RefundAsync(string operationId, string amountMinor, string currency,
         string description, string apiKey, string baseUrl);
-
-    /// <summary>Cancels (voids) an operation.</summary>
-    Task<NexiXPayPostOperationResponse> CancelAsync(string operationId, string description, string apiKey,
-        string baseUrl);
 
     /// <summary>Gets the payment methods enabled for the API key.</summary>
     Task<IList<NexiXPayPaymentMethod>> GetPaymentMethodsAsync(string apiKey, string baseUrl);

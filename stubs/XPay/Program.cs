@@ -1,5 +1,5 @@
 // Stand-in for the Nexi XPay gateway: an in-memory server for the REST calls the plug-in makes
-// (hosted payment creation, order status, captures, refunds, cancels, payment methods) and a plain
+// (hosted payment creation, order status, captures, refunds, payment methods) and a plain
 // hosted payment page with Pay, Decline and Cancel. It is not the real gateway.
 using System.Net;
 using System.Security.Cryptography;
@@ -110,36 +110,23 @@ public class XPayProgram
             {
                 if (!state.Orders.TryGetValue(orderId, out var order) || order.ApiKey != KeyOf(http))
                     return Error(404, "GW0007", $"Order '{orderId}' not found.");
-                var last = order.Operations.LastOrDefault();
                 return Results.Json(new
                 {
                     orderStatus = new
                     {
                         order = order.Order,
                         authorizedAmount = (order.Authorized - order.Voided).ToString(),
-                        capturedAmount = order.Captured.ToString(),
-                        lastOperationType = last?.OperationType,
-                        lastOperationTime = last?.OperationTime
+                        capturedAmount = order.Captured.ToString()
                     },
                     operations = order.Operations
                 });
             }
         });
 
-        api.MapGet("/operations/{operationId}", (HttpContext http, string operationId) =>
-        {
-            lock (state)
-                return state.FindOperation(KeyOf(http), operationId, out _) is { } operation
-                    ? Results.Json(operation)
-                    : Error(404, "GW0042", $"Operation '{operationId}' not found.");
-        });
-
         api.MapPost("/operations/{operationId}/captures", (HttpContext http, string operationId, PostOperationRequest body) =>
             PostOperation(state, http, operationId, body, "CAPTURE"));
         api.MapPost("/operations/{operationId}/refunds", (HttpContext http, string operationId, PostOperationRequest body) =>
             PostOperation(state, http, operationId, body, "REFUND"));
-        api.MapPost("/operations/{operationId}/cancels", (HttpContext http, string operationId, PostOperationRequest? body) =>
-            PostOperation(state, http, operationId, body, "VOID"));
 
         api.MapGet("/payment_methods", (HttpContext http) => Results.Json(new
         {
@@ -249,40 +236,29 @@ public class XPayProgram
 
             var authorizationOpen = target.OperationType == "AUTHORIZATION" && target.OperationResult == "AUTHORIZED";
             long amount;
-            if (type == "VOID")
-            {
-                amount = order.Authorized - order.Voided;
-                if (!authorizationOpen || order.Captured > 0 || amount <= 0)
-                    return Error(400, "GW0009", "Only an authorisation that is neither captured nor cancelled can be cancelled.");
-            }
-            else
-            {
-                if (!IsMinorAmount(body?.Amount) || (amount = long.Parse(body!.Amount)) <= 0)
-                    return Error(400, "INVALID_REQUEST", "amount must be a positive amount in minor units.");
-                if (!string.Equals(body.Currency, order.Currency, StringComparison.OrdinalIgnoreCase))
-                    return Error(400, "INVALID_REQUEST", $"currency must be {order.Currency}.");
+            if (!IsMinorAmount(body?.Amount) || (amount = long.Parse(body!.Amount)) <= 0)
+                return Error(400, "INVALID_REQUEST", "amount must be a positive amount in minor units.");
+            if (!string.Equals(body.Currency, order.Currency, StringComparison.OrdinalIgnoreCase))
+                return Error(400, "INVALID_REQUEST", $"currency must be {order.Currency}.");
 
-                var isPayment = target.OperationType is "AUTHORIZATION" or "CAPTURE" &&
-                                target.OperationResult is "AUTHORIZED" or "EXECUTED";
-                // A refund before any capture reverses (part of) the authorisation instead.
-                if (type == "REFUND" && order.Captured == 0 && authorizationOpen)
-                    type = "VOID";
-                var available = type switch
-                {
-                    "CAPTURE" => authorizationOpen ? order.Authorized - order.Voided - order.Captured : 0,
-                    "REFUND" => isPayment ? order.Captured - order.Refunded : 0,
-                    _ => order.Authorized - order.Voided
-                };
-                if (amount > available)
-                    return Error(400, "GW0009",
-                        $"Amount {amount} exceeds the amount available for {type.ToLowerInvariant()} ({Math.Max(available, 0)}).");
-            }
+            var isPayment = target.OperationType is "AUTHORIZATION" or "CAPTURE" &&
+                            target.OperationResult is "AUTHORIZED" or "EXECUTED";
+            // A refund before any capture reverses (part of) the authorisation instead.
+            if (type == "REFUND" && order.Captured == 0 && authorizationOpen)
+                type = "VOID";
+            var available = type switch
+            {
+                "CAPTURE" => authorizationOpen ? order.Authorized - order.Voided - order.Captured : 0,
+                "REFUND" => isPayment ? order.Captured - order.Refunded : 0,
+                _ => order.Authorized - order.Voided
+            };
+            if (amount > available)
+                return Error(400, "GW0009",
+                    $"Amount {amount} exceeds the amount available for {type.ToLowerInvariant()} ({Math.Max(available, 0)}).");
 
             var operation = state.AddOperation(order, type, "EXECUTED", amount);
             operation.PaymentMethod = target.PaymentMethod;
             operation.PaymentCircuit = target.PaymentCircuit;
-            if (http.Request.Path.Value!.EndsWith("/cancels"))
-                operation.CancelledOperationId = target.OperationId;
             return Results.Json(new { operationId = operation.OperationId, operationTime = operation.OperationTime });
         }
     }
@@ -374,11 +350,10 @@ public class XPayProgram
         public string PaymentInstrumentInfo { get; set; }
         public string OperationAmount { get; set; }
         public string OperationCurrency { get; set; }
-        public string CancelledOperationId { get; set; }
         public Dictionary<string, string> AdditionalData { get; set; }
     }
 
-    public sealed record PostOperationRequest(string Amount, string Currency, string Description);
+    public sealed record PostOperationRequest(string Amount, string Currency);
 
     public sealed class ApiKeySetting
     {

@@ -256,7 +256,7 @@ public class JobTests(Host host)
         {
             Assert.Equal("/cart", await shopper.RedirectAsync(back));
             var attempt = (await host.ManagerAsync(m => m.GetPendingPaymentAsync(shopper.Customer, 1))).Attempts.Single();
-            Assert.Equal(NexiXPayDefaults.AttemptStates.Cancelled, attempt.State);
+            Assert.Equal("Cancelled", attempt.State);
             Assert.Empty(shopper.Orders());
             return;
         }

@@ -42,10 +42,4 @@ public class NexiXPayOrderStatus
 
     [JsonProperty("capturedAmount")]
     public string CapturedAmount { get; set; }
-
-    [JsonProperty("lastOperationType")]
-    public string LastOperationType { get; set; }
-
-    [JsonProperty("lastOperationTime")]
-    public DateTime? LastOperationTime { get; set; }
 }

@@ -9,7 +9,4 @@ public class NexiXPayPostOperationResponse
 {
     [JsonProperty("operationId")]
     public string OperationId { get; set; }
-
-    [JsonProperty("operationTime")]
-    public DateTime? OperationTime { get; set; }
 }

@@ -349,11 +349,9 @@ namespace Nop.Core.Infrastructure
         };
     }
 
-    /// <summary>A start-up class of a plug-in: registers its services and configures the pipeline.</summary>
+    /// <summary>A start-up class of a plug-in: registers its services.</summary>
     public interface INopStartup
     {
         void ConfigureServices(IServiceCollection services, IConfiguration configuration);
-        void Configure(IApplicationBuilder application);
-        int Order { get; }
     }
 }

@@ -320,8 +320,6 @@ namespace Nop.Services.Messages
         public NotifyType Type { get; set; }
         public string Message { get; set; }
         public bool Encode { get; set; }
-        /// <summary>Seconds the message stays shown; 0: until it is closed.</summary>
-        public int Timeout { get; set; }
     }
 
     public interface INotificationService
@@ -346,7 +344,7 @@ namespace Nop.Services.Messages
             _tempDataDictionaryFactory = tempDataDictionaryFactory;
         }
 
-        private void PrepareTempData(NotifyType type, string message, bool encode, int timeout = 0)
+        private void PrepareTempData(NotifyType type, string message, bool encode)
         {
             var context = _httpContextAccessor.HttpContext;
             if (context == null)
@@ -356,14 +354,14 @@ namespace Nop.Services.Messages
             var messages = tempData.Peek(NotificationListKey) is string json
                 ? JsonSerializer.Deserialize<List<NotifyData>>(json)
                 : new List<NotifyData>();
-            messages.Add(new NotifyData { Type = type, Message = message, Encode = encode, Timeout = timeout });
+            messages.Add(new NotifyData { Type = type, Message = message, Encode = encode });
             tempData[NotificationListKey] = JsonSerializer.Serialize(messages);
         }
 
         public void SuccessNotification(string message, bool encode = true) => PrepareTempData(NotifyType.Success, message, encode);
 
         public void WarningNotification(string message, bool encode = true, int timeout = 0) =>
-            PrepareTempData(NotifyType.Warning, message, encode, timeout);
+            PrepareTempData(NotifyType.Warning, message, encode);
 
         public void ErrorNotification(string message, bool encode = true) => PrepareTempData(NotifyType.Error, message, encode);
     }

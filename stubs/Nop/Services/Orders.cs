@@ -61,13 +61,9 @@ namespace Nop.Services.Orders
         Task PartiallyRefundOfflineAsync(Order order, decimal amountToRefund);
         bool CanVoidOffline(Order order);
         Task VoidOfflineAsync(Order order);
-        Task<bool> CanCaptureAsync(Order order);
         Task<IList<string>> CaptureAsync(Order order);
-        Task<bool> CanRefundAsync(Order order);
         Task<IList<string>> RefundAsync(Order order);
-        Task<bool> CanPartiallyRefundAsync(Order order, decimal amountToRefund);
         Task<IList<string>> PartiallyRefundAsync(Order order, decimal amountToRefund);
-        Task<bool> CanVoidAsync(Order order);
         Task<IList<string>> VoidAsync(Order order);
     }
 

@@ -72,10 +72,7 @@ namespace Nop.Web.Framework.Mvc.Filters
     {
         public CheckPermissionAttribute(string permissionSystemName)
         {
-            PermissionSystemName = permissionSystemName;
         }
-
-        public string PermissionSystemName { get; }
 
         public async Task OnAuthorizationAsync(AuthorizationFilterContext context)
         {
@@ -197,7 +194,6 @@ namespace Nop.Web.Framework.Mvc.Routing
     public interface IRouteProvider
     {
         void RegisterRoutes(IEndpointRouteBuilder endpointRouteBuilder);
-        int Priority { get; }
     }
 
     public interface INopUrlHelper
