@@ -16,7 +16,7 @@ public static class NexiXPayOrderLock
     }
 
     /// <summary>
-    /// Wait-and-acquire the order lock asynchronously.
+    /// Wait-and-acquire the order lock asynchronously; throws <see cref="TimeoutException"/> when the wait times out.
     /// Purges the dictionary entry once the last holder disposes (refcount == 0).
     /// </summary>
     public static async Task<IDisposable> LockAsync(Guid orderGuid, int timeoutMs = 30_000)
@@ -44,6 +44,12 @@ public static class NexiXPayOrderLock
         {
             ReleaseRef(orderGuid, entry);
             throw;
+        }
+
+        if (!acquired)
+        {
+            ReleaseRef(orderGuid, entry);
+            throw new TimeoutException($"The lock of order {orderGuid} was not acquired within {timeoutMs} ms.");
         }
 
         return new LockHandle(orderGuid, entry, acquired);

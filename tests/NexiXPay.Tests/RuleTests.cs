@@ -176,4 +176,14 @@ public class RuleTests
         Assert.Equal(Fingerprint((1, 1), (2, 1)), Fingerprint((2, 1), (1, 1)));
         Assert.NotEqual(Fingerprint((1, 1), (2, 1)), Fingerprint((1, 1), (2, 2)));
     }
+
+    [Fact]
+    public async Task Order_lock_wait_that_times_out_throws_and_leaves_the_lock_to_its_holder()
+    {
+        var orderGuid = Guid.NewGuid();
+        var held = await NexiXPayOrderLock.LockAsync(orderGuid);
+        await Assert.ThrowsAsync<TimeoutException>(() => NexiXPayOrderLock.LockAsync(orderGuid, 50));
+        held.Dispose();
+        using (await NexiXPayOrderLock.LockAsync(orderGuid, 50)) { }
+    }
 }
