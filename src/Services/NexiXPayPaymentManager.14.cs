@@ -116,10 +116,10 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
     /// <param name="attempts">Identifiers to store.</param>
     private async Task SavePreviousAttemptsAsync(Order order, IEnumerable<(string OrderId, string SecurityToken)> attempts)
     {
-        var data = string.Join(string.Empty, attempts
+        var data = string.Join(NexiXPayDefaults.PaymentAttemptsSeparator, attempts
             .Where(a => !string.IsNullOrWhiteSpace(a.OrderId))
             .Take(NexiXPayDefaults.PreviousAttemptsMax)
-            .Select(a => $"{a.OrderId}:{a.SecurityToken}"));
+            .Select(a => $"{a.OrderId}{NexiXPayDefaults.PaymentAttemptsItemSeparator}{a.SecurityToken}"));
 
         await _genericAttributeService.SaveAttributeAsync(order, NexiXPayDefaults.PreviousAttemptsAttribute, data);
     }
