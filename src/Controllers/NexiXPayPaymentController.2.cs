@@ -71,7 +71,7 @@ public partial class NexiXPayPaymentController : BasePaymentController
             await _logger.ErrorAsync($"Could not initiate payment for customer {customer.Id}: {exc.Message}", exc);
             var errorMessage = string.Format(
                 await _localizationService.GetResourceAsync("MelveVo.NexiXPayPayment.Error.InitiationFailed"),
-                HtmlEncode(exc.Message));
+                exc.Message);
             return await RenderFallbackAsync(errorMessage,
                 ShoppingCartUrl(),
                 await GetBackToCartTextAsync());
@@ -81,7 +81,7 @@ public partial class NexiXPayPaymentController : BasePaymentController
             await _logger.ErrorAsync($"Could not initiate payment for customer {customer.Id}: {exc.Message}", exc);
             var errorMessage = string.Format(
                 await _localizationService.GetResourceAsync("MelveVo.NexiXPayPayment.Error.Unexpected"),
-                HtmlEncode(exc.Message));
+                exc.Message);
             return await RenderFallbackAsync(errorMessage,
                 ShoppingCartUrl(),
                 await GetBackToCartTextAsync());
@@ -164,7 +164,7 @@ public partial class NexiXPayPaymentController : BasePaymentController
             await _logger.ErrorAsync($"NexiXPay: status check failed for order {xpayOrderId}: {exc.Message}", exc);
             var errorMessage = string.Format(
                 await _localizationService.GetResourceAsync("MelveVo.NexiXPayPayment.Error.StatusCheckFailed"),
-                HtmlEncode(exc.Message));
+                exc.Message);
             return await RenderFallbackAsync(errorMessage,
                 differentCustomer ? null : OrderDetailsUrl(order.Id),
                 await GetBackToOrdersTextAsync());
@@ -182,7 +182,7 @@ public partial class NexiXPayPaymentController : BasePaymentController
             await _logger.ErrorAsync($"NexiXPay: could not check order {xpayOrderId} for order {order.Id}: {exc.Message}", exc);
             var errorMessage = string.Format(
                 await _localizationService.GetResourceAsync("MelveVo.NexiXPayPayment.Error.CheckOrderFailed"),
-                HtmlEncode(exc.Message));
+                exc.Message);
             return await RenderFallbackAsync(errorMessage,
                 differentCustomer ? null : OrderDetailsUrl(order.Id),
                 await GetBackToOrdersTextAsync());

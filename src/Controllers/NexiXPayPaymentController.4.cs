@@ -39,7 +39,7 @@ public partial class NexiXPayPaymentController : BasePaymentController
         }
 
         var retryUrl = differentCustomer ? null : await GetErrorUrlAsync();
-        var backUrl = await GetReturnMaxWaitErrorUrlAsync();
+        var backUrl = await GetBackToCartTextAsync();
 
         var pendingAttempt = pending.First();
         NexiXPayOrderStatusResponse status = null;
@@ -82,7 +82,7 @@ public partial class NexiXPayPaymentController : BasePaymentController
             await _logger.ErrorAsync("NexiXPay return: status check failed for attempt " + pendingAttempt.XPayOrderId + ", error " + ne.Message, ne);
 
             var errorMessage = await _localizationService.GetResourceAsync("Melvevo.Plugin.Payments.NexiXPay.Return.StatusError");
-            return await RenderFallbackAsync(string.Format(errorMessage, HtmlEncode(ne.Message)), retryUrl, backUrl);
+            return await RenderFallbackAsync(string.Format(errorMessage, ne.Message), retryUrl, backUrl);
         }
 
         if (_showDebugInfo)

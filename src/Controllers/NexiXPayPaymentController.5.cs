@@ -55,7 +55,7 @@ public partial class NexiXPayPaymentController : BasePaymentController
                     NexiXPayOperationResult.Is(operationResult, NexiXPayOperationResult.ThreeDsFailed))
                     return await _localizationService.GetResourceAsync(NexiXPayPaymentLog.NotAuthenticatedOrExpired);
 
-                return string.Format(await _localizationService.GetResourceAsync(NexiXPayPaymentLog.FailedCardAuthorization), HtmlEncode(operationResult));
+                return string.Format(await _localizationService.GetResourceAsync(NexiXPayPaymentLog.FailedCardAuthorization), operationResult);
 
             case NexiXPayPaymentState.Canceled:
                 return await _localizationService.GetResourceAsync(NexiXPayPaymentLog.OperationCanceledForUnknownReason);

@@ -306,7 +306,7 @@ public partial class NexiXPayPaymentController : BasePaymentController
                 "MelveVo.Plugin.Payments.NexiXPayPayment.HostedPayment.StatusWarning");
             var message = string.Format(warning, order.CustomOrderNumber, order.PaymentStatus);
             var returnUrl = GetRepeatOrderUrl(order.Id);
-            var returnText = await GetReturnMaxWaitErrorUrlAsync();
+            var returnText = await GetBackToCartTextAsync();
             return await RenderFallbackAsync(message, returnUrl, returnText);
         }
 
@@ -378,9 +378,9 @@ public partial class NexiXPayPaymentController : BasePaymentController
 
             var warning = await _localizationService.GetResourceAsync(
                 "MelveVo.Plugin.Payments.NexiXPayPayment.HostedPayment.WarningForm");
-            var message = string.Format(warning, HtmlEncode(exc.Message));
+            var message = string.Format(warning, exc.Message);
             var returnUrl = GetRepeatOrderUrl(order.Id);
-            var returnText = await GetReturnMaxWaitErrorUrlAsync();
+            var returnText = await GetBackToCartTextAsync();
             return await RenderFallbackAsync(message, returnUrl, returnText);
         }
         catch (Exception exc)
@@ -389,9 +389,9 @@ public partial class NexiXPayPaymentController : BasePaymentController
 
             var warning = await _localizationService.GetResourceAsync(
                 "MelveVo.Plugin.Payments.NexiXPayPayment.HostedPayment.Exception");
-            var message = string.Format(warning, HtmlEncode(exc.Message));
+            var message = string.Format(warning, exc.Message);
             var returnUrl = GetRepeatOrderUrl(order.Id);
-            var returnText = await GetReturnMaxWaitErrorUrlAsync();
+            var returnText = await GetBackToCartTextAsync();
             return await RenderFallbackAsync(message, returnUrl, returnText);
         }
     }

@@ -74,7 +74,7 @@ public static class NexiXPayCartFingerprint
                     i.ProductId.ToString(inv), "|",
                     i.AttributesXml ?? "", "|",
                     i.Quantity.ToString(inv), "|",
-                    i.CustomerEnteredPrice.ToString("F2", inv), "|",
+                    i.CustomerEnteredPrice.ToString("F4", inv), "|",
                     i.RentalStart?.ToString("o", inv) ?? "", "|",
                     i.RentalEnd?.ToString("o", inv) ?? "");
             });

@@ -88,6 +88,7 @@ public static class InstallLocaleResources
         ["Plugins.MelveVo.NexiXPayPayment.APIKeyMissing"] = "The payment method is not configured.",
         ["Plugins.MelveVo.NexiXPayPayment.NoBillingAddress"] = "Enter a billing address before paying.",
         ["Plugins.MelveVo.NexiXPayPayment.ErrorWarningPattern"] = "An error occurred: {0}",
+        ["Plugins.MelveVo.NexiXPayPayment.ConfirmRedirect.DiagnosticCorrelation.NonEuro.Header"] = "Diagnostic correlation of the authorized amount and the order amount",
 
         //public: order placement from a payment
         ["Plugins.Payments.NexiXPay.OrderFailed.Refunded"] = "The order could not be placed; the payment has been refunded.",

@@ -49,7 +49,7 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
             return;
 
         var builder = new StringBuilder();
-        builder.AppendLine("Plugins.Tax.NexiXPayPayment.ConfirmRedirect.DiagnosticCorrelation.NonEuro.Header");
+        builder.AppendLine(await _localizationService.GetResourceAsync("Plugins.MelveVo.NexiXPayPayment.ConfirmRedirect.DiagnosticCorrelation.NonEuro.Header"));
         builder.AppendLine($"Add-to-cart order total in store primary currency: {order.OrderTotal}; order customer currency: {order.CustomerCurrencyCode}; order currency rate: {order.CurrencyRate}; payment multi currency setting: {settings.SupportMultiCurrency}");
 
         var (calculatedAmount, calculatedCurrencyCode) = await GetCurrencyAmountFromOrderAsync(

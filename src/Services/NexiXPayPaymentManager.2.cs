@@ -320,7 +320,7 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
     /// <param name="customer">Customer</param>
     private void ClearGenericAttributeCache(Customer customer)
     {
-        _shortTermCacheManager.Remove(NopCommonDefaults.GenericAttributeCacheKey.Key, customer.Id, nameof(GenericAttribute));
+        _shortTermCacheManager.Remove(NopCommonDefaults.GenericAttributeCacheKey.Key, customer.Id, nameof(Customer));
     }
 
     #endregion
