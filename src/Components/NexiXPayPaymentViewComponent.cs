@@ -39,7 +39,7 @@ public class NexiXPayPaymentViewComponent : NopViewComponent
     private readonly OrderSettings _orderSettings;
     private readonly TestDataPlugin _licenseService;
     private readonly bool _showDebugInfo;
-    private readonly ZENDATRALogger _fnsLogger;
+    private readonly ZENDATRALogger _zendatraLogger;
 
     public NexiXPayPaymentViewComponent(
         INexiXPayPaymentManager nexiXPayPaymentManager,
@@ -55,7 +55,7 @@ public class NexiXPayPaymentViewComponent : NopViewComponent
         OrderSettings orderSettings,
         NexiXPayPaymentSettings nexiXPayPaymentSettings,
         TestDataPlugin vsn,
-        ZENDATRALogger fnsLogger)
+        ZENDATRALogger zendatraLogger)
     {
         _paymentManager = nexiXPayPaymentManager;
         _customerService = customerService;
@@ -70,13 +70,13 @@ public class NexiXPayPaymentViewComponent : NopViewComponent
         _orderSettings = orderSettings;
         _licenseService = vsn;
         _showDebugInfo = nexiXPayPaymentSettings.showDebugInfo;
-        _fnsLogger = fnsLogger;
+        _zendatraLogger = zendatraLogger;
     }
 
     private async Task LogDebugAsync(string message)
     {
-        if (!_showDebugInfo || _fnsLogger == null) return;
-        await _fnsLogger.LogMessageAsync(message);
+        if (!_showDebugInfo || _zendatraLogger == null) return;
+        await _zendatraLogger.LogMessageAsync(message);
     }
 
     /// <summary>Text presmerovani (z nastaveni nebo vychozi).</summary>

@@ -75,9 +75,9 @@ public partial class NexiXPayPaymentController : BasePaymentController
         order = await _orderService.GetOrderByIdAsync(order.Id);
         var canRetry = order.PaymentStatus == Nop.Core.Domain.Payments.PaymentStatus.Pending;
         var retryUrl = canRetry && !differentCustomer ? GetRepeatOrderUrl(order.Id) : null;
-        var message2 = await _localizationService.GetResourceAsync("Plugins.MelveVo.NexiXPay.Checkout.CancelMessage");
-        var continueShopping = await GetContinueShoppingUrlAsync();
-        return await RenderFallbackAsync(message2, retryUrl, continueShopping);
+        var cancelMessage = await _localizationService.GetResourceAsync("Plugins.MelveVo.NexiXPay.Checkout.CancelMessage");
+        var continueShopping = await GetContinueShoppingTextAsync();
+        return await RenderFallbackAsync(cancelMessage, retryUrl, continueShopping);
     }
 
     private async Task<IActionResult> HandlePendingAttemptCancelAsync(Nop.Core.Domain.Customers.Customer customer, Guid customerGuid, Guid orderGuid, NexiXPayPendingAttempt attempt)

@@ -19,11 +19,11 @@ public partial class NexiXPayPaymentController : BasePaymentController
         _localizationService.GetResourceAsync("MelveVo.NexiXPayPayment.BackToOrder");
 
     /// <summary>Text of the link back (used in the return text slot).</summary>
-    private Task<string> GetHomeUrlAsync() =>
+    private Task<string> GetBackHomeTextAsync() =>
         _localizationService.GetResourceAsync("MelveVo.NexiXPayPayment.BackHome");
 
     /// <summary>Text of the continue-shopping link (used in the return text slot).</summary>
-    private Task<string> GetContinueShoppingUrlAsync() =>
+    private Task<string> GetContinueShoppingTextAsync() =>
         _localizationService.GetResourceAsync("Plugins.MelveVo.NexiXPay.Checkout.ContinueShopping");
 
     /// <summary>Returns true when the payment state allows placing the order (paid or authorized).</summary>

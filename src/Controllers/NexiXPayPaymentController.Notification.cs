@@ -45,10 +45,10 @@ public partial class NexiXPayPaymentController : BasePaymentController
         }
 
         string? orderId = notification?.Operation?.OrderId?.Trim();
-        string? callback = notification?.SecurityToken;
+        string? securityToken = notification?.SecurityToken;
 
         // If the typed deserialization did not find the fields, try to inspect the raw JSON
-        if (string.IsNullOrWhiteSpace(orderId) || string.IsNullOrWhiteSpace(callback))
+        if (string.IsNullOrWhiteSpace(orderId) || string.IsNullOrWhiteSpace(securityToken))
         {
             try
             {
@@ -58,8 +58,8 @@ public partial class NexiXPayPaymentController : BasePaymentController
 
                 orderId = rawOrderId?.Trim();
 
-                callback = jo.SelectToken("securityToken")?.ToString()
-                    ?? callback;
+                securityToken = jo.SelectToken("securityToken")?.ToString()
+                    ?? securityToken;
             }
             catch
             {
@@ -69,9 +69,9 @@ public partial class NexiXPayPaymentController : BasePaymentController
 
         if (_showDebugInfo)
         {
-            string maskedBody = string.IsNullOrEmpty(callback)
+            string maskedBody = string.IsNullOrEmpty(securityToken)
                 ? rawBody
-                : rawBody.Replace(callback, "***");
+                : rawBody.Replace(securityToken, "***");
 
             await LogAsync(
                 $@"[NEXIX-NOTIFICATION]
@@ -82,13 +82,13 @@ OrderId: {orderId}
 OperationId: {notification?.Operation?.OperationId}{Environment.NewLine}{maskedBody}");
         }
 
-        if (string.IsNullOrWhiteSpace(orderId) || string.IsNullOrWhiteSpace(callback))
+        if (string.IsNullOrWhiteSpace(orderId) || string.IsNullOrWhiteSpace(securityToken))
         {
             return BadRequest();
         }
 
-        if (NexiXPayOrderIdHelper.TryGetCustomerId(orderId, out int refId))
-            return await Success(refId, orderId, callback);
+        if (NexiXPayOrderIdHelper.TryGetCustomerId(orderId, out int customerId))
+            return await Success(customerId, orderId, securityToken);
 
         try
         {
@@ -114,7 +114,7 @@ OperationId: {notification?.Operation?.OperationId}{Environment.NewLine}{maskedB
             }
 
             if (IsSameSecretToken(await _nexiXPayPaymentManager.GetSecurityTokenAsync(nopOrder, orderId),
-                    callback))
+                    securityToken))
             {
                 var orderStatus = await _nexiXPayPaymentManager.GetOrderStatusAsync(orderId, nopOrder.StoreId);
 

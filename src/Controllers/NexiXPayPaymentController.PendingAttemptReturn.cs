@@ -31,15 +31,15 @@ public partial class NexiXPayPaymentController : BasePaymentController
             if (settings.CreateOrderMode == CreateOrderMode.AfterPayment)
             {
                 var differentNote = await _localizationService.GetResourceAsync("Melvevo.Plugin.Payments.NexiXPay.Return.DifferentCustomer");
-                return await RenderFallbackAsync(differentNote, ShoppingCartUrl(), await GetHomeUrlAsync());
+                return await RenderFallbackAsync(differentNote, ShoppingCartUrl(), await GetBackHomeTextAsync());
             }
 
             var placeOrderNote = await _localizationService.GetResourceAsync("Melvevo.Plugin.Payments.NexiXPay.PlaceOrder.DifferentCustomer");
-            return await RenderFallbackAsync(string.Format(placeOrderNote, orderGuid), ShoppingCartUrl(), await GetHomeUrlAsync());
+            return await RenderFallbackAsync(string.Format(placeOrderNote, orderGuid), ShoppingCartUrl(), await GetBackHomeTextAsync());
         }
 
         var retryUrl = differentCustomer ? null : await GetErrorUrlAsync();
-        var backUrl = await GetBackToCartTextAsync();
+        var backText = await GetBackToCartTextAsync();
 
         var pendingAttempt = pending.First();
         NexiXPayOrderStatusResponse status = null;
@@ -82,7 +82,7 @@ public partial class NexiXPayPaymentController : BasePaymentController
             await _logger.ErrorAsync("NexiXPay return: status check failed for attempt " + pendingAttempt.XPayOrderId + ", error " + ne.Message, ne);
 
             var errorMessage = await _localizationService.GetResourceAsync("Melvevo.Plugin.Payments.NexiXPay.Return.StatusError");
-            return await RenderFallbackAsync(string.Format(errorMessage, ne.Message), retryUrl, backUrl);
+            return await RenderFallbackAsync(string.Format(errorMessage, ne.Message), retryUrl, backText);
         }
 
         if (_showDebugInfo)
@@ -92,7 +92,7 @@ public partial class NexiXPayPaymentController : BasePaymentController
         {
             case NexiXPayPaymentState.Pending:
                 var pendingMessage = await _localizationService.GetResourceAsync("Melvevo.Plugin.Payments.NexiXPay.Return.Pending");
-                return await RenderFallbackAsync(pendingMessage, differentCustomer ? null : ShoppingCartUrl(), await GetHomeUrlAsync());
+                return await RenderFallbackAsync(pendingMessage, differentCustomer ? null : ShoppingCartUrl(), await GetBackHomeTextAsync());
 
             //create order here if we got info from Nexi that customer payed
             case NexiXPayPaymentState.Authorized:
@@ -100,7 +100,7 @@ public partial class NexiXPayPaymentController : BasePaymentController
 
                 var (orderCreated, warnings) = await _nexiXPayPaymentManager.CreateOrderFromPendingAttemptAsync(customer, pendingAttempt, status);
                 if (orderCreated == null)
-                    return await RenderFallbackAsync(warnings, retryUrl, backUrl);
+                    return await RenderFallbackAsync(warnings, retryUrl, backText);
 
                 try
                 {
@@ -122,7 +122,7 @@ public partial class NexiXPayPaymentController : BasePaymentController
             //cancelled/expired/failed => failure page
             default:
                 var message = await GetNexiXOperationMessageAsync(state, operation);
-                return await RenderFallbackAsync(message, retryUrl, backUrl);
+                return await RenderFallbackAsync(message, retryUrl, backText);
         }
     }
 

@@ -45,7 +45,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Controllers
         private readonly ILogger _logger;
         private bool _showDebugInfo = false;
         private readonly TestDataPlugin _testDataPlugin;
-        ZENDATRALogger _logger2;
+        private readonly ZENDATRALogger _zendatraLogger;
         #endregion
 
         #region ctor
@@ -62,7 +62,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Controllers
             ILogger logger,
             NexiXPayPaymentSettings nexiXPayPaymentSettings,
             TestDataPlugin testDataPlugin,
-            ZENDATRALogger logger2)
+            ZENDATRALogger zendatraLogger)
         {
             _nexiXPayPaymentManager = nexiXPayPaymentManager;
             _settingService = settingService;
@@ -76,7 +76,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Controllers
             _logger = logger;
             _showDebugInfo = nexiXPayPaymentSettings.showDebugInfo;
             _testDataPlugin = testDataPlugin;
-            _logger2 = logger2;
+            _zendatraLogger = zendatraLogger;
         }
 
         #endregion
@@ -86,13 +86,13 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Controllers
         private async Task LogAsync(string message)
         {
             if (_showDebugInfo)
-                await _logger2.LogMessageAsync(message);
+                await _zendatraLogger.LogMessageAsync(message);
         }
 
-        private string GetApp(string file)
+        private string GetViewPath(string viewName)
         {
             return PluginLog.Folder + "/" +
-                file + ".cshtml";
+                viewName + ".cshtml";
         }
 
         private async Task WarningIfInactiveAsync()
@@ -306,7 +306,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Controllers
                 }
             }
 
-            return View(GetApp("Configure"), model);
+            return View(GetViewPath("Configure"), model);
         }
 
 
@@ -391,7 +391,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Controllers
             {
                 var send = $"store scope - {activeStoreScope}; platform - {nexiXPayPaymentSettings.Platform}; use Sandbox - {nexiXPayPaymentSettings.UseSandbox}; api key - {MaskApiKey(nexiXPayPaymentSettings.ApiKey)}; order mode - {nexiXPayPaymentSettings.CreateOrderMode}; verify order - {nexiXPayPaymentSettings.RefundWhenOrderFails}; transact mode - {nexiXPayPaymentSettings.TransactMode}; payment service - {nexiXPayPaymentSettings.PaymentService}; challenge - {nexiXPayPaymentSettings.RequestChallenge}; send customer info - {nexiXPayPaymentSettings.SendCustomerInfo}";
             
-                await _logger2.LogMessageAsync(send);
+                await _zendatraLogger.LogMessageAsync(send);
             }
             
             var warningSaved = await _localizationService.GetResourceAsync("Admin.Plugins.NexiXPayPayment.Fields.Saved");
@@ -402,7 +402,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Controllers
         [CheckPermission(StandardPermission.Configuration.MANAGE_PAYMENT_METHODS)]
         public IActionResult ClearLogFile()
         {
-            _logger2.ClearLogFile();
+            _zendatraLogger.ClearLogFile();
 
             return RedirectToAction("Configure");
         }
@@ -410,11 +410,11 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Controllers
         [CheckPermission(StandardPermission.Configuration.MANAGE_PAYMENT_METHODS)]
         public async Task<IActionResult> GetLogFile()
         {
-            var fileData = await _logger2.ReadAllBytesAsync();
+            var fileData = await _zendatraLogger.ReadAllBytesAsync();
             if (fileData is null)
                 return RedirectToAction("Configure");
 
-            var fullName = Path.GetFileName(_logger2.GetLogFilePath());
+            var fullName = Path.GetFileName(_zendatraLogger.GetLogFilePath());
             return File(fileData, "text/plain", fullName);
         }
 
