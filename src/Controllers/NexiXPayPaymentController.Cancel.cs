@@ -92,7 +92,7 @@ public partial class NexiXPayPaymentController : BasePaymentController
             if (CanRestoreOrder(state))
                 return RedirectToRoute(NexiXPayDefaults.ReturnHandlerRoute, new { customerGuid, orderGuid });
 
-            if (attempt.State == "Pending")
+            if (attempt.State == NexiXPayDefaults.AttemptStates.Pending)
                 await _nexiXPayPaymentManager.MarkPendingAttemptAsync(customer, attempt.XPayOrderId, "Cancelled", $"Checkout cancelled, XPay status {state}", 0);
         }
         catch (Exception exception)

@@ -91,7 +91,7 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
         throw new NopException(noteBuilder.ToString());
     }
 
-    public async Task GetPendingPaymentsAndLockAsync(
+    public async Task UpdatePendingAttemptsAsync(
         Customer customer,
         Func<NexiXPayPendingAttempt, bool> predicate,
         Action<NexiXPayPendingAttempt> update)
@@ -100,7 +100,7 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
         {
             ClearGenericAttributeCache(customer);
             var payments = await GetPendingPaymentsForCustomerAsync(customer);
-            foreach (var (paymentMethodId, payment) in payments)
+            foreach (var (storeId, payment) in payments)
             {
                 var matched = payment.Attempts.Where(predicate).ToList();
                 if (!matched.Any())
@@ -109,7 +109,7 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
                 foreach (var attempt in matched)
                     update(attempt);
 
-                await SavePendingPaymentAsync(customer, paymentMethodId, payment);
+                await SavePendingPaymentAsync(customer, storeId, payment);
             }
         }
     }

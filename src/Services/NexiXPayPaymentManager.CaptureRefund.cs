@@ -130,8 +130,8 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
         NexiXPayOrderStatusResponse response, NexiXPayOperation? authorization)
     {
         var operation = response.GetOperations().FirstOrDefault(o =>
-                            NexiXPayOperationResult.Is(o.OperationType, "CAPTURE") &&
-                            NexiXPayOperationResult.Is(o.OperationResult, "EXECUTED"))
+                            NexiXPayOperationResult.Is(o.OperationType, NexiXPayOperationType.Capture) &&
+                            NexiXPayOperationResult.Is(o.OperationResult, NexiXPayOperationResult.Executed))
                         ?? authorization;
 
         result.CaptureTransactionId = operation?.OperationId;

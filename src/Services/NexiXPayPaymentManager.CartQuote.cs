@@ -91,11 +91,11 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
 
         if (!await _orderProcessingService.ValidateMinOrderTotalAmountAsync(cart))
         {
-            var minOrderSubtotalAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(
+            var minOrderTotalAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(
                 _orderSettings.MinOrderTotalAmount, workingCurrency);
             warnings.Add(string.Format(
                 await _localizationService.GetResourceAsync(PluginLocalization.ErrorMinTotal),
-                await _priceFormatter.FormatPriceAsync(minOrderSubtotalAmount, true, false)));
+                await _priceFormatter.FormatPriceAsync(minOrderTotalAmount, true, false)));
         }
 
         var billingAddress = await _customerService.GetCustomerBillingAddressAsync(customer);

@@ -32,8 +32,8 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
     /// <returns>The order produced by the action.</returns>
     public async Task<Order> ActAsCustomerAsync(NexiXPayPendingAttempt attempt, Customer customer, Func<Task<Order>> action)
     {
-        var differingCustomer = await _workContext.GetCurrentCustomerAsync();
-        var changeCustomer = differingCustomer == null || differingCustomer.Id != customer.Id;
+        var previousCustomer = await _workContext.GetCurrentCustomerAsync();
+        var changeCustomer = previousCustomer == null || previousCustomer.Id != customer.Id;
 
         try
         {
@@ -63,8 +63,8 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
         }
         finally
         {
-            if (changeCustomer && differingCustomer is not null)
-                await _workContext.SetCurrentCustomerAsync(differingCustomer);
+            if (changeCustomer && previousCustomer is not null)
+                await _workContext.SetCurrentCustomerAsync(previousCustomer);
         }
     }
 
@@ -98,8 +98,7 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
 
         if (!string.IsNullOrWhiteSpace(currentId) && !string.Equals(currentId, xpayOrderId, StringComparison.Ordinal))
         {
-            var existingAttempts = (await GetPaymentAttemptsAsync(order)).Where(a => !string.IsNullOrWhiteSpace(a.XPayOrderId)).ToList();
-            var attempts = existingAttempts;
+            var attempts = (await GetPaymentAttemptsAsync(order)).Where(a => !string.IsNullOrWhiteSpace(a.XPayOrderId)).ToList();
             attempts.Insert(0, (currentId, await GetSecurityTokenAsync(order)));
             await SavePaymentAttemptsAsync(order, attempts);
         }

@@ -55,7 +55,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
 
             await SyncRefundFromNexiAsync(order, status, authorization);
         }
-        private async Task SavePendingZeroDailyAttemptAsync(NexiXPayPendingAttempt attempt, Order order, Customer customer)
+        private async Task MoveAttemptsToOrderAsync(NexiXPayPendingAttempt attempt, Order order, Customer customer)
         {
             var currentId = await GetXPayOrderIdAsync(order);
             if (string.IsNullOrWhiteSpace(currentId))
@@ -73,7 +73,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
             {
                 var current = (await GetPaymentAttemptsAsync(order)).ToList();
                 foreach (var entry in history)
-                    if (!current.Any(p => string.Equals(p.Item1, entry.Item1, StringComparison.Ordinal)))
+                    if (!current.Any(p => string.Equals(p.XPayOrderId, entry.XPayOrderId, StringComparison.Ordinal)))
                         current.Add(entry);
                 await SavePaymentAttemptsAsync(order, current);
             }

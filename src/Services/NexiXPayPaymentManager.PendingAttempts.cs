@@ -175,7 +175,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
 
             xpayOrderId = xpayOrderId.Trim();
 
-            await GetPendingPaymentsAndLockAsync(customer, a => string.Equals(a.XPayOrderId, xpayOrderId, StringComparison.Ordinal), a =>
+            await UpdatePendingAttemptsAsync(customer, a => string.Equals(a.XPayOrderId, xpayOrderId, StringComparison.Ordinal), a =>
             {
                 a.State = state;
                 if (note != null)
@@ -185,7 +185,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
             });
         }
 
-        public virtual async Task<(Nop.Core.Domain.Orders.Order? order, IList<string> warnings)> CreateOrderFromPendingAttemptAsync(
+        public virtual async Task<(Order? order, IList<string> warnings)> CreateOrderFromPendingAttemptAsync(
             Customer customer,
             NexiXPayPendingAttempt attempt,
             NexiXPayOrderStatusResponse status)
@@ -230,7 +230,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
                     return (existingOrder, warnings);
                 }
 
-                Nop.Core.Domain.Orders.Order? placed = null;
+                Order? placed = null;
 
                 if (await _locker.PerformActionWithLockAsync(
                         string.Format(NexiXPayDefaults.CreateOrderLockKey, attempt.OrderGuid),
@@ -264,7 +264,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
         /// Places the order of a settled pending attempt as its customer, in the attempt's store;
         /// when no order is placed, the attempt goes through the placement-failure handling.
         /// </summary>
-        private async Task<Nop.Core.Domain.Orders.Order?> CreateOrderWorkerAsync(Customer customer, NexiXPayPendingAttempt attempt,
+        private async Task<Order?> CreateOrderWorkerAsync(Customer customer, NexiXPayPendingAttempt attempt,
             NexiXPayOrderStatusResponse status, IList<string> warnings)
         {
             var store = await _storeService.GetStoreByIdAsync(attempt.StoreId) ?? await _storeContext.GetCurrentStoreAsync();

@@ -103,7 +103,7 @@ public partial class NexiXPayPaymentManager
                 await _orderService.UpdateOrderAsync(order);
             }
 
-            await SavePendingZeroDailyAttemptAsync(attempt, order, customer);
+            await MoveAttemptsToOrderAsync(attempt, order, customer);
 
             var resolvedState = ResolveState(status, out var statusOperation);
             var gatewayAmount = statusOperation is not null && !string.IsNullOrWhiteSpace(statusOperation.OperationAmount)
@@ -120,7 +120,7 @@ public partial class NexiXPayPaymentManager
             {
                 await SaveOrderNoteAsync(
                     order,
-                    $"NexiXPay {attempt.XPayOrderId} gateway={NexiXPayAmount.Format(attempt.AmountMinor, attempt.Currency)} reference={NexiXPayPaymentManager.FormatAmount(attempt.OrderTotal)} placed={NexiXPayPaymentManager.FormatAmount(order.OrderTotal)}",
+                    $"NexiXPay {attempt.XPayOrderId} gateway={NexiXPayAmount.Format(attempt.AmountMinor, attempt.Currency)} reference={FormatAmount(attempt.OrderTotal)} placed={FormatAmount(order.OrderTotal)}",
                     true,
                     false);
             }

@@ -63,7 +63,7 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
 
         try
         {
-            await GetPendingPaymentsAndLockAsync(customer,
+            await UpdatePendingAttemptsAsync(customer,
                 pendingAttempt => pendingAttempt.OrderGuid == attempt.OrderGuid,
                 pendingAttempt => pendingAttempt.LastError = note);
         }

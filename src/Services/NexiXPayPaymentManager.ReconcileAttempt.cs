@@ -70,7 +70,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Services
                 try
                 {
                     await SetOrderCreatedAfterPaymentIfNeededAsync(order);
-                    await SavePendingZeroDailyAttemptAsync(auth, order, customer);
+                    await MoveAttemptsToOrderAsync(auth, order, customer);
                 }
                 catch (Exception ex)
                 {

@@ -34,7 +34,6 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
 {
     private async Task<NexiXPayAddress?> CreateAddressAsync(Address? address)
     {
-        #pragma warning disable format
         if (address == null)
             return null;
 
@@ -54,75 +53,66 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
 
         string? provinceCode = province?.Abbreviation?.Trim();
 
-        if (string.IsNullOrEmpty(value: provinceCode) || provinceCode.Length > 3)
+        if (string.IsNullOrEmpty(provinceCode) || provinceCode.Length > 3)
             provinceCode = null;
 
         return new NexiXPayAddress
         {
-            Name = NullIfEmpty(value: Truncate(value: $"{address.FirstName}{" "}{address.LastName}".Trim(), maxLength: 50)),
-            Street = Truncate(value: address.Address1, maxLength: 50)!,
+            Name = NullIfEmpty(Truncate($"{address.FirstName} {address.LastName}".Trim(), 50)),
+            Street = Truncate(address.Address1, 50),
             AdditionalInfo = NullIfEmpty(Truncate(address.Address2, 50)),
-            City = Truncate(value: address.City, maxLength: 40)!,
-            PostCode = NullIfEmpty(value: Truncate(value: address.ZipPostalCode, maxLength: 16)),
+            City = Truncate(address.City, 40),
+            PostCode = NullIfEmpty(Truncate(address.ZipPostalCode, 16)),
             Province = provinceCode,
             Country = country.ThreeLetterIsoCode.Trim().ToUpperInvariant()
         };
-        #pragma warning restore format
     }
 
     private async Task<NexiXPayPendingPayment> LoadPendingPaymentAsync(string? value,
         int customerId, int storeId)
     {
-        #pragma warning disable format
-        if (string.IsNullOrWhiteSpace(value: value)) return new NexiXPayPendingPayment();
+        if (string.IsNullOrWhiteSpace(value)) return new NexiXPayPendingPayment();
 
         try
         {
             var payment = JsonConvert.DeserializeObject<NexiXPayPendingPayment>(value) ?? new NexiXPayPendingPayment();
 
             payment.Attempts ??= new List<NexiXPayPendingAttempt>();
-            payment.Attempts.RemoveAll(match: a => a == null || string.IsNullOrWhiteSpace(value: a.XPayOrderId));
+            payment.Attempts.RemoveAll(a => a == null || string.IsNullOrWhiteSpace(a.XPayOrderId));
 
             return payment;
         }
         catch (Exception ex)
         {
-            await _logger.WarningAsync(message: $"{PluginLog.SystemName}: stato pendente non valido per cliente {customerId}, store {storeId}: {ex.Message}");
+            await _logger.WarningAsync($"{PluginLog.SystemName}: stato pendente non valido per cliente {customerId}, store {storeId}: {ex.Message}");
             return new NexiXPayPendingPayment();
         }
-        #pragma warning restore format
     }
 
     private async Task ReconcileAuthorizedOrderAsync(Order order, NexiXPayOperation authorization,
         NexiXPayPaymentSettings settings)
     {
-        #pragma warning disable format
-        order = await _orderService.GetOrderByIdAsync(orderId: order.Id);
-        if (!_orderProcessingService.CanMarkOrderAsAuthorized(order: order)) return;
+        order = await _orderService.GetOrderByIdAsync(order.Id);
+        if (!_orderProcessingService.CanMarkOrderAsAuthorized(order)) return;
 
         await AddPaymentDetailsToOrderAsync(order, authorization);
-        await _orderProcessingService.MarkAsAuthorizedAsync(order: order);
+        await _orderProcessingService.MarkAsAuthorizedAsync(order);
 
         if (settings.TransactMode == TransactMode.Authorize)
         {
-            await SaveOrderNoteAsync(order: order, note: $"NexiXPay HPP order {authorization?.OrderId} autorizzato, operazione {authorization?.OperationId} in stato pending");
+            await SaveOrderNoteAsync(order, $"NexiXPay HPP order {authorization?.OrderId} autorizzato, operazione {authorization?.OperationId} in stato pending");
         }
         else
         {
-            await SaveOrderNoteAsync(order: order, note:
+            await SaveOrderNoteAsync(order,
                 $"NexiXPay HPP order {authorization?.OrderId} autorizzato, operazione {authorization?.OperationId} e accreditato");
         }
-        #pragma warning restore format
     }
 
     private async Task<Order> PlaceOrderAsync(Customer customer, NexiXPayPendingAttempt attempt,
         Func<Task<Order>> action)
     {
-        var store = await _storeService.GetStoreByIdAsync(attempt.StoreId) ??
-                    await _storeContext.GetCurrentStoreAsync();
-
-        var settings = await LoadSettingsAsync(storeId: store.Id);
-        return await ActAsCustomerAsync(customer: customer, attempt: attempt, action: action);
+        return await ActAsCustomerAsync(attempt, customer, action);
     }
 
     private async Task<(NexiXPayHppResponse Response, string OrderId)> CreateHppAtomicAsync(NexiXPayCreateHppRequest request,
@@ -146,13 +136,13 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
             {
                 lastAlreadyUsed = ex;
 
-                await _logger.WarningAsync(message:
+                await _logger.WarningAsync(
                     $"{PluginLog.SystemName}: orderId {orderId} già usato, nuovo tentativo {attempt + 1}/3 per {logContext}.");
             }
         }
 
         throw lastAlreadyUsed
               ?? new NexiXPayException(
-                  message: $"{PluginLog.SystemName}: impossibile assegnare un orderId univoco a {logContext}.");
+                  $"{PluginLog.SystemName}: impossibile assegnare un orderId univoco a {logContext}.");
     }
 }
