@@ -280,7 +280,7 @@ public static class NexiXPayDefaults
     /// <summary>
     /// Header carrying the plugin name and version (<see cref="UserAgent"/>)
     /// </summary>
-    public static string ApiVersionHeader => "User-Agent";
+    public static string UserAgentHeader => "User-Agent";
 
     /// <summary>
     /// Checkout payment method page route name

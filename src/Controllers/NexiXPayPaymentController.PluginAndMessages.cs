@@ -53,15 +53,15 @@ public partial class NexiXPayPaymentController : BasePaymentController
 
                 if (NexiXPayOperationResult.Is(operationResult, NexiXPayOperationResult.Canceled) ||
                     NexiXPayOperationResult.Is(operationResult, NexiXPayOperationResult.ThreeDsFailed))
-                    return await _localizationService.GetResourceAsync(NexiXPayPaymentLog.NotAuthenticatedOrExpired);
+                    return await _localizationService.GetResourceAsync(NexiXPayOutcomeMessages.NotAuthenticatedOrExpired);
 
-                return string.Format(await _localizationService.GetResourceAsync(NexiXPayPaymentLog.FailedCardAuthorization), operationResult);
+                return string.Format(await _localizationService.GetResourceAsync(NexiXPayOutcomeMessages.FailedCardAuthorization), operationResult);
 
             case NexiXPayPaymentState.Canceled:
-                return await _localizationService.GetResourceAsync(NexiXPayPaymentLog.OperationCanceledForUnknownReason);
+                return await _localizationService.GetResourceAsync(NexiXPayOutcomeMessages.OperationCanceledForUnknownReason);
 
             default:
-                return await _localizationService.GetResourceAsync(NexiXPayPaymentLog.InvalidCardAuthorization);
+                return await _localizationService.GetResourceAsync(NexiXPayOutcomeMessages.InvalidCardAuthorization);
         }
     }
 

@@ -6,7 +6,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Helpers;
 /// </summary>
 public static class NexiXPayLanguageHelper
 {
-    private static readonly Dictionary<string, string> Map_ = new()
+    private static readonly Dictionary<string, string> LanguageMap = new()
     {
         [global::a.bkj("", 62522)] = global::a.bkj("", 58967),
         [global::a.bkj("", 57818)] = global::a.bkj("", 61253),
@@ -30,6 +30,6 @@ public static class NexiXPayLanguageHelper
 
         var normalized = languageCulture.Trim().Replace('_', '-');
         var twoLetter = normalized.Split('-')[0].ToLowerInvariant();
-        return Map_.TryGetValue(twoLetter, out var mapped) ? mapped : NexiXPayDefaults.DefaultLanguage;
+        return LanguageMap.TryGetValue(twoLetter, out var mapped) ? mapped : NexiXPayDefaults.DefaultLanguage;
     }
 }

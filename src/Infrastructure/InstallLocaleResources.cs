@@ -53,10 +53,10 @@ public static class InstallLocaleResources
         ["MelveVo.Plugin.Payments.NexiXPayPayment.HostedPayment.WarningForm"] = "The payment page could not be opened: {0}",
         ["MelveVo.Plugin.Payments.NexiXPayPayment.HostedPayment.Exception"] = "An error occurred while opening the payment page: {0}",
         ["MelveVo.Plugin.Payments.NexiXPayPayment.HostedPayment.GatewayError"] = "The payment was not completed by the gateway.",
-        [NexiXPayPaymentLog.NotAuthenticatedOrExpired] = "The payment was not authenticated or the payment session expired.",
-        [NexiXPayPaymentLog.FailedCardAuthorization] = "The card authorization failed ({0}).",
-        [NexiXPayPaymentLog.OperationCanceledForUnknownReason] = "The payment was cancelled.",
-        [NexiXPayPaymentLog.InvalidCardAuthorization] = "The payment was not authorized.",
+        [NexiXPayOutcomeMessages.NotAuthenticatedOrExpired] = "The payment was not authenticated or the payment session expired.",
+        [NexiXPayOutcomeMessages.FailedCardAuthorization] = "The card authorization failed ({0}).",
+        [NexiXPayOutcomeMessages.OperationCanceledForUnknownReason] = "The payment was cancelled.",
+        [NexiXPayOutcomeMessages.InvalidCardAuthorization] = "The payment was not authorized.",
 
         //public: start payment and return
         ["MelveVo.NexiXPayPayment.Error.InitiationFailed"] = "The payment could not be started: {0}",

@@ -153,7 +153,7 @@ public class NexiXPayApiClient : INexiXPayApiClient
             request.Headers.TryAddWithoutValidation(NexiXPayDefaults.ApiKeyHeader, apiKey.Trim());
             request.Headers.TryAddWithoutValidation(NexiXPayDefaults.RequestIdHeader, requestId);
             request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(MimeTypes.ApplicationJson));
-            request.Headers.TryAddWithoutValidation(NexiXPayDefaults.ApiVersionHeader, NexiXPayDefaults.UserAgent);
+            request.Headers.TryAddWithoutValidation(NexiXPayDefaults.UserAgentHeader, NexiXPayDefaults.UserAgent);
 
             if (idempotencyKey != null)
                 request.Headers.TryAddWithoutValidation(NexiXPayDefaults.IdempotencyKeyHeader, idempotencyKey);

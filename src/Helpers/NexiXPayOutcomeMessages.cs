@@ -3,7 +3,7 @@ namespace MelveVo.Plugin.Payments.NexiXPayPayment.Helpers;
 /// <summary>
 /// Resource keys of the customer-facing payment outcome messages
 /// </summary>
-public static class NexiXPayPaymentLog
+public static class NexiXPayOutcomeMessages
 {
     public const string NotAuthenticatedOrExpired = "MelveVo.Plugin.Payments.NexiXPayPayment.Outcome.NotAuthenticatedOrExpired";
 
