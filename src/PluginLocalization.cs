@@ -30,5 +30,5 @@ public static class PluginLocalization
 
     public const string ErrorBillingEmailRequired = "MelveVo.NexiXPayPayment.Error.BillingEmailRequired";
     public const string ErrorShippingMethodRequired = "MelveVo.NexiXPayPayment.Error.ShippingMethodRequired";
-    public const string ErrorUnableCount = "MelveVo.NexiXPayPayment.Error.UnableToCalculateTotal";
+    public const string ErrorUnableToCalculateTotal = "MelveVo.NexiXPayPayment.Error.UnableToCalculateTotal";
 }

@@ -102,7 +102,7 @@ public static class InstallLocaleResources
         [PluginLocalization.StoreMismatch] = "The payment was made in another store.",
         [PluginLocalization.AttemptExpired] = "The payment session has expired.",
         [PluginLocalization.AttemptConfirmationFailed] = "The payment could not be confirmed: {0}",
-        [PluginLocalization.ErrorUnableCount] = "The order total could not be calculated.",
+        [PluginLocalization.ErrorUnableToCalculateTotal] = "The order total could not be calculated.",
         [PluginLocalization.ErrorShippingMethodRequired] = "Select a shipping method.",
         [PluginLocalization.ErrorOrderTotalZero] = "The order total is zero.",
         [PluginLocalization.ErrorMinTotal] = "The minimum order total is {0}.",

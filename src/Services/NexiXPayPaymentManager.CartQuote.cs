@@ -53,7 +53,7 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
         }
 
         var totalResult = await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart, usePaymentMethodAdditionalFee: true);
-        var orderTotal = totalResult.Item1;
+        var orderTotal = totalResult.shoppingCartTotal;
         if (!orderTotal.HasValue || orderTotal.Value <= decimal.Zero)
         {
             warnings.Add(await _localizationService.GetResourceAsync(PluginLocalization.ErrorOrderTotalZero));
@@ -133,10 +133,10 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
 
         // --- Who pays, in which currency ------------------------------------
         var orderTotal = (await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart,
-            usePaymentMethodAdditionalFee: true)).Item1;
+            usePaymentMethodAdditionalFee: true)).shoppingCartTotal;
         if (!orderTotal.HasValue || orderTotal.Value <= decimal.Zero)
         {
-            throw new NopException(await _localizationService.GetResourceAsync(PluginLocalization.ErrorUnableCount));
+            throw new NopException(await _localizationService.GetResourceAsync(PluginLocalization.ErrorUnableToCalculateTotal));
         }
 
         var language = await _workContext.GetWorkingLanguageAsync();

@@ -30,7 +30,7 @@ public partial class NexiXPayPaymentManager : INexiXPayPaymentManager
         var refundable = operation != null && !string.IsNullOrWhiteSpace(operation.OperationId) &&
                          ParseAmount(operation.OperationAmount) > decimal.Zero;
 
-        if (settings.RefundWhenOrderFails & refundable)
+        if (settings.RefundWhenOrderFails && refundable)
         {
             try
             {
