@@ -1,4 +1,4 @@
-// One test per job of the design, driven over HTTP as a shopper, the gateway's hosted page and an admin would.
+// One test per job of the plug-in, driven over HTTP as a shopper, the gateway's hosted page and an admin would.
 using System.Net;
 using MelveVo.Plugin.Payments.NexiXPayPayment;
 using MelveVo.Plugin.Payments.NexiXPayPayment.Domain;
@@ -35,7 +35,7 @@ public class JobTests(Host host)
         { Content = new StringContent("{\"errors\":[{\"code\":\"GW0001\",\"description\":\"Service down\"}]}") };
 
     [Fact]
-    public async Task Job01_Install_saves_default_settings_and_locale_resources_and_configure_page_restores_missing_ones()
+    public async Task Install_saves_default_settings_and_locale_resources_and_configure_page_restores_missing_ones()
     {
         const string key = "Admin.Plugins.NexiXPayPayment.Fields.Saved";
         Task<string> ResourceAsync(int languageId) =>
@@ -62,7 +62,7 @@ public class JobTests(Host host)
     [InlineData(Host.KeyNow, false, "MAESTRO")]
     [InlineData("", false, "Enter the API key to load the payment methods.")]
     [InlineData(Host.KeyNow, true, "The payment methods could not be loaded: Service down (GW0001)")]
-    public async Task Job02_Configure_page_shows_store_settings_notification_url_methods_and_licence(string apiKey, bool gatewayDown, string methods)
+    public async Task Configure_page_shows_store_settings_notification_url_methods_and_licence(string apiKey, bool gatewayDown, string methods)
     {
         await host.SettingsAsync(s => s.ApiKey = apiKey);
         if (gatewayDown)
@@ -80,7 +80,7 @@ public class JobTests(Host host)
     }
 
     [Fact]
-    public async Task Job03_Admin_save_stores_overrides_per_store_and_the_localized_tip_and_notifies()
+    public async Task Admin_save_stores_overrides_per_store_and_the_localized_tip_and_notifies()
     {
         await host.SettingsAsync();
         var admin = host.Browser(admin: true);
@@ -113,7 +113,7 @@ public class JobTests(Host host)
     }
 
     [Fact]
-    public async Task Job04_Debug_log_is_written_downloaded_and_cleared()
+    public async Task Debug_log_is_written_downloaded_and_cleared()
     {
         await host.SettingsAsync(s => s.showDebugInfo = true);
         var admin = host.Browser(admin: true);
@@ -133,7 +133,7 @@ public class JobTests(Host host)
     }
 
     [Fact]
-    public async Task Job05_Licence_refusal_shows_on_extend_trial_and_in_the_system_warnings()
+    public async Task Licence_refusal_shows_on_extend_trial_and_in_the_system_warnings()
     {
         await host.SettingsAsync();
         var admin = host.Browser(admin: true);
@@ -147,7 +147,7 @@ public class JobTests(Host host)
     }
 
     [Fact]
-    public async Task Job06_Checkout_payment_info_shows_the_tip_and_the_licence_warning_and_no_start_form()
+    public async Task Checkout_payment_info_shows_the_tip_and_the_licence_warning_and_no_start_form()
     {
         await host.SettingsAsync(s => { s.CreateOrderMode = CreateOrderMode.AfterPayment; s.RedirectionTip = "<p>Pay on the Nexi page.</p>"; });
         var shopper = host.Browser();
@@ -161,7 +161,7 @@ public class JobTests(Host host)
     }
 
     [Fact]
-    public async Task Job07_Order_first_payment_sends_the_shopper_to_the_hosted_page_shows_gateway_errors_and_reuses_the_live_attempt()
+    public async Task Order_first_payment_sends_the_shopper_to_the_hosted_page_shows_gateway_errors_and_reuses_the_live_attempt()
     {
         await host.SettingsAsync();
         var shopper = host.Browser();
@@ -188,7 +188,7 @@ public class JobTests(Host host)
     }
 
     [Fact]
-    public async Task Job08_Payment_first_payment_records_the_pending_attempt_reuses_the_cart_guid_and_shows_cart_warnings()
+    public async Task Payment_first_payment_records_the_pending_attempt_reuses_the_cart_guid_and_shows_cart_warnings()
     {
         await host.SettingsAsync(s => s.CreateOrderMode = CreateOrderMode.AfterPayment);
         var shopper = host.Browser();
@@ -217,7 +217,7 @@ public class JobTests(Host host)
     [InlineData(false, "pay", PaymentStatus.Paid, "/orderdetails/", "Plugin state: Paid")]
     [InlineData(true, "pay", PaymentStatus.Paid, "/checkout/completed/", "Plugin state: Paid")]
     [InlineData(false, "decline", PaymentStatus.Pending, "The card authorization failed (DECLINED).", "non e' andata a buon fine: DECLINED")]
-    public async Task Job09_Return_settles_the_order_or_shows_the_failure_with_retry(bool paymentFirst, string action, PaymentStatus status, string landing, string note)
+    public async Task Return_settles_the_order_or_shows_the_failure_with_retry(bool paymentFirst, string action, PaymentStatus status, string landing, string note)
     {
         await host.SettingsAsync(s => s.CreateOrderMode = paymentFirst ? CreateOrderMode.AfterPayment : CreateOrderMode.AfterResult);
         host.DropNotifications = true;
@@ -243,7 +243,7 @@ public class JobTests(Host host)
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public async Task Job10_Cancel_notes_the_order_and_offers_a_retry_or_marks_the_attempt_and_returns_to_the_cart(bool paymentFirst)
+    public async Task Cancel_notes_the_order_and_offers_a_retry_or_marks_the_attempt_and_returns_to_the_cart(bool paymentFirst)
     {
         await host.SettingsAsync(s => s.CreateOrderMode = paymentFirst ? CreateOrderMode.AfterPayment : CreateOrderMode.AfterResult);
         var shopper = host.Browser();
@@ -270,7 +270,7 @@ public class JobTests(Host host)
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public async Task Job11_Notification_alone_marks_the_order_paid_or_places_it(bool paymentFirst)
+    public async Task Notification_alone_marks_the_order_paid_or_places_it(bool paymentFirst)
     {
         await host.SettingsAsync(s => s.CreateOrderMode = paymentFirst ? CreateOrderMode.AfterPayment : CreateOrderMode.AfterResult);
         var shopper = host.Browser();
@@ -285,7 +285,7 @@ public class JobTests(Host host)
     }
 
     [Fact]
-    public async Task Job12_Success_callback_places_the_order_of_a_pending_attempt()
+    public async Task Success_callback_places_the_order_of_a_pending_attempt()
     {
         await host.SettingsAsync(s => s.CreateOrderMode = CreateOrderMode.AfterPayment);
         host.DropNotifications = true;
@@ -305,7 +305,7 @@ public class JobTests(Host host)
     }
 
     [Fact]
-    public async Task Job13_Capture_of_an_authorised_payment()
+    public async Task Capture_of_an_authorised_payment()
     {
         await host.SettingsAsync(s => { s.ApiKey = Host.KeyLater; s.TransactMode = TransactMode.Authorize; });
         var (_, order, xpayOrderId) = await PaidOrderAsync();
@@ -321,7 +321,7 @@ public class JobTests(Host host)
     [Theory]
     [InlineData("partialrefund", "5.00", PaymentStatus.PartiallyRefunded, "500")]
     [InlineData("refund", "0", PaymentStatus.Refunded, "1250")]
-    public async Task Job14_Refund_full_and_partial(string operation, string amount, PaymentStatus status, string refunded)
+    public async Task Refund_full_and_partial(string operation, string amount, PaymentStatus status, string refunded)
     {
         await host.SettingsAsync();
         var (_, order, xpayOrderId) = await PaidOrderAsync();
@@ -335,7 +335,7 @@ public class JobTests(Host host)
     }
 
     [Fact]
-    public async Task Job15_Void_of_an_authorised_payment()
+    public async Task Void_of_an_authorised_payment()
     {
         await host.SettingsAsync(s => s.ApiKey = Host.KeyLater);
         var (_, order, xpayOrderId) = await PaidOrderAsync();
