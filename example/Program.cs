@@ -1,4 +1,4 @@
-// The start: does nopCommerce's part and no more. It registers the host stand-in (stubs/Nop) and the
+// The example store: does nopCommerce's part and no more. It registers the host stand-in (stubs/Nop) and the
 // plug-in, installs the plug-in, seeds a store to shop in, and maps the routes.
 using MelveVo.Plugin.Payments.NexiXPayPayment;
 using MelveVo.Plugin.Payments.NexiXPayPayment.Infrastructure;

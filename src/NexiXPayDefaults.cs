@@ -285,12 +285,12 @@ public static class NexiXPayDefaults
     /// <summary>
     /// Checkout payment method page route name
     /// </summary>
-    public static string PaymentPageMethodRoute => "CheckoutPaymentMethod";
+    public static string CheckoutPaymentMethodRoute => "CheckoutPaymentMethod";
 
     /// <summary>
     /// One page checkout route name
     /// </summary>
-    public static string CheckoutPageMethodRoute => "CheckoutOnePage";
+    public static string OnePageCheckoutRoute => "CheckoutOnePage";
 
     /// <summary>
     /// Checkout completed route name

@@ -166,8 +166,8 @@ public partial class NexiXPayPaymentController : BasePaymentController
             _orderSettings.OnePageCheckoutEnabled;
 
         return showCheckoutOptions
-            ? Url.RouteUrl(NexiXPayDefaults.PaymentPageMethodRoute)
-            : Url.RouteUrl(NexiXPayDefaults.CheckoutPageMethodRoute);
+            ? Url.RouteUrl(NexiXPayDefaults.CheckoutPaymentMethodRoute)
+            : Url.RouteUrl(NexiXPayDefaults.OnePageCheckoutRoute);
     }
 
     private string GetSuccessUrl() => Url.RouteUrl(NexiXPayDefaults.CheckoutCompletedRoute);
